@@ -18,6 +18,9 @@ namespace MideVio.Neo.Optimization.Common
 		InvalidData,
 
 		// License is expired.
-		InvalidLicenseOrCorruptSolver
+		InvalidLicenseOrCorruptSolver,
+
+		// A setup transition is given twice with different times.
+		TransitionTimeError
 	}
 }

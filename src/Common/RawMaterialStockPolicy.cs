@@ -15,6 +15,11 @@ namespace MideVio.Neo.Optimization.Common
 		/// <summary>
 		/// An order will be created if stock level falls below its maximum.
 		/// </summary>
-		MaxStockLevel
+		MaxStockLevel,
+
+		/// <summary>
+		/// An order will be created if stock level falls below its reorder point.
+		/// </summary>
+		ReorderPoint
 	}
 }

@@ -204,7 +204,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					// PlanEndPoint.
 					if (!flag)
 					{
-						int[] tps={0, Converter.Optimizer.PlanEndPoint};
+						int[] tps={0, Bridge.Converter.Optimizer.PlanEndPoint};
 						etps=new TimePeriods(new TimePattern(tps),0);
 					}
 
@@ -226,12 +226,12 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					while (etps.HasMoreElements)
 					{
 						Period p=etps.Next();
-						if (p.StartTime < Converter.Optimizer.PlanEndPoint) tpl.Add(p.StartTime);
+						if (p.StartTime < Bridge.Converter.Optimizer.PlanEndPoint) tpl.Add(p.StartTime);
 						else break;
 					}
 					timePoints=new int[tpl.Count+1];
 					tpl.CopyTo(timePoints,0);
-					timePoints[timePoints.Length-1]= Converter.Optimizer.PlanEndPoint;
+					timePoints[timePoints.Length-1]= Bridge.Converter.Optimizer.PlanEndPoint;
 					etp=new TimePattern(timePoints);
 					etps=new TimePeriods(etp,0);
 				}
@@ -253,8 +253,8 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				timePoints=new int[2];
 				// Inventory has one more period than supply, [PlanEndPoint, PlanEndPoint+1], to
 				// hold the stock at the end of the horizon.
-				timePoints[0]= Converter.Optimizer.PlanEndPoint;
-				timePoints[1]= Converter.Optimizer.PlanEndPoint+1;
+				timePoints[0]= Bridge.Converter.Optimizer.PlanEndPoint;
+				timePoints[1]= Bridge.Converter.Optimizer.PlanEndPoint+1;
 				etp=new TimePattern(timePoints);
 				etps=etps.Combine(new TimePeriods(etp,0));
 				rpt[0]=etps;
@@ -566,7 +566,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					double[] objCoef=new double[obj2.Count];
 					obj2.CopyTo(objCoef);
 					
-					Objective objFunction = Converter.Optimizer.ObjectiveFunction;
+					Objective objFunction = Bridge.Converter.Optimizer.ObjectiveFunction;
 					objFunction.AddArrayTerms(objVars, objCoef);
 				}
 				// Under OrderQuantity the supplier constraints are built with false.

@@ -84,7 +84,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
             // A material with no replenishers and no consumers gets a single period from 0 to the
             // plan end.
             if (replenishers.Length < 1 && consumers.Length < 1)
-                basePeriods = new TimePeriods(new TimePattern(new int[] { 0, Converter.Optimizer.PlanEndPoint }), 0);
+                basePeriods = new TimePeriods(new TimePattern(new int[] { 0, Bridge.Converter.Optimizer.PlanEndPoint }), 0);
             else {
 
                 // Merges the periods of all replenishers and consumers, so every start and end
@@ -116,7 +116,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
             }
             // Add Infinity TimePeriod
             int[] ints = null;
-            int tEnd = Converter.Optimizer.PlanEndPoint;
+            int tEnd = Bridge.Converter.Optimizer.PlanEndPoint;
             // Appends a period up to the plan end and then a one-unit period after it, which
             // serves as infinity. For example, last point 80 and plan end 100 give points 80, 100
             // and 101.
@@ -191,20 +191,20 @@ namespace MideVio.Neo.Optimization.ModelComponents
             // >= initial stock - safety stock - scrapRate. Negative expected stock after time 0 is
             // added to the left side.
             if(safeStock >= TotalStockBetween(0, 0))
-                if (TotalStockBetween(1, Converter.Optimizer.PlanEndPoint) >= 0 )
+                if (TotalStockBetween(1, Bridge.Converter.Optimizer.PlanEndPoint) >= 0 )
                     cplex.AddLe(-safeStock + TotalStockBetween(0, 0) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars))));
                 else
-                    cplex.AddLe(-safeStock + TotalStockBetween(0, 0) + TotalStockBetween(1, Converter.Optimizer.PlanEndPoint) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars))));
+                    cplex.AddLe(-safeStock + TotalStockBetween(0, 0) + TotalStockBetween(1, Bridge.Converter.Optimizer.PlanEndPoint) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars))));
             else
             {
                 // When initial stock exceeds safety stock, the binary relaxes the bound by 100000.
                 // The second constraint then gives (1 - scrapRate) * replenishment <= 100000 * (1
                 // - bin), so choosing bin = 1 forces replenishment to zero.
                 BinaryVariable initialBinVar = new BinaryVariable();
-                if (TotalStockBetween(1, Converter.Optimizer.PlanEndPoint) >= 0)
+                if (TotalStockBetween(1, Bridge.Converter.Optimizer.PlanEndPoint) >= 0)
                     cplex.AddLe(-safeStock + TotalStockBetween(0, 0) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars)), cplex.Prod(100000, initialBinVar.UnderlyingType)));
                 else
-                    cplex.AddLe(-safeStock + TotalStockBetween(0, 0) + TotalStockBetween(1, Converter.Optimizer.PlanEndPoint) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars)), cplex.Prod(100000, initialBinVar.UnderlyingType)));
+                    cplex.AddLe(-safeStock + TotalStockBetween(0, 0) + TotalStockBetween(1, Bridge.Converter.Optimizer.PlanEndPoint) - scrapRate, cplex.Sum(cplex.ScalProd(aFactors, aVars), cplex.Prod(-1 + scrapRate, cplex.Sum(iVars)), cplex.Prod(100000, initialBinVar.UnderlyingType)));
 
                 // provides feasibility
                 cplex.AddLe(-100000, cplex.Sum(cplex.Prod(-1 + scrapRate, cplex.Sum(iVars)), cplex.Prod(-100000, initialBinVar.UnderlyingType)));
@@ -369,7 +369,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
             double[] costs = new double[costList.Count];
             costList.CopyTo(costs);
 
-            Objective obj = Converter.Optimizer.ObjectiveFunction;
+            Objective obj = Bridge.Converter.Optimizer.ObjectiveFunction;
             // All terms are added to the shared objective in one call.
             obj.AddArrayTerms(vars2, costs);
         }

@@ -1049,6 +1049,15 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		}
 
 		/// <summary>
+		/// Periods of a non-daily load period: NonPeriodic is one period over the horizon, with the
+		/// lead time applied as in ToDailyTimePeriods.
+		/// </summary>
+		private TimePeriods[] ToTimePeriods(ModelData.LoadPeriod loadPeriod, int lead)
+		{
+			return ToDailyTimePeriods(optimizer.GetModel().DetailedScheduleDuration + 1, lead);
+		}
+
+		/// <summary>
 		/// Transport time of the first supplier-to-main link from this supplier, or 0 when there is
 		/// none.
 		/// </summary>

@@ -12,6 +12,7 @@ using MideVio.Neo.Optimization.Bridge.Converter.GraphComponents;
 
 namespace MideVio.Neo.Optimization.Bridge.Converter
 {
+    using Common = MideVio.Neo.SharedLibrary.Common;
     /// <summary>
     /// This class is responsible for validating the both the completeness
     /// and the consistency of input data.

@@ -13,6 +13,7 @@ using MideVio.Neo.Optimization.Bridge.Converter.GraphComponents;
 using Material = MideVio.Neo.Optimization.ModelComponents.Material;
 using Operation = MideVio.Neo.Optimization.ModelComponents.Operation;
 using Demand = MideVio.Neo.Optimization.ModelComponents.Demand;
+using SupplierPreferenceType = MideVio.Neo.Optimization.Common.SupplierPreferenceType;
 
 namespace MideVio.Neo.Optimization.Bridge.Converter
 {

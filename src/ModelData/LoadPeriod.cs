@@ -1,0 +1,7 @@
+namespace MideVio.Neo.ModelData
+{
+	public class LoadPeriod
+	{
+		public PeriodType Type { get; set; }
+	}
+}

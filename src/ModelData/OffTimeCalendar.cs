@@ -1,0 +1,9 @@
+using System;
+
+namespace MideVio.Neo.ModelData
+{
+	public class OffTimeCalendar
+	{
+		public DateTime[] Dates { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace MideVio.Neo.ModelData
+{
+	public class Resource
+	{
+	}
+}

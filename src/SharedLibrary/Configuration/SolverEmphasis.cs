@@ -1,0 +1,10 @@
+namespace MideVio.Neo.SharedLibrary.Configuration
+{
+	public enum SolverEmphasis
+	{
+		Optimality,
+		Feasibility,
+		Balanced,
+		MaximumOptimality
+	}
+}
