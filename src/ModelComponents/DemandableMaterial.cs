@@ -103,6 +103,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 					while(shij.HasMoreElements)										//get every timeperiod for that demand
 					{
+						shij.NextVariable();
 						Period per=shij.CurrentTimePeriod();
 						// Start and end are both the period start, so only demand posted exactly
 						// at that time counts. Entries at 0 and 5 with a period starting at 0 give
@@ -117,8 +118,6 @@ namespace MideVio.Neo.Optimization.ModelComponents
 						// Shortage penalty is priority + 200*(MaximumInventoryCost+35) + 5000.
 						// Priority 10 and maximum cost 5 give 10 + 8000 + 5000 = 13010.
 						penalty.Add(allDemands[i].Customer.PriorityValue+200.0 *(Material.MaximumInventoryCost+35) + 5000);
-
-						shij.NextVariable();
 					}
 				}
 
