@@ -822,9 +822,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 Hashtable workstations = new Hashtable();
                 for (int j = 0; j < op.Length; j++)
                 {
-                    // A definition is skipped when a zero-length period at its end time does not
-                    // intersect the detailed schedule horizon starting at 0.
-                    if (new Period(0, optimizer.GetModel().DetailedScheduleDuration).Intersection(new Period(op[j].ValidityEndTime, op[j].ValidityEndTime)) == null)
+                    // A definition is skipped when its validity does not intersect the detailed
+                    // schedule horizon starting at 0.
+                    if (new Period(0, optimizer.GetModel().DetailedScheduleDuration).Intersection(new Period(op[j].ValidityStartTime, op[j].ValidityEndTime)) == null)
                         continue;
                     Workstation workstation = optimizer.GetWorkstation(op[j].WorkstationId);
                     if (workstation == null)
