@@ -242,7 +242,9 @@ namespace ILOG.CPLEX
 			if (status == Status.Optimal || status == Status.Feasible)
 			{
 				values = new Dictionary<Var, double>();
-				foreach (KeyValuePair<Var, Variable> m in map) values[m.Key] = m.Value.SolutionValue();
+				// Integer variables are reported at their integral value, as the solution means them.
+				foreach (KeyValuePair<Var, Variable> m in map)
+					values[m.Key] = m.Key.IsInteger ? Math.Round(m.Value.SolutionValue()) : m.Value.SolutionValue();
 			}
 			solver.Dispose();
 			return values != null;
