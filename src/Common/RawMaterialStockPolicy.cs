@@ -18,8 +18,9 @@ namespace MideVio.Neo.Optimization.Common
 		MaxStockLevel,
 
 		/// <summary>
-		/// An order will be created if stock level falls below its reorder point.
+		/// The name the result getters give to None: orders are placed whenever stock would fall
+		/// short.
 		/// </summary>
-		ReorderPoint
+		ReorderPoint = None
 	}
 }
