@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 
 namespace MideVio.Neo.Optimization.ModelComponents {
 	/// <summary>
@@ -223,7 +224,10 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				}
 			}
 
-			foreach (Material m in materials.Values) {
+			// A fixed order's shares are made in the pass over its product and read in the passes
+			// over its inputs, so products go first: demanded goods, then other made goods, then
+			// raw materials.
+			foreach (Material m in materials.Values.Cast<Material>().OrderBy(x => x is DemandableMaterial ? 0 : x is RawMaterial ? 2 : 1)) {
 				VariableDependency[] orders = m.GetReplenishingVariables();
 				VariableDependency[] demands = m.GetConsumingVariables();
 
@@ -1365,7 +1369,9 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 
 					for (int j = 0; j < ops.Length; j++) {
 						if (ops[j].ValidityStartTime <= po.OperationStartTime && ops[j].ValidityEndTime >= po.OperationStartTime) {
-							for (int k = 0; k < ops[j].OperationInputMaterials.Length; k++) {
+							// The converter leaves null inputs on an operation whose only inputs
+							// were "~Dummy-" materials.
+							for (int k = 0; ops[j].OperationInputMaterials != null && k < ops[j].OperationInputMaterials.Length; k++) {
 								if (m.ID.Equals(ops[j].OperationInputMaterials[k].MaterialId)) {
 									Variables.Period p2 = new Variables.Period(ops[j].OperationInputMaterials[k].ValidityStartTime, ops[j].OperationInputMaterials[k].ValidityEndTime);
 
@@ -1561,7 +1567,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							if (i0.GetValue() > 0) {
 								Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
-								o.AddTerm(ods[l].Bi.FirstVariable(), nic * order.OperationStartTime);
+								o.AddTerm(cv, nic * order.OperationStartTime);
 								ht3.Add(i0, cv);
 								ar.Add(cv);
 							}

@@ -1464,7 +1464,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             ss.CustomerId = decompOrders[iJ].CustomerId;
                             ss.CustomerOrderId = decompOrders[iJ].OrderId;
                             ss.OperationStartTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
-                            iii += decompOrders[iJ].Bi.FirstVariable().GetValue();
+                            ss.Quantity = decompOrders[iJ].Bi.FirstVariable().GetValue();
+                            iii += ss.Quantity;
                             ss.OperationEndTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
                             ss.SetupEndTime = sectionOne ? tempRec.SetupEndTime : ss.OperationStartTime;
                             ss.SetupStartTime = sectionOne ? tempRec.SetupStartTime : ss.OperationStartTime;
@@ -2704,10 +2705,16 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
             dataHolder.fixedOrders.Values.CopyTo( retVal, 0 );
             return retVal;
         }
+        /// <summary>
+        /// Pegging knows a planned order by its work order id, while the table is keyed by
+        /// ProdOrderID, so the order is found by WorkOrderId.
+        /// </summary>
 	    public MideVio.Neo.ModelData.PlannedProductionOrder GetPlannedOrder( string id )
 	    {
             if ( dataHolder.fixedOrders == null ) return null;
-            return (MideVio.Neo.ModelData.PlannedProductionOrder)dataHolder.fixedOrders[id];
+            foreach ( MideVio.Neo.ModelData.PlannedProductionOrder order in dataHolder.fixedOrders.Values )
+                if ( order.WorkOrderId == id ) return order;
+            return null;
 	    }
 		public Period[] OpDefinitionIntervals( string opId )
 		{
