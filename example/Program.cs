@@ -88,7 +88,7 @@ namespace MideVio.Neo.Optimization.Example
 			{
 				// The CPLEX licence is checked before any model is built; without one, this is where
 				// the run ends.
-				Console.WriteLine("Solve stopped: " + e.Type + ": " + e.Message);
+				Console.WriteLine("Solve stopped, the CPLEX licence was refused: " + e.Type + ": " + e.Message);
 			}
 			finally
 			{
