@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Linq;
 using MideVio.Neo.ModelData;
 using MideVio.Neo.Optimization.Bridge;
@@ -18,16 +17,11 @@ namespace MideVio.Neo.Optimization.Tests
 			return result;
 		}
 
-		private static Operation Op(Plant plant, string id)
-		{
-			return (Operation)((SortedList)plant.Operations[id]).GetByIndex(0);
-		}
-
 		[Fact]
 		public void OperationOnUndefinedWorkstationStopsTheSolve()
 		{
 			Plant plant = new Plant();
-			Op(plant, "OP1").WorkstationId = "W9";
+			plant.Op("OP1").WorkstationId = "W9";
 
 			OptimizationResultType result = Solve(plant, out DataIntegrityAlert[] alerts);
 
@@ -67,7 +61,7 @@ namespace MideVio.Neo.Optimization.Tests
 		public void UndefinedInputMaterialStopsTheSolve()
 		{
 			Plant plant = new Plant();
-			Op(plant, "OP1").OperationInputMaterials[0].MaterialId = "XX";
+			plant.Op("OP1").OperationInputMaterials[0].MaterialId = "XX";
 
 			OptimizationResultType result = Solve(plant, out DataIntegrityAlert[] alerts);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Linq;
 using MideVio.Neo.ModelData;
 using MideVio.Neo.Optimization.Bridge;
@@ -216,7 +215,7 @@ namespace MideVio.Neo.Optimization.Tests
 		{
 			Plant plant = new Plant();
 			Rm(plant).IsIntegerQuantity = true;
-			((ModelData.Operation)((SortedList)plant.Operations["OP1"]).GetByIndex(0)).OperationInputMaterials[0].Quantity = 0.5;
+			plant.Op("OP1").OperationInputMaterials[0].Quantity = 0.5;
 
 			Results r = Solve(plant);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Linq;
 using MideVio.Neo.ModelData;
 using MideVio.Neo.Optimization.Bridge;
@@ -45,7 +44,7 @@ namespace MideVio.Neo.Optimization.Tests
 		{
 			Plant plant = TwoCustomers();
 			plant.Model.FixProductionOrder = true;
-			((ModelData.Operation)((SortedList)plant.Operations["OP1"]).GetByIndex(0)).InProcessProduct = "FG";
+			plant.Op("OP1").InProcessProduct = "FG";
 			plant.PlannedOrders["PPO1"] = new PlannedProductionOrder
 			{
 				ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1", CustomerId = "C1", CustomerOrderId = "O1",
@@ -74,7 +73,7 @@ namespace MideVio.Neo.Optimization.Tests
 		{
 			Plant plant = TwoCustomers();
 			plant.AddOperation("OP0", "FG", "G1", 3600, "RM");
-			((ModelData.Operation)((SortedList)plant.Operations["OP1"]).GetByIndex(0)).OperationInputMaterials = null;
+			plant.Op("OP1").OperationInputMaterials = null;
 			plant.Routes["R1"] = new Route
 			{
 				RouteId = "R1", ValidityStartTime = -Plant.Day, ValidityEndTime = 100 * Plant.Day,

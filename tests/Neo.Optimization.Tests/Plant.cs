@@ -103,6 +103,12 @@ namespace MideVio.Neo.Optimization.Tests
 			return operation;
 		}
 
+		/// <summary>The first version of an operation handed in.</summary>
+		public ModelData.Operation Op(string id)
+		{
+			return (ModelData.Operation)((SortedList)Operations[id]).GetByIndex(0);
+		}
+
 		public Demand AddDemand(string material, string customer, string order, double quantity, DateTime shipDate)
 		{
 			Demand demand = new Demand { MaterialId = material, CustomerId = customer, OrderId = order, Quantity = quantity, ShipDate = shipDate };

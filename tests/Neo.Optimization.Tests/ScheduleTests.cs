@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Linq;
 using MideVio.Neo.ModelData;
 using MideVio.Neo.Optimization.Bridge;
@@ -126,7 +125,7 @@ namespace MideVio.Neo.Optimization.Tests
 		{
 			Plant plant = new Plant();
 			DateTime expiry = Plant.Start.AddHours(36);
-			((Operation)((SortedList)plant.Operations["OP1"]).GetByIndex(0)).ValidityEndTime = 36 * 3600;
+			plant.Op("OP1").ValidityEndTime = 36 * 3600;
 
 			Schedule[] schedule = Solve(plant, out _);
 
