@@ -80,15 +80,18 @@ namespace MideVio.Neo.Optimization.Tests
 		[Fact]
 		public void NothingRunsDuringABreak()
 		{
-			Plant plant = new Plant();
-			((Shift)plant.Shifts["S1"]).Breaks = new Break[] { new Break { StartTime = "12:00", EndTime = "13:00" } };
+			// One day: the five hours do not fit before a break inside one hour, 12:00-12:30.
+			Plant plant = new Plant(1);
+			((Shift)plant.Shifts["S1"]).Breaks = new Break[] { new Break { StartTime = "12:00", EndTime = "12:30" } };
+			DateTime breakStart = Plant.Start.AddHours(12), breakEnd = Plant.Start.AddHours(12.5);
 
 			Schedule[] schedule = Solve(plant, out PlanPerformance[] performance);
 
 			Assert.True(Made(schedule, "FG") >= 5 - 1e-6);
-			Assert.DoesNotContain(schedule, s => s.OperationStartTime.Hour == 12 || (s.OperationEndTime.Hour == 13 && s.OperationEndTime.Minute > 0));
-			// The break is not available time: 5 hours over 3 shifts of 7 hours.
-			Assert.Equal(5.0 / 21, performance[0].UtilizationRate, 6);
+			Assert.DoesNotContain(schedule, s => s.OperationStartTime < breakEnd && s.OperationEndTime > breakStart);
+			Assert.Contains(schedule, s => s.OperationStartTime >= breakEnd);
+			// The break is not available time: 5 hours over a shift of 7.5 hours.
+			Assert.Equal(5.0 / 7.5, performance[0].UtilizationRate, 6);
 		}
 
 		[Fact]

@@ -102,7 +102,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 			int endTime = int.Parse(brk.EndTime.Substring(0,2));
 			int startTime = int.Parse(brk.StartTime.Substring(0,2));
 			
-			if(endTime <= startTime)
+			if(endTime < startTime || (endTime == startTime && int.Parse(brk.EndTime.Substring(3,2)) < int.Parse(brk.StartTime.Substring(3,2))))
 				endTime+=24;
 
 			int dur = (endTime - startTime)*3600 + (int.Parse(brk.EndTime.Substring(3,2)) - int.Parse(brk.StartTime.Substring(3,2)))*60;
