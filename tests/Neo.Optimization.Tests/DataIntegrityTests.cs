@@ -62,6 +62,9 @@ namespace MideVio.Neo.Optimization.Tests
 		{
 			Plant plant = new Plant();
 			plant.Op("OP1").OperationInputMaterials[0].MaterialId = "XX";
+			// A fixed order of the operation is applied to stock before the operations are checked.
+			plant.Model.FixProductionOrder = true;
+			plant.PlannedOrders["PPO1"] = new PlannedProductionOrder { ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1", OperationStartTime = 9 * 3600, OperationEndTime = 11 * 3600, Quantity = 2 };
 
 			OptimizationResultType result = Solve(plant, out DataIntegrityAlert[] alerts);
 
@@ -70,6 +73,27 @@ namespace MideVio.Neo.Optimization.Tests
 			Assert.Equal(StringResources.Optimizer_DataValidator_MissingInputMaterialDefinition("OP1", "XX").Message, alert.Message);
 			Assert.Equal(DataIntegrityAlertSourceType.Operation, alert.SourceType);
 			Assert.Equal(AlertSeverityType.High, alert.Severity);
+		}
+
+		[Fact]
+		public void WorkstationWithoutMachinesOrSetupMatrixStopsTheSolve()
+		{
+			// A fixed order that ended before plan start names a machine of a workstation that has none.
+			Plant noMachines = new Plant();
+			noMachines.Model.FixProductionOrder = true;
+			((Workstation)noMachines.Workstations["W1"]).Machines = null;
+			noMachines.PlannedOrders["PPO1"] = new PlannedProductionOrder { ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1", OperationStartTime = -3 * 3600, OperationEndTime = -3600, Quantity = 2 };
+			Assert.Equal(OptimizationResultType.NonConvergent, Solve(noMachines, out DataIntegrityAlert[] alerts));
+			Assert.Contains(alerts, a => a.Message == StringResources.Optimizer_DataValidator_MissingMachineOnWorkstation("WO1", "W1", "M1").Message);
+
+			// An integer product whose operation is longer than the time scale, on a workstation
+			// without a setup matrix.
+			Plant noMatrix = new Plant();
+			((Workstation)noMatrix.Workstations["W1"]).SetupGroupMatrixEntries = null;
+			((ModelData.Material)noMatrix.Materials["FG"]).IsIntegerQuantity = true;
+			noMatrix.Op("OP1").Duration = 7200;
+			Assert.Equal(OptimizationResultType.NonConvergent, Solve(noMatrix, out alerts));
+			Assert.Contains(alerts, a => a.Message == StringResources.Optimizer_DataValidator_MissingSetupGroupDefinitionByOperation("OP1", "W1", "G1").Message);
 		}
 
 		[Fact]

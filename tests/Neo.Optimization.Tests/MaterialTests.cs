@@ -67,7 +67,10 @@ namespace MideVio.Neo.Optimization.Tests
 		[Fact]
 		public void RequirementsBuyWhatStockLacksInPacksAheadOfTheLeadTime()
 		{
-			Results r = Solve(Purchasing());
+			Plant plant = Purchasing();
+			// A bought material may come without a demand list.
+			Rm(plant).Demands = null;
+			Results r = Solve(plant);
 
 			MaterialRequirement[] rm = r.Requirements.Where(m => m.MaterialId == "RM").ToArray();
 			Assert.NotEmpty(rm);
@@ -200,14 +203,35 @@ namespace MideVio.Neo.Optimization.Tests
 			Plant plant = new Plant();
 			Rm(plant).ExpectedPurchases = new ExpectedPurchase[]
 			{
-				new ExpectedPurchase { CustomerId = "C1", CustomerOrderId = "O1", SupplierId = "SUP", PurchaseOrderId = "PO1", ExpectedDate = Plant.Start.AddDays(1), ExpectedQuantity = 5 },
+				new ExpectedPurchase { CustomerOrderId = "O1", SupplierId = "SUP", PurchaseOrderId = "PO1", ExpectedDate = Plant.Start.AddDays(1), ExpectedQuantity = 5 },
 			};
 
 			MaterialRequirement m = Assert.Single(Solve(plant).Requirements);
+			Assert.Null(m.CustomerId);
 
 			Assert.Equal("PO1", m.PurchaseOrderId);
 			Assert.Equal(5, m.Quantity, 6);
 			Assert.Equal(Plant.Start.AddDays(1), m.RequiredDate);
+		}
+
+		[Fact]
+		public void PlannedOrderTakesItsInputsFromStockAtItsStart()
+		{
+			// A fixed order for 2 FG runs from 15:00 on the first day to 09:00 on the second.
+			Plant plant = new Plant();
+			plant.Model.FixProductionOrder = true;
+			plant.Op("OP1").InProcessProduct = "FG";
+			Rm(plant).CurrentStockQty = 10;
+			plant.PlannedOrders["PPO1"] = new PlannedProductionOrder
+			{
+				ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1", CustomerId = "C1", CustomerOrderId = "O1",
+				OperationStartTime = 15 * 3600, OperationEndTime = 33 * 3600, Quantity = 2,
+			};
+
+			Results r = Solve(plant);
+
+			// Its 2 RM are gone from stock before the second day begins.
+			Assert.Equal(8, r.Forecast.Single(f => f.MaterialId == "RM" && f.ForecastedDate == Plant.Start.AddDays(1)).ForecastedQuantity, 6);
 		}
 
 		[Fact]

@@ -92,6 +92,17 @@ namespace MideVio.Neo.Optimization.Tests
 			Assert.Contains(schedule, s => s.OperationStartTime >= breakEnd);
 			// The break is not available time: 5 hours over a shift of 7.5 hours.
 			Assert.Equal(5.0 / 7.5, performance[0].UtilizationRate, 6);
+
+			// The plan starts at 10:00, after a 09:00-09:30 break: 21 hours of work fill the
+			// shifts of the second and third days around their breaks.
+			Plant late = new Plant();
+			late.Model.PlanStartDate = Plant.Start.AddHours(10);
+			((Shift)late.Shifts["S1"]).Breaks = new Break[] { new Break { StartTime = "09:00", EndTime = "09:30" } };
+			((ModelData.Material)late.Materials["FG"]).Demands[0].Quantity = 21;
+			schedule = Solve(late, out _);
+			Assert.True(Made(schedule, "FG") >= 21 - 1e-6);
+			for (int day = 1; day < 3; day++)
+				Assert.DoesNotContain(schedule, s => s.OperationStartTime < Plant.Start.AddDays(day).AddHours(9.5) && s.OperationEndTime > Plant.Start.AddDays(day).AddHours(9));
 		}
 
 		[Fact]

@@ -268,9 +268,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 					for(int bci=0;bci < shifts[i].Breaks.Length; bci++)
 					{
 						// Breaks are placed relative to the first shift's start. A break clock
-						// time before plan start is moved forward a day.
+						// time before that start is moved forward a day, as a shift is.
 						int breakStart = GetBreakStartTime(shifts[i].Breaks[bci]);
-						if(breakStart < 0)
+						if(breakStart < shiftStart)
 							breakStart+=86400;
 						breakStart-=shiftStart;
                         int breakDuration = GetBreakDuration(shifts[i].Breaks[bci]);
@@ -1280,7 +1280,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 
 					}
 					Hashtable customerMs = new Hashtable();
-					for(int dc=0;dc < materials[i].Demands.Count; dc++)
+					for(int dc=0;materials[i].Demands != null && dc < materials[i].Demands.Count; dc++)
 					{
 						Customer cust  = GetCustomerFromMap(materials[i].Demands[dc].CustomerId);
 						TimeSpan ts = materials[i].Demands[dc].ShipDate - optimizer.GetModel().PlanStartDate;

@@ -300,8 +300,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         /// </summary>
         /// <param name="op">The operation</param>
         /// <param name="qty">Produced/consumed quantity</param>
-        /// <param name="startTime">Time of adding stock</param>
-        /// <param name="endTime">Time of removing stock</param>
+        /// <param name="startTime">Time of removing the consumed inputs from stock</param>
+        /// <param name="endTime">Time of adding the output to stock</param>
         private void UpdateExpectedStocks(Operation op, double qty, int startTime, int endTime)
         {
             // Applies one planned order to stock. The output goes to InProcessProduct, and inputs
@@ -342,7 +342,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         // An input whose validity does not overlap the definition's validity is
                         // not consumed. Example: qty 10 with input Quantity 2.5 removes 25 from
                         // stock.
-                        if (opPeriod.Intersection(opDefPeriod) == null) continue;
+                        // An input with no material definition is reported by CheckOperations.
+                        if (inputs[z] == null || opPeriod.Intersection(opDefPeriod) == null) continue;
                         inputs[z].CurrentStockQty -= qty * op.OperationInputMaterials[z].Quantity;
                     }
                 }
@@ -352,14 +353,14 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     {
                         Period opPeriod = new Period(op.OperationInputMaterials[z].ValidityStartTime, op.OperationInputMaterials[z].ValidityEndTime);
                         Period opDefPeriod = new Period(op.ValidityStartTime, op.ValidityEndTime);
-                        if (opPeriod.Intersection(opDefPeriod) == null) continue;
+                        if (inputs[z] == null || opPeriod.Intersection(opDefPeriod) == null) continue;
                         ExpectedPurchase[] prcs = new ExpectedPurchase[inputs[z].ExpectedPurchases != null ? inputs[z].ExpectedPurchases.Length + 1 : 1];
                         if (inputs[z].ExpectedPurchases != null)
                             System.Array.Copy(inputs[z].ExpectedPurchases, prcs, prcs.Length - 1);
                         prcs[prcs.Length - 1] = new ExpectedPurchase();
-                        prcs[prcs.Length - 1].ExpectedDate = optimizer.GetModel().PlanStartDate.AddSeconds(endTime);
+                        prcs[prcs.Length - 1].ExpectedDate = optimizer.GetModel().PlanStartDate.AddSeconds(startTime);
                         // Consumption after plan start is recorded as an expected purchase with a
-                        // negative quantity.
+                        // negative quantity, dated at the order's start.
                         prcs[prcs.Length - 1].ExpectedQuantity = -qty * op.OperationInputMaterials[z].Quantity;
                         prcs[prcs.Length - 1].CustomerId = "~Optimization.SC";
                         inputs[z].ExpectedPurchases = prcs;
@@ -468,7 +469,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                         // machine in this definition's setup group.
                                         // CheckWorkstations later requires that group to exist
                                         // when UseCurrentState is set.
-                                        if (work[j].OperationEndTime <= 0)
+                                        if (work[j].OperationEndTime <= 0 && w.Machines != null)
                                         {
                                             for (int x = 0; x < w.Machines.Length; x++)
                                                 if (w.Machines[x].MachineId == work[j].MachineId)
@@ -871,7 +872,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     optimizer.AddWarningAndError(message, ops[i].OperationId, DataIntegrityAlertSourceType.Operation, AlertSeverityType.Medium);
                                     warningFound = true;
                                     int maxTransitionTime = 0;
-                                    for (int z = 0; z < workstation.SetupGroupMatrixEntries.Length; z++)
+                                    for (int z = 0; workstation.SetupGroupMatrixEntries != null && z < workstation.SetupGroupMatrixEntries.Length; z++)
                                         if (workstation.SetupGroupMatrixEntries[z].SetupGroupIdAfter.Equals(op[j].SetupGroupId))
                                             if (maxTransitionTime < workstation.SetupGroupMatrixEntries[z].TransitionDuration)
                                                 maxTransitionTime = workstation.SetupGroupMatrixEntries[z].TransitionDuration;
@@ -1293,9 +1294,10 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         {
             int endHour = Int32.Parse(shift.EndTime.Substring(0, 2));
             int startHour = Int32.Parse(shift.StartTime.Substring(0, 2));
-            // An end hour not after the start hour is read as the next day. Example: "22:00" to
-            // "06:00" gives (30-22)*3600 = 28800 seconds.
-            if (endHour <= startHour)
+            // An end hour before the start hour, or an end equal to the start, is read as the next
+            // day, as DataConverter reads it. Example: "22:00" to "06:00" gives (30-22)*3600 =
+            // 28800 seconds, and "12:00" to "12:30" gives 1800.
+            if (endHour < startHour || (endHour == startHour && shift.EndTime.Substring(3, 2) == shift.StartTime.Substring(3, 2)))
                 endHour += 24;
             int hour = (endHour - startHour) * 3600;
             int min = (Int32.Parse(shift.EndTime.Substring(3, 2)) - Int32.Parse(shift.StartTime.Substring(3, 2))) * 60;

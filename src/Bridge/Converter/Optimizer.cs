@@ -511,15 +511,15 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             // Greedy split over the collected lines in list order: each line takes
                             // up to its own quantity and the last takes what remains. For example,
                             // 150 over lines of 100 and 80 gives 100 and 50.
-                            for ( int l = 0; shipmentQty > 0; l++ )
+                            for ( int l = 0; shipmentQty > 0 && l < temp.Count; l++ )
                             {
                                 MideVio.Neo.ModelData.Demand m1 = (MideVio.Neo.ModelData.Demand)temp[l];
                                 DemandShipment ds = new DemandShipment();
                                 ds.CustomerId = demands[j].Customer.ID;
                                 ds.CustomerOrderId = m1.OrderId;
                                 ds.MaterialId = m.ID;
-                                ds.Quantity = shipmentQty > m1.Quantity ? m1.Quantity : shipmentQty;
-                                shipmentQty = shipmentQty > m1.Quantity ? shipmentQty - m1.Quantity : 0;
+                                ds.Quantity = shipmentQty > m1.Quantity && l < temp.Count - 1 ? m1.Quantity : shipmentQty;
+                                shipmentQty = shipmentQty > m1.Quantity && l < temp.Count - 1 ? shipmentQty - m1.Quantity : 0;
                                 ds.ShipmentDate = startOfDuration.AddSeconds( tbv.CurrentTimePeriod().StartTime );
                                 al.Add( ds );
                             }
@@ -1211,8 +1211,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                             allocatedSoFar += allocated;
                                             ss.OperationEndTime = startOfDuration.AddSeconds( tempDouble + ( nextTempDouble - tempDouble ) * ( allocatedSoFar / qty ) );
                                             ss.Quantity = allocated;
-                                            s.SetupEndTime = s.OperationStartTime;
-                                            s.SetupStartTime = s.OperationStartTime;
+                                            ss.SetupEndTime = ss.OperationStartTime;
+                                            ss.SetupStartTime = ss.OperationStartTime;
                                             arrSecs.Add( ss );
                                         }
                                     }
@@ -1545,7 +1545,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 if ( rm.ExpectedPurchases == null ) continue;
                 for ( int i = 0; i < rm.ExpectedPurchases.Length; i++ )
                 {
-                    if ( rm.ExpectedPurchases[i].CustomerId.Equals( "~Optimization.SC" ) ||
+                    if ( "~Optimization.SC".Equals( rm.ExpectedPurchases[i].CustomerId ) ||
                         rm.ExpectedPurchases[i].ExpectedDate.CompareTo( this.GetModel().PlanStartDate ) <= 0 ) continue;
                     MaterialRequirement mr = new MaterialRequirement();
                     mr.CustomerId = rm.ExpectedPurchases[i].CustomerId;
