@@ -105,10 +105,9 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					{
 						shij.NextVariable();
 						Period per=shij.CurrentTimePeriod();
-						// Start and end are both the period start, so only demand posted exactly
-						// at that time counts. Entries at 0 and 5 with a period starting at 0 give
-						// only the entry at 0.
-						double demandQty=demandParameter.GetSumValueBetween(per.StartTime,per.StartTime);
+						// Demand posted anywhere in the period [start, end) counts. Entries at 0
+						// and 5 with a period from 0 to 10 give both.
+						double demandQty=demandParameter.GetSumValueBetween(per.StartTime,per.EndTime-1);
 
 						// shipment + unmet = demand, with unmet bounded to [0, demand].
 						ContinuousVariable var=new ContinuousVariable(0.0,demandQty);
@@ -283,7 +282,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				prevSafetyVariable=AllowanceVariable.NextVariable();
 
 				unfulfilled.Add(prevVariable);														//inventory levels are unfulfilled demands
-				penalty.Add(InventoryCost*currentPeriod.Length/3600.0);						//so has penalty cost
+				penalty.Add(InventoryCost*InventoryVariable.CurrentTimePeriod().Length/3600.0);	//so has penalty cost over its own period
 
 				unfulfilled.Add(prevSafetyVariable);
 				penalty.Add(((200*(Material.MaximumInventoryCost+35)) + 10000)*2.5);

@@ -532,7 +532,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						// Shares given to any other order are charged InventoryCost each. For a
 						// make-to-stock order only shares of other customers are charged, and none
 						// at all when the customer is the company itself.
-						if (oi.OrderId.Equals(makeToStock)) {
+						if (string.Equals(oi.OrderId, makeToStock)) {
 							if (!oi.CustomerId.Equals(companyCode)) {
 								for (int j = 0; j < odita.Length; j++) {
 									if (odita[j].CustomerId.Equals(oi.CustomerId)) {
@@ -1052,7 +1052,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						// nic is inventory cost per second, and zero for the company make-to-stock
 						// order. For example, InventoryCost 7.2 gives 0.002, so a 3600 s wait
 						// costs 7.2 per unit.
-						double inc = jky[j].CustomerId.Equals(companyCode) && jky[j].OrderId.Equals(makeToStock) ? 0 : n.InventoryCost / 3600d;
+						double inc = jky[j].CustomerId.Equals(companyCode) && jky[j].OrderId.Equals(makeToStock) ? 0 : nar[i].InventoryCost / 3600d;
 						Hashtable bs = CreateTransferVariables(jky[j].CustomerId, jky[j].OrderId, jky[j].Bi.CurrentVariable(), jky[j].Bi.CurrentTimePeriod(), inc, bmds, invs, nv, o, fm1, fm2);
 						foreach (Variables.IVariable vk in bs.Keys) {
 							ArrayList qt = (ArrayList)bs[vk];
@@ -1138,7 +1138,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 			compression = 0;
 			if (optimizer.GetModel().CplexParameters.MipEmphasis == Neo.SharedLibrary.Configuration.SolverEmphasis.Balanced) {
 				compression = 0;
-			} else if (optimizer.GetModel().CplexParameters.MipEmphasis == Neo.SharedLibrary.Configuration.SolverEmphasis.MaximumOptimality) {
+			} else if (optimizer.GetModel().CplexParameters.MipEmphasis == Neo.SharedLibrary.Configuration.SolverEmphasis.Feasibility) {
 				compression = 1;
 			} else {
 				compression = 2;

@@ -51,10 +51,8 @@ namespace MideVio.Neo.Optimization.ModelComponents
 		/// <param name="suppliers"></param>
 		public void AddSupplier(MaterialSupplier[] suppliers)
 		{
-			// Unlike the single overload, this one only records the suppliers and registers no
-			// replenishment variables.
 			for (int i=0; i<suppliers.Length; i++)
-				this.suppliers.Add(suppliers[i]);
+				this.AddSupplier(suppliers[i]);
 		}
 		/// <summary>
 		/// Returns an array of suppliers

@@ -194,7 +194,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 									sups[i].LeadTime = 1;
 								}
 								neps.Displacement+=sups[i].LeadTime;
-								etps=etps.Combine(neps);
+								etps=etps==null ? neps : etps.Combine(neps);
 								flag=true;
 							}
 							catch (InvalidOperationException) {}
@@ -278,10 +278,10 @@ namespace MideVio.Neo.Optimization.ModelComponents
 						while (ms.HasMoreElements)
 						{
 							ms.NextVariable();
-							// Shipments are fixed to the demand at the period start, and to zero
+							// Shipments are fixed to the demand posted in the period, and to zero
 							// before the first supply period has ended.
 							if (stp.First().EndTime <= ms.CurrentTimePeriod().StartTime)
-								cplex.AddEq(cust[j].DemandParameter.GetSumValueBetween(ms.CurrentTimePeriod().StartTime,ms.CurrentTimePeriod().StartTime), ms.CurrentVariable().UnderlyingType);
+								cplex.AddEq(cust[j].DemandParameter.GetSumValueBetween(ms.CurrentTimePeriod().StartTime,ms.CurrentTimePeriod().EndTime-1), ms.CurrentVariable().UnderlyingType);
 							else
 								cplex.AddEq(0.0, ms.CurrentVariable().UnderlyingType);
 						}

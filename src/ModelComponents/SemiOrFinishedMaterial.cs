@@ -252,7 +252,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
                 lastVarAll = AllowanceVariable.NextVariable();
 
                 variableList.Add(lastVarInv);
-                costList.Add(InventoryCost * (tt.Length / 3600.0));
+                costList.Add(InventoryCost * (InventoryVariable.CurrentTimePeriod().Length / 3600.0));
                 variableList.Add(lastVarAll);
                 costList.Add((200*(MaximumInventoryCost+35.0) + 10000)*2.5);
 

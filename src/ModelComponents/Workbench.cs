@@ -299,13 +299,14 @@ namespace MideVio.Neo.Optimization.ModelComponents
                 IdleMode[] allModes = new IdleMode[modes.Count + 1];
                 allModes[0] = idle;
                 modes.CopyTo(0, allModes, 1, modes.Count);
-                // The per-mode copy is used when the idle mode has both P and F; otherwise the
-                // per-pair F, P and Z are copied. The per-mode branch copies only P.
+                // The per-mode P and F are copied when the idle mode has both; otherwise the
+                // per-pair F, P and Z are copied.
                 if (allModes[0].P != null && allModes[0].F != null)
                 {
                     for (int i1 = 0; i1 < allModes.Length; i1++)
                     {
                         allModes[i1].P.CopyAssignedValues();
+                        allModes[i1].F.CopyAssignedValues();
                     }
                 }
                 else
@@ -627,8 +628,12 @@ namespace MideVio.Neo.Optimization.ModelComponents
                                             quot = ((double)p.EndTime - p.StartTime) / ops[j].OperationTime * workstation.GetEfficiency(p.StartTime) * capacity.GetValueForTime(p.StartTime);
                                             if (ops[j].BaseQuantity > 0)
                                                 quot = quot * ops[j].BaseQuantity;
+                                            // Nothing fits a period without efficiency or
+                                            // capacity, so B is held at 0 there.
+                                            if (quot == 0)
+                                                cplex.AddEq(0, v.UnderlyingType);
                                             varArr.Add(v.UnderlyingType);
-                                            varCoef.Add(1 / quot);
+                                            varCoef.Add(quot == 0 ? 0 : 1 / quot);
                                         }
                                     }
                                     if (flag)
@@ -977,8 +982,12 @@ namespace MideVio.Neo.Optimization.ModelComponents
                                                 capacity.GetValueForTime(allModes[i].P.CurrentTimePeriod().StartTime);
                                         if (ops[j].BaseQuantity > 0)
                                             quot = quot * ops[j].BaseQuantity;
-                                        varCoef.Add(1 / quot);
-                                        varCoef2.Add(1 / quot);
+                                        // Nothing fits a period without efficiency or capacity,
+                                        // so B is held at 0 there.
+                                        if (quot == 0)
+                                            cplex.AddEq(0, v.UnderlyingType);
+                                        varCoef.Add(quot == 0 ? 0 : 1 / quot);
+                                        varCoef2.Add(quot == 0 ? 0 : 1 / quot);
                                     }
                                 }
                             }

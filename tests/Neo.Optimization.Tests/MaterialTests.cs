@@ -217,14 +217,15 @@ namespace MideVio.Neo.Optimization.Tests
 		[Fact]
 		public void PlannedOrderTakesItsInputsFromStockAtItsStart()
 		{
-			// A fixed order for 2 FG runs from 15:00 on the first day to 09:00 on the second.
+			// A fixed order for 2 FG, for no customer order, runs from 15:00 on the first day to
+			// 09:00 on the second.
 			Plant plant = new Plant();
 			plant.Model.FixProductionOrder = true;
 			plant.Op("OP1").InProcessProduct = "FG";
 			Rm(plant).CurrentStockQty = 10;
 			plant.PlannedOrders["PPO1"] = new PlannedProductionOrder
 			{
-				ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1", CustomerId = "C1", CustomerOrderId = "O1",
+				ProdOrderID = "PPO1", WorkOrderId = "WO1", OperationId = "OP1", MachineId = "M1",
 				OperationStartTime = 15 * 3600, OperationEndTime = 33 * 3600, Quantity = 2,
 			};
 

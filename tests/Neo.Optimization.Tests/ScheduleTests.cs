@@ -118,6 +118,22 @@ namespace MideVio.Neo.Optimization.Tests
 		}
 
 		[Fact]
+		public void NothingRunsOnADayWithoutEfficiency()
+		{
+			// One product, and two with a long changeover, which the solver models per pair of
+			// setup groups. The second day's shift has no efficiency.
+			foreach (Plant plant in new[] { new Plant(), TwoProducts() })
+			{
+				((Workstation)plant.Workstations["W1"]).ShiftCalendar[1] = new WorkstationShift[] { new WorkstationShift { ShiftId = "S1", EfficiencyRate = 0 } };
+
+				Schedule[] schedule = Solve(plant, out _);
+
+				Assert.True(Made(schedule, "FG") >= 5 - 1e-6);
+				Assert.DoesNotContain(schedule, s => s.OperationStartTime.Date == Plant.Start.AddDays(1));
+			}
+		}
+
+		[Fact]
 		public void NothingRunsWhileTheMachineIsDown()
 		{
 			Plant plant = new Plant();
