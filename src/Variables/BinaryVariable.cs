@@ -99,8 +99,8 @@ namespace MideVio.Neo.Optimization.Variables
 		/// </summary>
 		public void CopyAssignedValue()
 		{
-			isAssigned = true;
 			assignedValue = OptimizerFactory.Cplex.GetValue(baseType);
+			isAssigned = true;
 		}
 
 

@@ -120,8 +120,8 @@ namespace MideVio.Neo.Optimization.Variables
 		/// </summary>
 		public void CopyAssignedValue()
 		{
-			isAssigned = true;
 			assignedValue = OptimizerFactory.Cplex.GetValue(baseType);
+			isAssigned = true;
 		}
 		#endregion
 	}

@@ -75,8 +75,8 @@ namespace MideVio.Neo.Optimization.Variables
 
 		public void CopyAssignedValue()
 		{
-			isAssigned=true;
 			assignedValue =OptimizerFactory.Cplex.GetValue(baseType);
+			isAssigned=true;
 		}
 	}
 }

@@ -60,8 +60,10 @@ namespace MideVio.Neo.Optimization.Variables
 			SortedList sorted = new SortedList();
 			ArrayList intersectList = new ArrayList();
 			int i;
+			// Of periods with the same start, the longest is kept; it holds the others.
 			for (i=0; i<prs.Length; i++)
-				sorted.Add(prs[i].StartTime, prs[i]);
+				if (!sorted.ContainsKey(prs[i].StartTime) || ((Period)sorted[prs[i].StartTime]).EndTime < prs[i].EndTime)
+					sorted[prs[i].StartTime] = prs[i];
 			for (i=0; i<sorted.Count; i++)
 			{
 				Period prs2 = (Period)sorted.GetByIndex(i);
@@ -163,7 +165,7 @@ namespace MideVio.Neo.Optimization.Variables
 				}
 				if(periods[i].StartTime <= p)
 				{
-					p = periods[i].EndTime; // update the new starting!
+					p = Math.Max(p, periods[i].EndTime); // update the new starting, never backwards
 					continue; // take the next period
 				}
 

@@ -53,8 +53,8 @@ namespace MideVio.Neo.Optimization.Variables
 		/// </summary>
 		public void CopyAssignedValue()
 		{
-			isValueAssigned=true;
 			assignedVaue=OptimizerFactory.Cplex.GetValue(baseType);
+			isValueAssigned=true;
 		}
 	}
 }

@@ -168,6 +168,7 @@ namespace MideVio.Neo.Optimization.Variables
 			// SemiContVariable, all with the same lb and ub.
 			if (isSemiCont)
 			{
+				this.type = type;
 				for (int j = 0; j < timePeriods.Length; j++)
 				{
 					int k = timePeriods[j].NumberOfPeriods;
@@ -359,8 +360,9 @@ namespace MideVio.Neo.Optimization.Variables
 				}
 			}
 			IVariable[] vars = null;
-			// Null when startTime lies before all periods or strictly inside the first one.
-			if (counter == -1 && !equality) vars = null;
+			// Null when startTime lies before all periods, strictly inside the first one, or at or
+			// after the end of the last one.
+			if ((counter == -1 || counter == variables.Count - 1) && !equality) vars = null;
 			else
 			{
 				// When a period contains startTime, counter is now its index.
@@ -512,9 +514,9 @@ namespace MideVio.Neo.Optimization.Variables
 			get
 			{
 				RestorePositions();
-				// While timePeriodsCursor is -1 the first test is true whenever any set exists, so
-				// the short-circuit keeps GetByIndex(-1) from being reached.
-				return timePeriodsCursor < timeDefinition.Count - 1 || ((TimePeriods)timeDefinition.GetByIndex(timePeriodsCursor)).HasMoreElements ? true : false;
+				// While timePeriodsCursor is -1 the first test is true whenever any set exists, and
+				// with no set the cursor test keeps GetByIndex(-1) from being reached.
+				return timePeriodsCursor < timeDefinition.Count - 1 || (timePeriodsCursor >= 0 && ((TimePeriods)timeDefinition.GetByIndex(timePeriodsCursor)).HasMoreElements) ? true : false;
 			}
 		}
 

@@ -454,12 +454,14 @@ namespace MideVio.Neo.Optimization.Variables
 					// Example: [60,120,180,240] with gap (30,150) gives [150,210,240].
 					for (int j = 1; j < newArr.Length - 1; j++) newArr[j] = (int)(newArr[j - 1] + arr[index + j - 1] - arr[index + j - 2]);
 					newArr[newArr.Length - 1] = arr[index + newArr.Length - 2];
-					// When the last point does not exceed the one before it, that one before is
-					// dropped.
+					// When the last point does not exceed the one before it, every moved point at
+					// or past the last point is dropped.
 					if (newArr[newArr.Length - 1] > newArr[newArr.Length - 2]) tp.AddTimePoints(newArr);
 					else
 					{
-						int[] newArr2 = new int[newArr.Length - 1];
+						int kept = 1;
+						while (newArr[kept] < newArr[newArr.Length - 1]) kept++;
+						int[] newArr2 = new int[kept + 1];
 						for (int j = 0; j < newArr2.Length - 1; j++) newArr2[j] = newArr[j];
 						newArr2[newArr2.Length - 1] = newArr[newArr.Length - 1];
 						tp.AddTimePoints(newArr2);
@@ -487,7 +489,10 @@ namespace MideVio.Neo.Optimization.Variables
 					if (newArr[newArr.Length - 1] > newArr[newArr.Length - 2]) tp.AddTimePoints(newArr);
 					else
 					{
-						int[] newArr2 = new int[newArr.Length - 1];
+						// Every moved point at or past the last point is dropped.
+						int kept = 1;
+						while (newArr[kept] < newArr[newArr.Length - 1]) kept++;
+						int[] newArr2 = new int[kept + 1];
 						for (int j = 0; j < newArr2.Length - 1; j++) newArr2[j] = newArr[j];
 						newArr2[newArr2.Length - 1] = newArr[newArr.Length - 1];
 						tp.AddTimePoints(newArr2);
