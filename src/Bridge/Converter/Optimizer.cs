@@ -519,7 +519,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 ds.CustomerOrderId = m1.OrderId;
                                 ds.MaterialId = m.ID;
                                 ds.Quantity = shipmentQty > m1.Quantity && l < temp.Count - 1 ? m1.Quantity : shipmentQty;
-                                shipmentQty = shipmentQty > m1.Quantity && l < temp.Count - 1 ? shipmentQty - m1.Quantity : 0;
+                                shipmentQty -= ds.Quantity;
                                 ds.ShipmentDate = startOfDuration.AddSeconds( tbv.CurrentTimePeriod().StartTime );
                                 al.Add( ds );
                             }
