@@ -25,12 +25,12 @@ namespace MideVio.Neo.Optimization.Tests
 		}
 
 		/// <summary>FG (group G1) and FG2 (group G2) on W1, with a two-hour changeover either way.</summary>
-		private static Plant TwoProducts()
+		private static Plant TwoProducts(int days = 3)
 		{
-			Plant plant = new Plant();
+			Plant plant = new Plant(days);
 			plant.AddMaterial("FG2", MakeOrBuyType.Make);
 			plant.AddOperation("OP2", "FG2", "G2", 3600, "RM");
-			plant.AddDemand("FG2", "C1", "O2", 4, Plant.Start.AddSeconds(3 * Plant.Day - 1));
+			plant.AddDemand("FG2", "C1", "O2", 4, Plant.Start.AddSeconds(days * Plant.Day - 1));
 			((Workstation)plant.Workstations["W1"]).SetupGroupMatrixEntries = new SetupGroupMatrixEntry[]
 			{
 				new SetupGroupMatrixEntry { SetupGroupIdBefore = "G1", SetupGroupIdAfter = "G1" },
@@ -64,17 +64,32 @@ namespace MideVio.Neo.Optimization.Tests
 		[Fact]
 		public void PerformanceCountsTheChangeoverAndUtilisation()
 		{
-			Schedule[] schedule = Solve(TwoProducts(), out PlanPerformance[] performance);
+			// Changes through idle cost nothing in the model, so the solver may add free switches
+			// wherever a machine has time to spare. Here leaving or entering idle takes two hours
+			// too, and one day leaves none to spare: its first hour holds the machine's starting
+			// state, and the two-hour start from idle, two FG, the two-hour changeover and one
+			// FG2 fill the other seven hours of the shift.
+			Plant plant = TwoProducts(1);
+			((ModelData.Material)plant.Materials["FG"]).Demands[0].Quantity = 2;
+			((ModelData.Material)plant.Materials["FG2"]).Demands[0].Quantity = 1;
+			Workstation w1 = (Workstation)plant.Workstations["W1"];
+			w1.SetupGroupMatrixEntries = w1.SetupGroupMatrixEntries.Concat(new[] { "G1", "G2" }.SelectMany(g => new[]
+			{
+				new SetupGroupMatrixEntry { SetupGroupIdBefore = g, SetupGroupIdAfter = "IDLE", TransitionDuration = 7200 },
+				new SetupGroupMatrixEntry { SetupGroupIdBefore = "IDLE", SetupGroupIdAfter = g, TransitionDuration = 7200 },
+			})).ToArray();
 
+			Schedule[] schedule = Solve(plant, out PlanPerformance[] performance);
+
+			Assert.True(Made(schedule, "FG") >= 2 - 1e-6);
+			Assert.True(Made(schedule, "FG2") >= 1 - 1e-6);
 			PlanPerformance m1 = Assert.Single(performance);
 			Assert.Equal("M1", m1.MachineId);
-			// Both groups run, so the machine changes between them at least once, two hours each.
-			Assert.True(m1.SetupChangeCount >= 1);
-			Assert.True(m1.TotalSetupTime >= 7200);
-			// Utilisation is the operating time over the three eight-hour shifts.
-			double operating = schedule.Sum(s => (s.OperationEndTime - s.OperationStartTime).TotalSeconds);
-			Assert.Equal(operating / (3 * 8 * 3600), m1.UtilizationRate, 6);
-			Assert.InRange(m1.UtilizationRate, 0.01, 0.99);
+			// The start from idle and the changeover, two hours each.
+			Assert.Equal(2, m1.SetupChangeCount);
+			Assert.Equal(2 * 7200, m1.TotalSetupTime);
+			// Utilisation is the three operating hours over the eight-hour shift.
+			Assert.Equal(3.0 / 8, m1.UtilizationRate, 6);
 		}
 
 		[Fact]
@@ -129,7 +144,10 @@ namespace MideVio.Neo.Optimization.Tests
 				Schedule[] schedule = Solve(plant, out _);
 
 				Assert.True(Made(schedule, "FG") >= 5 - 1e-6);
-				Assert.DoesNotContain(schedule, s => s.OperationStartTime.Date == Plant.Start.AddDays(1));
+				// That shift keeps its capacity, so a changeover may use it; the operation after a
+				// changeover is dated from the changeover's end, which can be the shift's end.
+				DateTime shiftStart = Plant.Start.AddDays(1).AddHours(8), shiftEnd = Plant.Start.AddDays(1).AddHours(16);
+				Assert.DoesNotContain(schedule, s => s.OperationStartTime < shiftEnd && s.OperationEndTime > shiftStart);
 			}
 		}
 
