@@ -169,7 +169,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		}
 
 		/// <summary>
-		/// Populates the array structure that holds the locational link data. IP requirs
+		/// Populates the array structure that holds the locational link data. IP requires
 		/// non-direct use of inter-locational links, therefore it is not retrieved by
 		/// other manufacturing resources by using a Hashtable.
 		/// </summary>
@@ -233,7 +233,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 			this.model = model;
             lastPoint = model.DetailedScheduleDuration;
 
-            #region Cplex Connection Defininittions
+            #region Cplex Connection Definitions
 
 			// The temp path also serves as CPLEX's WorkDir for node files. It must already exist,
 			// and every file and subdirectory in it is deleted before each solve.
@@ -444,7 +444,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
             for ( int i = 0; i < all.Length; i++ )
             {
                 Material m = all[i];
-                MideVio.Neo.ModelData.Material mef = (MideVio.Neo.ModelData.Material)dataHolder.materials[m.ID];
+                MideVio.Neo.ModelData.Material materialData = (MideVio.Neo.ModelData.Material)dataHolder.materials[m.ID];
                 Demand[] demands = ( m is RawMaterial ) ? ( (RawMaterial)m ).GetDemands() : ( (DemandableMaterial)m ).GetDemands();
                 if ( demands == null )continue;
 
@@ -466,15 +466,15 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             shipmentQty = Math.Floor( shipmentQty );
                         if ( shipmentQty <= 0 ) continue;
                         ArrayList temp = new ArrayList();
-                        for ( int l = 0; l < mef.Demands.Count; l++ )
+                        for ( int l = 0; l < materialData.Demands.Count; l++ )
                         {
                             // Collects this customer's demand lines whose ship date falls in the
                             // half-open period [start, end). Period bounds are seconds from
                             // PlanStartDate.
-                            if ( mef.Demands[l].ShipDate.CompareTo( startOfDuration.AddSeconds( tbv.CurrentTimePeriod().StartTime ) ) >= 0 &&
-                                mef.Demands[l].ShipDate.CompareTo( startOfDuration.AddSeconds( tbv.CurrentTimePeriod().EndTime ) ) < 0 &&
-                                mef.Demands[l].CustomerId.Equals( demands[j].Customer.ID ) )
-                                temp.Add( mef.Demands[l] );
+                            if ( materialData.Demands[l].ShipDate.CompareTo( startOfDuration.AddSeconds( tbv.CurrentTimePeriod().StartTime ) ) >= 0 &&
+                                materialData.Demands[l].ShipDate.CompareTo( startOfDuration.AddSeconds( tbv.CurrentTimePeriod().EndTime ) ) < 0 &&
+                                materialData.Demands[l].CustomerId.Equals( demands[j].Customer.ID ) )
+                                temp.Add( materialData.Demands[l] );
                         }
                         if ( GetModel().IsCustomerBasedSchedule )
                         {
@@ -934,11 +934,11 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     bool schedulable = false;
                                     for ( int j = 0; j < operat.Length; j++ )
                                     {
-                                        IVariable[] ayayay = operat[j].B.GetVariablesStartingBetween( currPeriod, 0 );
+                                        IVariable[] variablesStarting = operat[j].B.GetVariablesStartingBetween( currPeriod, 0 );
 
-                                        if ( ayayay == null || ayayay.Length == 0 ) continue;
+                                        if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
 
-                                        IVariable bb = ayayay[0];
+                                        IVariable bb = variablesStarting[0];
 
                                         double qty = bb.GetValue();
                                         qty = Math.Round( qty, 4 );
@@ -1024,16 +1024,16 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                         int iterator = operationStart;
                                         for ( int chi = 0; chi < customerOrders.Length; chi++ )
                                         {
-                                            IVariable[] surelyXD = customerOrders[chi].Bi.GetVariablesStartingBetween( currPeriod, 0 );
-                                            if ( surelyXD == null || surelyXD.Length == 0 ) continue;
+                                            IVariable[] orderVariablesStarting = customerOrders[chi].Bi.GetVariablesStartingBetween( currPeriod, 0 );
+                                            if ( orderVariablesStarting == null || orderVariablesStarting.Length == 0 ) continue;
 
-                                            IVariable demandVar = surelyXD[0];
+                                            IVariable demandVar = orderVariablesStarting[0];
                                             double cQty = demandVar.GetValue();
                                             cQty = Math.Round( cQty, 4 );
                                             if ( cQty <= 0 ) continue;
-                                            if ( scheduleSecTable.ContainsKey( surelyXD[0] ) )
+                                            if ( scheduleSecTable.ContainsKey( orderVariablesStarting[0] ) )
                                             {
-                                                SortedList allocations = (SortedList)scheduleSecTable[surelyXD[0]];
+                                                SortedList allocations = (SortedList)scheduleSecTable[orderVariablesStarting[0]];
                                                 for ( int nTable = 0; nTable < allocations.Count; nTable++ )
                                                 {
                                                     SortedList allocChildren = (SortedList)allocations.GetByIndex( nTable );
@@ -1086,9 +1086,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                                 arrSecs.Add( ss );
                                             }
                                         }
-                                        ScheduleSection[] tynn = new ScheduleSection[arrSecs.Count];
-                                        arrSecs.CopyTo( tynn );
-                                        s.Sections = tynn;
+                                        ScheduleSection[] sections = new ScheduleSection[arrSecs.Count];
+                                        arrSecs.CopyTo( sections );
+                                        s.Sections = sections;
                                     }
                                 }
                                 else
@@ -1125,9 +1125,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 for ( int j = 0; j < operat.Length; j++ )
                                 {
                                     Operation innerTemp = operat[j];
-                                    IVariable[] surelyXD = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
-                                    if ( surelyXD == null || surelyXD.Length == 0 ) continue;
-                                    IVariable bb = surelyXD[0];
+                                    IVariable[] variablesStarting = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
+                                    if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
+                                    IVariable bb = variablesStarting[0];
                                     double qty = bb.GetValue();
                                     qty = Math.Round( qty, 4 );
                                     if ( qty <= 0 ) continue;
@@ -1216,9 +1216,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                             arrSecs.Add( ss );
                                         }
                                     }
-                                    ScheduleSection[] tynn = new ScheduleSection[arrSecs.Count];
-                                    arrSecs.CopyTo( tynn );
-                                    s.Sections = tynn;
+                                    ScheduleSection[] sections = new ScheduleSection[arrSecs.Count];
+                                    arrSecs.CopyTo( sections );
+                                    s.Sections = sections;
                                     tempDouble = nextTempDouble;
                                 }
                             }
@@ -1263,9 +1263,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     for ( int j = 0; j < operat.Length; j++ )
                                     {
                                         Operation innerTemp = operat[j];
-                                        IVariable[] surelyXD = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
-                                        if ( surelyXD == null || surelyXD.Length == 0 ) continue;
-                                        IVariable bb = surelyXD[0];
+                                        IVariable[] variablesStarting = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
+                                        if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
+                                        IVariable bb = variablesStarting[0];
                                         double qty = bb.GetValue();
                                         qty = Math.Round( qty, 4 );
                                         if ( qty <= 0 ) continue;
@@ -1398,9 +1398,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                                 arrSecs.Add( ss );
                                             }
                                         }
-                                        ScheduleSection[] tynn = new ScheduleSection[arrSecs.Count];
-                                        arrSecs.CopyTo( tynn );
-                                        s.Sections = tynn;
+                                        ScheduleSection[] sections = new ScheduleSection[arrSecs.Count];
+                                        arrSecs.CopyTo( sections );
+                                        s.Sections = sections;
                                         tempDouble = nextTempDouble;
                                     }
                                 }
@@ -1411,7 +1411,6 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 }
             }
             Schedule[] fixedOrderRecords = GetFixedSchedules();
-            Schedule[] tempFixedOrderRecords = null;
             // For customer-based schedules, each fixed order that pegging decomposed gets sections
             // spread over its run time in proportion to quantity. For example, a 7200 s order of
             // 40 gives an order of 10 the first 1800 s and one of 30 the remaining 5400 s. The
@@ -1429,14 +1428,14 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         tempsAL.Add( tempRec );
                         continue;
                     }
-                    double iii = 0;
+                    double allocatedSoFar = 0;
                     bool sectionOne = true;
                     ArrayList decSec = new ArrayList();
                     for ( int iJ = 0; iJ < decompOrders.Length; iJ++ )
                     {
                         // Zero shares still advance the running total, as in the matrix path.
                         if ( Math.Round( decompOrders[iJ].Bi.FirstVariable().GetValue(), 4 ) <= 0 )
-                            iii += decompOrders[iJ].Bi.FirstVariable().GetValue();
+                            allocatedSoFar += decompOrders[iJ].Bi.FirstVariable().GetValue();
                         else if ( scheduleSecTable.ContainsKey( decompOrders[iJ].Bi.FirstVariable() ) )
                         {
                             SortedList allocations = (SortedList)scheduleSecTable[decompOrders[iJ].Bi.FirstVariable()];
@@ -1448,9 +1447,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     ScheduleSection ss = (ScheduleSection)allocChildren.GetByIndex( nChildren );
                                     ss.CustomerId = decompOrders[iJ].CustomerId;
                                     ss.CustomerOrderId = decompOrders[iJ].OrderId;
-                                    ss.OperationStartTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
-                                    iii += ss.Quantity;
-                                    ss.OperationEndTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
+                                    ss.OperationStartTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * allocatedSoFar ) / tempRec.Quantity );
+                                    allocatedSoFar += ss.Quantity;
+                                    ss.OperationEndTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * allocatedSoFar ) / tempRec.Quantity );
                                     ss.SetupEndTime = sectionOne ? tempRec.SetupEndTime : ss.OperationStartTime;
                                     ss.SetupStartTime = sectionOne ? tempRec.SetupStartTime : ss.OperationStartTime;
                                     decSec.Add( ss );
@@ -1463,10 +1462,10 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             ScheduleSection ss = new ScheduleSection();
                             ss.CustomerId = decompOrders[iJ].CustomerId;
                             ss.CustomerOrderId = decompOrders[iJ].OrderId;
-                            ss.OperationStartTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
+                            ss.OperationStartTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * allocatedSoFar ) / tempRec.Quantity );
                             ss.Quantity = decompOrders[iJ].Bi.FirstVariable().GetValue();
-                            iii += ss.Quantity;
-                            ss.OperationEndTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * iii ) / tempRec.Quantity );
+                            allocatedSoFar += ss.Quantity;
+                            ss.OperationEndTime = tempRec.OperationStartTime.AddSeconds( ( duration.TotalSeconds * allocatedSoFar ) / tempRec.Quantity );
                             ss.SetupEndTime = sectionOne ? tempRec.SetupEndTime : ss.OperationStartTime;
                             ss.SetupStartTime = sectionOne ? tempRec.SetupStartTime : ss.OperationStartTime;
                             decSec.Add( ss );
@@ -1478,21 +1477,20 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     tempRec.Sections = individualSections;
                 }
             }
-            tempFixedOrderRecords = fixedOrderRecords;
-            Schedule[] arz = null;
+            Schedule[] ret = null;
 			// Optimized schedules come first, fixed-order schedules after them.
-			if ( tempFixedOrderRecords != null )
+			if ( fixedOrderRecords != null )
 			{
-				arz = new Schedule[schedules.Count + tempFixedOrderRecords.Length];
-				schedules.CopyTo( arz, 0 );
-				tempFixedOrderRecords.CopyTo( arz, schedules.Count );
+				ret = new Schedule[schedules.Count + fixedOrderRecords.Length];
+				schedules.CopyTo( ret, 0 );
+				fixedOrderRecords.CopyTo( ret, schedules.Count );
 			}
             else
             {
-                arz = new Schedule[schedules.Count];
-                schedules.CopyTo( arz, 0 );
+                ret = new Schedule[schedules.Count];
+                schedules.CopyTo( ret, 0 );
             }
-            return arz;
+            return ret;
         }
 
 		/// <summary>
@@ -1554,7 +1552,6 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     mr.PurchaseOrderId = rm.ExpectedPurchases[i].PurchaseOrderId;
                     mr.Quantity = rm.ExpectedPurchases[i].ExpectedQuantity;
                     mr.RequiredDate = rm.ExpectedPurchases[i].ExpectedDate;
-                    SupplyDetail[] detail = rm.SupplyDetails;
                     mr.SupplierId = rm.ExpectedPurchases[i].SupplierId;
                     requirements.Add( mr );
                 }
@@ -1627,8 +1624,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                             mr.Quantity = Math.Round( variablesStarting[0].GetValue() * suppliers[k].PreferenceValue, 4 );
                                             mr.RequiredDate = startOfDuration.AddSeconds( dPeriod.EndTime );
 
-                                            MideVio.Neo.ModelData.Material mef = GetMaterial( m.ID );
-                                            SupplyDetail[] detail = mef.SupplyDetails;
+                                            MideVio.Neo.ModelData.Material materialData = GetMaterial( m.ID );
+                                            SupplyDetail[] detail = materialData.SupplyDetails;
                                             int prodTime = 0;
                                             for ( int i3 = 0; i3 < detail.Length; i3++ )
                                                 if ( detail[i3].SupplierId.Equals( suppliers[k].SupplierId ) )
@@ -1658,8 +1655,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                         mr.Quantity = qty;
                                         mr.RequiredDate = startOfDuration.AddSeconds( dPeriod.EndTime );
 
-                                        MideVio.Neo.ModelData.Material mef = GetMaterial( m.ID );
-                                        SupplyDetail[] detail = mef.SupplyDetails;
+                                        MideVio.Neo.ModelData.Material materialData = GetMaterial( m.ID );
+                                        SupplyDetail[] detail = materialData.SupplyDetails;
                                         int prodTime = 0;
                                         // Matching is by substring, so ProductionTime comes from
                                         // the first supply detail whose id contains the supplier
@@ -1703,21 +1700,21 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                         IOrderDecomposition[] decomposedOrders = pegging.GetOrderDecomposition( suppliers[j].Variable );
                                         for ( int k = 0; k < decomposedOrders.Length; k++ )
                                         {
-                                            IVariable[] surely = decomposedOrders[k].Bi.GetVariablesStartingBetween( GetVariablePeriod( supp[ii], suppliers[j].Variable ), 0 );
-                                            if ( surely == null || surely.Length == 0 ) continue;
+                                            IVariable[] variablesStarting = decomposedOrders[k].Bi.GetVariablesStartingBetween( GetVariablePeriod( supp[ii], suppliers[j].Variable ), 0 );
+                                            if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
                                             // The share is rounded to a whole number here, so a
                                             // customer share below 0.5 produces no requirement.
                                             // The reported quantity still keeps 4 decimals.
-                                            if ( Math.Round( surely[0].GetValue() ) <= 0 ) continue;
+                                            if ( Math.Round( variablesStarting[0].GetValue() ) <= 0 ) continue;
                                             MaterialRequirement mr = new MaterialRequirement();
                                             mr.CustomerId = decomposedOrders[k].CustomerId;
                                             mr.CustomerOrderID = decomposedOrders[k].OrderId;
                                             mr.MaterialId = m.ID;
                                             mr.PurchaseOrderId = null;
-                                            mr.Quantity = Math.Round( surely[0].GetValue(), 4 );
+                                            mr.Quantity = Math.Round( variablesStarting[0].GetValue(), 4 );
                                             mr.RequiredDate = startOfDuration.AddSeconds( currPeriod.EndTime );
-                                            MideVio.Neo.ModelData.Material mef = GetMaterial( m.ID );
-                                            SupplyDetail[] detail = mef.SupplyDetails;
+                                            MideVio.Neo.ModelData.Material materialData = GetMaterial( m.ID );
+                                            SupplyDetail[] detail = materialData.SupplyDetails;
                                             int prodTime = 0;
                                             for ( int i3 = 0; i3 < detail.Length; i3++ )
                                                 if ( detail[i3].SupplierId.IndexOf( suppliers[j].SupplierId ) != -1 )
@@ -1743,8 +1740,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                         mr.PurchaseOrderId = null;
                                         mr.Quantity = qty;
                                         mr.RequiredDate = startOfDuration.AddSeconds( currPeriod.EndTime );
-                                        MideVio.Neo.ModelData.Material mef = GetMaterial( m.ID );
-                                        SupplyDetail[] detail = mef.SupplyDetails;
+                                        MideVio.Neo.ModelData.Material materialData = GetMaterial( m.ID );
+                                        SupplyDetail[] detail = materialData.SupplyDetails;
                                         int prodTime = 0;
                                         for ( int i3 = 0; i3 < detail.Length; i3++ )
                                             if ( detail[i3].SupplierId.IndexOf( suppliers[j].SupplierId ) != -1 )
@@ -1773,11 +1770,11 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         IOrderDecomposition[] decomposedOrders = pegging.GetOrderDecomposition( tbv );
                         for ( int k = 0; k < decomposedOrders.Length; k++ )
                         {
-                            TimeBasedVariable iinnner = decomposedOrders[k].Bi;
-                            iinnner.Reset();
-                            while ( iinnner.HasMoreElements )
+                            TimeBasedVariable orderVariable = decomposedOrders[k].Bi;
+                            orderVariable.Reset();
+                            while ( orderVariable.HasMoreElements )
                             {
-                                double qty = iinnner.NextVariable().GetValue();
+                                double qty = orderVariable.NextVariable().GetValue();
                                 qty = Math.Round( qty, 4 );
                                 if ( qty <= 0 ) continue;
                                 mr = new MaterialRequirement();
@@ -1787,12 +1784,12 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 mr.MaterialId = m.ID;
                                 mr.PurchaseOrderId = null;
                                 mr.Quantity = qty;
-                                mr.RequiredDate = startOfDuration.AddSeconds( iinnner.CurrentTimePeriod().StartTime );
+                                mr.RequiredDate = startOfDuration.AddSeconds( orderVariable.CurrentTimePeriod().StartTime );
                                 // Without supplier data, the requirement falls at the supply
                                 // period start, and the order and shipment dates fall one second
                                 // before it.
-                                mr.RequiredOrderDate = startOfDuration.AddSeconds( iinnner.CurrentTimePeriod().StartTime - 1 );
-                                mr.RequiredSupplierShipmentDate = startOfDuration.AddSeconds( iinnner.CurrentTimePeriod().StartTime - 1 );
+                                mr.RequiredOrderDate = startOfDuration.AddSeconds( orderVariable.CurrentTimePeriod().StartTime - 1 );
+                                mr.RequiredSupplierShipmentDate = startOfDuration.AddSeconds( orderVariable.CurrentTimePeriod().StartTime - 1 );
                                 mr.SupplierId = null;
 
                                 temp.Add( mr );
@@ -1822,7 +1819,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 }
             }
             MaterialRequirement[] fixedRequirements = GetFixedMaterialRequirements();
-            MaterialRequirement[] arere = null;
+            MaterialRequirement[] purchaseRequirements = null;
             // For customer-based schedules, each expected purchase is split by pegging into one
             // record per order with a positive share, keeping its dates. A purchase with no
             // decomposition is kept whole.
@@ -1832,19 +1829,19 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 for ( int i = 0; i < fixedRequirements.Length; i++ )
                 {
                     MaterialRequirement rm = fixedRequirements[i];
-                    IOrderDecomposition[] xx = pegging.GetPurchaseOrderDecomposition( rm.PurchaseOrderId );
-                    if ( xx == null ) requirements.Add( rm );
+                    IOrderDecomposition[] decomposedOrders = pegging.GetPurchaseOrderDecomposition( rm.PurchaseOrderId );
+                    if ( decomposedOrders == null ) requirements.Add( rm );
                     else
                     {
-                        for ( int j = 0; j < xx.Length; j++ )
+                        for ( int j = 0; j < decomposedOrders.Length; j++ )
                         {
-                            double a = xx[j].Bi.FirstVariable().GetValue();
+                            double a = decomposedOrders[j].Bi.FirstVariable().GetValue();
                             a = Math.Round( a, 4 );
                             if ( a <= 0 )
                                 continue;
                             MaterialRequirement newOne = new MaterialRequirement();
-                            newOne.CustomerId = xx[j].CustomerId;
-                            newOne.CustomerOrderID = xx[j].OrderId;
+                            newOne.CustomerId = decomposedOrders[j].CustomerId;
+                            newOne.CustomerOrderID = decomposedOrders[j].OrderId;
                             newOne.MaterialId = rm.MaterialId;
                             newOne.PurchaseOrderId = rm.PurchaseOrderId;
                             newOne.Quantity = a;
@@ -1856,23 +1853,23 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         }
                     }
                 }
-                arere = new MaterialRequirement[requirements.Count];
-                requirements.CopyTo( arere, 0 );
+                purchaseRequirements = new MaterialRequirement[requirements.Count];
+                requirements.CopyTo( purchaseRequirements, 0 );
             }
-            else arere = fixedRequirements;
-            MaterialRequirement[] areu = null;
-            if ( arere != null )
+            else purchaseRequirements = fixedRequirements;
+            MaterialRequirement[] ret = null;
+            if ( purchaseRequirements != null )
             {
-                areu = new MaterialRequirement[temp.Count + arere.Length];
-                temp.CopyTo( areu );
-                arere.CopyTo( areu, temp.Count );
+                ret = new MaterialRequirement[temp.Count + purchaseRequirements.Length];
+                temp.CopyTo( ret );
+                purchaseRequirements.CopyTo( ret, temp.Count );
             }
             else
             {
-                areu = new MaterialRequirement[temp.Count];
-                temp.CopyTo( areu );
+                ret = new MaterialRequirement[temp.Count];
+                temp.CopyTo( ret );
             }
-            return areu;
+            return ret;
         }
 
         /// <summary>
@@ -1892,13 +1889,6 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 if ( m.ID.IndexOf( "~Dummy-" ) != -1 )continue;
                 TimeBasedVariable tbv = m.GetInventoryVariable();
                 tbv.Reset();
-                RawMaterial rm = null;
-                bool isRawMat = false;
-                if ( m is RawMaterial )
-                {
-                    rm = (RawMaterial)m;
-                    isRawMat = true;
-                }
                 while ( tbv.HasMoreElements )
                 {
                     IVariable v = tbv.NextVariable();
@@ -2015,11 +2005,11 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     bool schedulable = currentMode == lastMode;
                                     for ( int j = 0; j < operat.Length; j++ )
                                     {
-                                        IVariable[] ayayay = operat[j].B.GetVariablesStartingBetween( currPeriod, 0 );
+                                        IVariable[] variablesStarting = operat[j].B.GetVariablesStartingBetween( currPeriod, 0 );
 
-                                        if ( ayayay == null || ayayay.Length == 0 ) continue;
+                                        if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
 
-                                        IVariable bb = ayayay[0];
+                                        IVariable bb = variablesStarting[0];
 
                                         double qty = bb.GetValue();
                                         qty = Math.Round( qty, 4 );
@@ -2081,9 +2071,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 for ( int j = 0; j < operat.Length; j++ )
                                 {
                                     Operation innerTemp = operat[j];
-                                    IVariable[] surelyXD = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
-                                    if ( surelyXD == null || surelyXD.Length == 0 ) continue;
-                                    IVariable bb = surelyXD[0];
+                                    IVariable[] variablesStarting = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
+                                    if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
+                                    IVariable bb = variablesStarting[0];
                                     double qty = bb.GetValue();
                                     qty = Math.Round( qty, 4 );
                                     if ( qty <= 0 ) continue;
@@ -2108,9 +2098,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                     for ( int j = 0; j < operat.Length; j++ )
                                     {
                                         Operation innerTemp = operat[j];
-                                        IVariable[] surelyXD = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
-                                        if ( surelyXD == null || surelyXD.Length == 0 ) continue;
-                                        IVariable bb = surelyXD[0];
+                                        IVariable[] variablesStarting = innerTemp.B.GetVariablesStartingBetween( beginPeriod, 0 );
+                                        if ( variablesStarting == null || variablesStarting.Length == 0 ) continue;
+                                        IVariable bb = variablesStarting[0];
                                         double qty = bb.GetValue();
                                         qty = Math.Round( qty, 4 );
                                         if ( qty <= 0 ) continue;
@@ -2210,8 +2200,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 pa.AlertSource = AlertSourceType.Supplier;
                                 pa.MaterialId = r.ID;
                                 pa.SourceId = ms[j].SupplierId;
-                                MideVio.Neo.ModelData.Material mef = GetMaterial( r.ID );
-                                SupplyDetail[] detail = mef.SupplyDetails;
+                                MideVio.Neo.ModelData.Material materialData = GetMaterial( r.ID );
+                                SupplyDetail[] detail = materialData.SupplyDetails;
                                 int prodTime = 0;
                                 for ( int i3 = 0; i3 < detail.Length; i3++ )
                                     if ( detail[i3].SupplierId.IndexOf( ms[j].SupplierId ) != -1 )
@@ -2303,13 +2293,13 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
             for ( int i = 0; i < demMaterials.Length; i++ )
             {
                 DemandableMaterial m = demMaterials[i];
-                Demand[] ef = m.GetDemands();
-                if ( ef == null ) continue;
-                for ( int j = 0; j < ef.Length; j++ )
+                Demand[] demands = m.GetDemands();
+                if ( demands == null ) continue;
+                for ( int j = 0; j < demands.Length; j++ )
                 {
-                    TimeBasedVariable tbv = ef[j].Customer.GetMaterialShipmentVar( m );
+                    TimeBasedVariable tbv = demands[j].Customer.GetMaterialShipmentVar( m );
                     tbv.Reset();
-                    DiscreteParameter param = ef[j].DemandParameter;
+                    DiscreteParameter param = demands[j].DemandParameter;
 
                     while ( tbv.HasMoreElements )
                     {
@@ -2326,7 +2316,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             pa.Description = "Customer demand not fully met";
                             pa.MaterialId = m.ID;
                             pa.Quantity = qty - val;
-                            pa.SourceId = ef[j].Customer.ID;
+                            pa.SourceId = demands[j].Customer.ID;
                             pa.ViolatedConstraint = ViolatedConstraintType.DemandableQuantityNotConsumed;
                             pa.ViolationTime = startOfDuration.AddSeconds( p.StartTime );
                             if ( Math.Round( qty - val, 4 ) > 0 ) al.Add( pa );
@@ -2744,7 +2734,6 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		public MideVio.Neo.ModelData.SupplyDetail GetSystemSupplier()
 		{
 			MideVio.Neo.ModelData.SupplyDetail sd = new MideVio.Neo.ModelData.SupplyDetail();
-			sd = new MideVio.Neo.ModelData.SupplyDetail();
 			sd.MaxOrderQty = -1;
 			sd.MinOrderQty = 0;
 			sd.PackQty = 1;
@@ -2912,17 +2901,17 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 			string[] usedCustomers = FindCustomers(usedMaterials);
 			usedMaterials = null;
 
-            Hashtable cusmomersTable = new Hashtable();
+            Hashtable customersTable = new Hashtable();
             if ( usedCustomers != null )
             {
                 for ( int i = 0; i < usedCustomers.Length; i++ )
                 {
                     MideVio.Neo.ModelData.Customer cus = this.GetCustomer( usedCustomers[i] );
                     if ( cus != null )
-                        cusmomersTable.Add( usedCustomers[i], cus );
+                        customersTable.Add( usedCustomers[i], cus );
                 }
             }
-            dataHolder.customers = cusmomersTable;
+            dataHolder.customers = customersTable;
             usedCustomers = null;
 
             Hashtable supplierTable = new Hashtable();
@@ -3104,8 +3093,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 
         /// <summary>
         /// Keeps only versions with ValidityEndTime &gt; 0. When none qualifies, the last version
-        /// in key order is kept, since firstK and IQN end up holding it, so every operation id
-        /// keeps at least one version. The new lists are written back only after enumeration ends.
+        /// in key order is kept, since lastKey and lastVersion end up holding it, so every
+        /// operation id keeps at least one version. The new lists are written back only after
+        /// enumeration ends.
         /// </summary>
         private void FilterOldOperations()
         {
@@ -3114,16 +3104,16 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
             Hashtable table = new Hashtable();
             while ( ide.MoveNext() )
             {
-                SortedList tepmAL = (SortedList)ide.Value;
+                SortedList versions = (SortedList)ide.Value;
                 SortedList remainingOps = new SortedList();
-                IDictionaryEnumerator innerIDE = tepmAL.GetEnumerator();
+                IDictionaryEnumerator innerIDE = versions.GetEnumerator();
                 innerIDE.Reset();
-                object firstK = null;
-                object IQN = null;
+                object lastKey = null;
+                object lastVersion = null;
                 while ( innerIDE.MoveNext() )
                 {
-                    firstK = innerIDE.Key;
-                    IQN = innerIDE.Value;
+                    lastKey = innerIDE.Key;
+                    lastVersion = innerIDE.Value;
                     MideVio.Neo.ModelData.Operation op = (MideVio.Neo.ModelData.Operation)innerIDE.Value;
                     if ( op.ValidityEndTime > 0 )
                     {
@@ -3131,7 +3121,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     }
                 }
                 if(remainingOps.Count == 0)
-                    remainingOps.Add( firstK, IQN );
+                    remainingOps.Add( lastKey, lastVersion );
                 table.Add( ide.Key, remainingOps );
             }
             ide = table.GetEnumerator();
@@ -3354,8 +3344,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 MideVio.Neo.ModelData.Operation[] opSet = this.GetOperation( allOfOperations[i].OperationId );
                 for ( int j = 0; j < opSet.Length;j++ )
                 {
-                    MideVio.Neo.ModelData.Workstation op = this.GetWorkstation( opSet[j].WorkstationId );
-                    if ( op != null && op.IsIncludedInSchedule && 
+                    MideVio.Neo.ModelData.Workstation workstation = this.GetWorkstation( opSet[j].WorkstationId );
+                    if ( workstation != null && workstation.IsIncludedInSchedule && 
                         ( new Period( 0, this.model.DetailedScheduleDuration )).Intersection( new Period( opSet[j].ValidityStartTime, opSet[j].ValidityEndTime ) ) != null )
                     {
                         operationFound.Add( allOfOperations[i].OperationId, null );
@@ -3364,10 +3354,10 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         j = 0;
                         for ( ; j < opSet.Length; j++ )
                         {
-                            op = this.GetWorkstation( opSet[j].WorkstationId );
-                            if ( op != null && !op.IsIncludedInSchedule &&
-                                !physicalWbFound.ContainsKey( op.WorkstationId ) )
-                                physicalWbFound.Add( op.WorkstationId, op );
+                            workstation = this.GetWorkstation( opSet[j].WorkstationId );
+                            if ( workstation != null && !workstation.IsIncludedInSchedule &&
+                                !physicalWbFound.ContainsKey( workstation.WorkstationId ) )
+                                physicalWbFound.Add( workstation.WorkstationId, workstation );
                         }
                         break;
                     }
@@ -3543,24 +3533,24 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         private string[] FindShifts( MideVio.Neo.ModelData.Workstation[] w )
         {
             if ( w == null || w.Length == 0 ) return null;
-            Hashtable wht = new Hashtable();
+            Hashtable shiftIds = new Hashtable();
             for ( int i = 0; i < w.Length; i++ )
             {
                 IDictionaryEnumerator ide = w[i].ShiftCalendar.GetEnumerator();
                 ide.Reset();
                 while ( ide.MoveNext() )
                 {
-                    WorkstationShift[] z = (WorkstationShift[])ide.Value;
-                    if ( z == null || z.Length == 0 ) continue;
-                    for ( int j = 0; j < z.Length; j++ )
+                    WorkstationShift[] dayShifts = (WorkstationShift[])ide.Value;
+                    if ( dayShifts == null || dayShifts.Length == 0 ) continue;
+                    for ( int j = 0; j < dayShifts.Length; j++ )
                     {
-                        if ( !wht.ContainsKey( z[j].ShiftId ) )
-                            wht.Add( z[j].ShiftId, null );
+                        if ( !shiftIds.ContainsKey( dayShifts[j].ShiftId ) )
+                            shiftIds.Add( dayShifts[j].ShiftId, null );
                     }
                 }
             }
-            string[] ret = new string[wht.Count];
-            wht.Keys.CopyTo( ret, 0 );
+            string[] ret = new string[shiftIds.Count];
+            shiftIds.Keys.CopyTo( ret, 0 );
             return ret;
         }
         private string[] FindCustomers( MideVio.Neo.ModelData.Material[] m )
@@ -3636,19 +3626,19 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         /// </summary>
         private string[] FindMaterialsForFixedOrders()
         {
-            MideVio.Neo.ModelData.PlannedProductionOrder[] x = GetPlannedOrders();
-            if ( x == null || x.Length == 0 ) return null;
-            Hashtable h = new Hashtable();
-            for ( int i = 0; i < x.Length; i++ )
-                if ( x[i].OperationEndTime > 0 )
+            MideVio.Neo.ModelData.PlannedProductionOrder[] plannedOrders = GetPlannedOrders();
+            if ( plannedOrders == null || plannedOrders.Length == 0 ) return null;
+            Hashtable products = new Hashtable();
+            for ( int i = 0; i < plannedOrders.Length; i++ )
+                if ( plannedOrders[i].OperationEndTime > 0 )
                 {
-                    MideVio.Neo.ModelData.Operation[] z = this.GetOperation( x[i].OperationId );
-                    if ( z != null && !h.ContainsKey( z[0].ProductId ) )
-                        h.Add( z[0].ProductId, null );
+                    MideVio.Neo.ModelData.Operation[] versions = this.GetOperation( plannedOrders[i].OperationId );
+                    if ( versions != null && !products.ContainsKey( versions[0].ProductId ) )
+                        products.Add( versions[0].ProductId, null );
                 }
-            string[] y = new string[h.Count];
-            h.Keys.CopyTo( y, 0 );
-            return y;
+            string[] ret = new string[products.Count];
+            products.Keys.CopyTo( ret, 0 );
+            return ret;
         }
 
         /// <summary>
@@ -3666,21 +3656,21 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 				if ( !materials.ContainsKey( m[i] ) && mt != null )
 					materials.Add( m[i], mt );
 			}
-			RoutesAndOperations rnb = this.FindRoutesAndOperations( m, time );
-			if ( rnb == null || ( rnb.Routes == null && rnb.Operations == null ) ) return;
-			if ( rnb.Routes != null && rnb.Routes.Length > 0 )
-				for ( int i = 0; i < rnb.Routes.Length; i++ )
-					if ( !routes.ContainsKey( rnb.Routes[i] ) )
-						routes.Add( rnb.Routes[i], dataHolder.routes[rnb.Routes[i]] );
-			for ( int i = 0; i < rnb.Operations.Length; i++ )
-				if ( !oprs.ContainsKey( rnb.Operations[i] ) )
-					oprs.Add( rnb.Operations[i], dataHolder.operations[rnb.Operations[i]] );
-			string[] res = this.FindResources( rnb.Operations );
+			RoutesAndOperations routesAndOperations = this.FindRoutesAndOperations( m, time );
+			if ( routesAndOperations == null || ( routesAndOperations.Routes == null && routesAndOperations.Operations == null ) ) return;
+			if ( routesAndOperations.Routes != null && routesAndOperations.Routes.Length > 0 )
+				for ( int i = 0; i < routesAndOperations.Routes.Length; i++ )
+					if ( !routes.ContainsKey( routesAndOperations.Routes[i] ) )
+						routes.Add( routesAndOperations.Routes[i], dataHolder.routes[routesAndOperations.Routes[i]] );
+			for ( int i = 0; i < routesAndOperations.Operations.Length; i++ )
+				if ( !oprs.ContainsKey( routesAndOperations.Operations[i] ) )
+					oprs.Add( routesAndOperations.Operations[i], dataHolder.operations[routesAndOperations.Operations[i]] );
+			string[] res = this.FindResources( routesAndOperations.Operations );
 			if ( res != null && res.Length > 0 )
 				for ( int j = 0; j < res.Length; j++ )
 					if ( !resources.ContainsKey( res[j] ) )
 						resources.Add( res[j], dataHolder.resources[res[j]] );
-            string[] inner = this.FindInputMaterials(rnb.Operations, time);
+            string[] inner = this.FindInputMaterials(routesAndOperations.Operations, time);
             if ( inner == null || inner.Length == 0 ) return;
 			this.TraceMaterials( inner, routes, oprs, materials,
 					resources, time );
@@ -3701,11 +3691,11 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 				if ( this.GetOperation( retVal.Operations[i] )[0].InProcessProduct != null )
 					n.AddRouteInformation( this.routeGraph.GetNode( retVal.Operations[i] ) );
 
-			string[] rr = FindInputMaterials( retVal.Operations, time );
-            if ( rr == null || rr.Length == 0 ) return;
-            for ( int i = 0; i < rr.Length; i++ )
+			string[] inputs = FindInputMaterials( retVal.Operations, time );
+            if ( inputs == null || inputs.Length == 0 ) return;
+            for ( int i = 0; i < inputs.Length; i++ )
             {
-                MideVio.Neo.ModelData.Material a = this.GetMaterial( rr[i] );
+                MideVio.Neo.ModelData.Material a = this.GetMaterial( inputs[i] );
                 PrepareGraphForMaterial( n.AddSubNode(), a, time );
             }
 		}
