@@ -467,22 +467,22 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		/// </summary>
 		private TimePeriods[] GetModifiedPeriods(TimePeriods[] periods, Capacity[] c, Period[] fp)
 		{
-			Period[] constantandPrevented = GetDownTime(c);
+			Period[] cutPeriods = GetDownTime(c);
 
-			if(constantandPrevented == null && fp == null)
+			if(cutPeriods == null && fp == null)
 				return periods;
-			else if(constantandPrevented == null)
-				constantandPrevented = new Period[0];
+			else if(cutPeriods == null)
+				cutPeriods = new Period[0];
 			if(fp != null)
-				constantandPrevented = Period.Combine(constantandPrevented, fp);
+				cutPeriods = Period.Combine(cutPeriods, fp);
 			ArrayList holeyPeriods = new ArrayList();
 			
 			for(int i=0;i<periods.Length;i++)
 			{
 				TimePeriods tPer = periods[i];
-				for(int j=0;j<constantandPrevented.Length;j++)
+				for(int j=0;j<cutPeriods.Length;j++)
 				{
-					tPer = tPer.InsertGap(constantandPrevented[j].StartTime, constantandPrevented[j].EndTime);
+					tPer = tPer.InsertGap(cutPeriods[j].StartTime, cutPeriods[j].EndTime);
 					if(tPer == null)
 						break;
 				}
@@ -1063,16 +1063,16 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		/// </summary>
 		private int GetLeadTime(string supplierId)
 		{
-			ModelData.LocationLink[] lll = optimizer.GetLocationLinks();
-			if(lll == null)
+			ModelData.LocationLink[] links = optimizer.GetLocationLinks();
+			if(links == null)
 				return 0;
 			
-			for(int i=0;i<lll.Length;i++)
+			for(int i=0;i<links.Length;i++)
 			{
-				if(lll[i].LinkType != LocationLinkType.SupplierToMain)
+				if(links[i].LinkType != LocationLinkType.SupplierToMain)
 					continue;
-				if(lll[i].SourceLocationId.Equals(supplierId))
-					return lll[i].TransportationTime;
+				if(links[i].SourceLocationId.Equals(supplierId))
+					return links[i].TransportationTime;
 			}
 			return 0;
 		}

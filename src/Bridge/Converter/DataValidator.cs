@@ -37,7 +37,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         /// <summary>
         /// Constructor. Takes the Optimizer object as the input.
         /// </summary>
-        /// <param name="o">Parent <code>Optimizr</code> object.</param>
+        /// <param name="o">Parent <code>Optimizer</code> object.</param>
         public DataValidator(Optimizer o)
         {
             optimizer = o;
@@ -154,19 +154,19 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
             AppMessage message = null;
 
             // Check each route whether they form a cycle or not
-            Route[] abc = optimizer.GetRoutes();
-            for (int i = 0; i < abc.Length; i++)
-                if (abc[i].RouteDetails == null || abc[i].RouteDetails.Length == 0)
+            Route[] routes = optimizer.GetRoutes();
+            for (int i = 0; i < routes.Length; i++)
+                if (routes[i].RouteDetails == null || routes[i].RouteDetails.Length == 0)
                 {
-                    message = StringResources.Optimizer_DataValidator_NoRouteDetails(abc[i].RouteId);
-                    optimizer.AddWarningAndError(message, abc[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.Medium);
+                    message = StringResources.Optimizer_DataValidator_NoRouteDetails(routes[i].RouteId);
+                    optimizer.AddWarningAndError(message, routes[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.Medium);
                     warningFound = true;
-                    optimizer.DeleteRoute(abc[i].RouteId);
+                    optimizer.DeleteRoute(routes[i].RouteId);
                 }
                 else
                 {
-                    ArrayList sortedO = new ArrayList(abc[i].RouteDetails.Length);
-                    sortedO.Add(abc[i].RouteDetails[0]);
+                    ArrayList sortedO = new ArrayList(routes[i].RouteDetails.Length);
+                    sortedO.Add(routes[i].RouteDetails[0]);
                     int operationCount = 1;
                     int iterationCount = 0;
                     // Chains the details into one sequence. A detail goes in front when its
@@ -175,35 +175,35 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     // pass scans all details. Passes are capped at the square of the detail count,
                     // so details that never join into one chain still end the loop. Example:
                     // (B→C), (A→B), (C→D) become (A→B), (B→C), (C→D) in one pass.
-                    while (operationCount < abc[i].RouteDetails.Length && iterationCount++ <= Math.Pow(abc[i].RouteDetails.Length, 2))
-                        for (int j = 0; j < abc[i].RouteDetails.Length; j++)
+                    while (operationCount < routes[i].RouteDetails.Length && iterationCount++ <= Math.Pow(routes[i].RouteDetails.Length, 2))
+                        for (int j = 0; j < routes[i].RouteDetails.Length; j++)
                         {
                             RouteDetail firstR = (RouteDetail)sortedO[0];
                             RouteDetail lastR = (RouteDetail)sortedO[sortedO.Count - 1];
-                            if (firstR.OperationIdBefore.Equals(abc[i].RouteDetails[j].OperationIdAfter))
+                            if (firstR.OperationIdBefore.Equals(routes[i].RouteDetails[j].OperationIdAfter))
                             {
-                                sortedO.Insert(0, abc[i].RouteDetails[j]);
+                                sortedO.Insert(0, routes[i].RouteDetails[j]);
                                 operationCount++;
                             }
 
-                            if (lastR.OperationIdAfter.Equals(abc[i].RouteDetails[j].OperationIdBefore))
+                            if (lastR.OperationIdAfter.Equals(routes[i].RouteDetails[j].OperationIdBefore))
                             {
-                                sortedO.Add(abc[i].RouteDetails[j]);
+                                sortedO.Add(routes[i].RouteDetails[j]);
                                 operationCount++;
                             }
                         }
                     // Passing the cap is an error. The route's details are still replaced below by
                     // the chain built so far, so details that never joined are no longer part of
                     // the route.
-                    if (iterationCount > Math.Pow(abc[i].RouteDetails.Length, 2))
+                    if (iterationCount > Math.Pow(routes[i].RouteDetails.Length, 2))
                     {
-                        message = StringResources.Optimizer_DataValidator_InvalidRouteSequence(abc[i].RouteId);
-                        optimizer.AddWarningAndError(message, abc[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
+                        message = StringResources.Optimizer_DataValidator_InvalidRouteSequence(routes[i].RouteId);
+                        optimizer.AddWarningAndError(message, routes[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
                         errorFound = true;
                     }
                         RouteDetail[] newO = new RouteDetail[sortedO.Count];
                         sortedO.CopyTo(newO, 0);
-                        abc[i].RouteDetails = newO;
+                        routes[i].RouteDetails = newO;
 
                         // visited collects every operation ID a route refers to, so each ID's
                         // definition is looked up once across all routes. The standalone loop
@@ -216,8 +216,8 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 Operation[] before = optimizer.GetOperation(newO[j].OperationIdBefore);
                                 if (before == null)
                                 {
-                                    message = StringResources.Optimizer_DataValidator_MissingOperationDefinitionFromRoutes(abc[i].RouteId, newO[j].OperationIdBefore);
-                                    optimizer.AddWarningAndError(message, abc[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
+                                    message = StringResources.Optimizer_DataValidator_MissingOperationDefinitionFromRoutes(routes[i].RouteId, newO[j].OperationIdBefore);
+                                    optimizer.AddWarningAndError(message, routes[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
                                     errorFound = true;
                                 }
                             }
@@ -227,14 +227,14 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                             Operation[] after = optimizer.GetOperation(newO[newO.Length - 1].OperationIdAfter);
                             if (after == null)
                             {
-                                message = StringResources.Optimizer_DataValidator_MissingOperationDefinitionFromRoutes(abc[i].RouteId, newO[newO.Length - 1].OperationIdAfter);
-                                optimizer.AddWarningAndError(message, abc[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
+                                message = StringResources.Optimizer_DataValidator_MissingOperationDefinitionFromRoutes(routes[i].RouteId, newO[newO.Length - 1].OperationIdAfter);
+                                optimizer.AddWarningAndError(message, routes[i].RouteId, DataIntegrityAlertSourceType.Route, AlertSeverityType.High);
                                 errorFound = true;
                             }
                         }
                         // Only the last operation of each route gets InProcessProduct set here.
                         // Operations in the middle of a route are left unchanged by this method.
-                        Operation[] ops = optimizer.GetOperation(abc[i].RouteDetails[abc[i].RouteDetails.Length - 1].OperationIdAfter);
+                        Operation[] ops = optimizer.GetOperation(routes[i].RouteDetails[routes[i].RouteDetails.Length - 1].OperationIdAfter);
                         if (ops != null)
                             for (int j = 0; j < ops.Length; j++)
                                 ops[j].InProcessProduct = ops[j].ProductId;
@@ -394,12 +394,12 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 SortedList stimes = (SortedList)setupTimes[work[i].MachineId];
                 if (stimes.ContainsKey(work[i].OperationStartTime))
                 {
-                    ArrayList a1 = (ArrayList)stimes[work[i].OperationStartTime];
-                    PlannedProductionOrder tw = (PlannedProductionOrder)a1[0];
-                    message = StringResources.Optimizer_DataValidator_PlannedWorkorderConflict(work[i].WorkOrderId, tw.WorkOrderId, tw.MachineId);
+                    ArrayList sameStart = (ArrayList)stimes[work[i].OperationStartTime];
+                    PlannedProductionOrder earlier = (PlannedProductionOrder)sameStart[0];
+                    message = StringResources.Optimizer_DataValidator_PlannedWorkorderConflict(work[i].WorkOrderId, earlier.WorkOrderId, earlier.MachineId);
                     optimizer.AddWarningAndError(message, work[i].WorkOrderId, DataIntegrityAlertSourceType.ProductionOrder, AlertSeverityType.Medium);
                     warningFound = true;
-                    a1.Add(work[i]);
+                    sameStart.Add(work[i]);
                 }
                 else
                 {
@@ -511,7 +511,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                 return false;
             for (int i = 0; i < root.Children.Length; i++)
             {
-                if (h.ContainsKey(((Node)root.Children[i]).ID))
+                if (h.ContainsKey(root.Children[i].ID))
                     return true;
                 if (CheckCycle(root.Children[i], h))
                     return true;
@@ -568,33 +568,33 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                         optimizer.AddWarningAndError(message, workstations[i].WorkstationId, DataIntegrityAlertSourceType.Workstation, AlertSeverityType.Medium);
                         warningFound = true;
                     }
-                    // after2after maps a "before" group to a table of "after" group → transition
+                    // before2after maps a "before" group to a table of "after" group → transition
                     // duration. Each row is created with its own group at duration 0, so the
                     // diagonal never has to be listed.
                     Hashtable groups = new Hashtable();
-                    Hashtable after2after = new Hashtable();
+                    Hashtable before2after = new Hashtable();
                     for (int j = 0; j < workstations[i].SetupGroupMatrixEntries.Length; j++)
                     {
                         if (!groups.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore))
                             groups.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore, null);
                         if (!groups.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter))
                             groups.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter, null);
-                        if (!after2after.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore))
+                        if (!before2after.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore))
                         {
-                            Hashtable cur2cur = new Hashtable();
-                            cur2cur.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore, 0);
+                            Hashtable after2duration = new Hashtable();
+                            after2duration.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore, 0);
                             if (!workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore.Equals(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter))
-                                cur2cur.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter, workstations[i].SetupGroupMatrixEntries[j].TransitionDuration);
-                            after2after.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore, cur2cur);
+                                after2duration.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter, workstations[i].SetupGroupMatrixEntries[j].TransitionDuration);
+                            before2after.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore, after2duration);
                         }
                         else
                         {
-                            Hashtable cur2cur = (Hashtable)after2after[workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore];
-                            if (!cur2cur.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter))
-                                cur2cur.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter, (workstations[i].SetupGroupMatrixEntries[j].TransitionDuration));
+                            Hashtable after2duration = (Hashtable)before2after[workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdBefore];
+                            if (!after2duration.ContainsKey(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter))
+                                after2duration.Add(workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter, (workstations[i].SetupGroupMatrixEntries[j].TransitionDuration));
                             else
                             {
-                                int duration = (int)cur2cur[workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter];
+                                int duration = (int)after2duration[workstations[i].SetupGroupMatrixEntries[j].SetupGroupIdAfter];
                                 // Two entries for the same pair with different durations are an
                                 // error, except on the diagonal.
                                 if (duration != workstations[i].SetupGroupMatrixEntries[j].TransitionDuration
@@ -613,9 +613,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                     // needs an entry for every group, with one warning per missing pair. Example:
                     // with groups A and B and only A→B listed, B has no row and raises the error.
                     while (groupsenum.MoveNext())
-                        if (after2after.ContainsKey(groupsenum.Key))
+                        if (before2after.ContainsKey(groupsenum.Key))
                         {
-                            Hashtable temp = (Hashtable)after2after[groupsenum.Key];
+                            Hashtable temp = (Hashtable)before2after[groupsenum.Key];
                             IDictionaryEnumerator groupsenum2 = groups.GetEnumerator();
                             groupsenum2.Reset();
                             while (groupsenum2.MoveNext())
@@ -903,7 +903,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
         /// </summary>
         private void CheckMaterial(bool checkLeadTimes)
         {
-            Hashtable orderstations = new Hashtable();
+            Hashtable checkedSuppliers = new Hashtable();
             AppMessage message = null;
             Material[] mat = optimizer.GetMaterials();
 
@@ -969,9 +969,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 errorFound = true;
                             }
                             else
-                                if(!orderstations.ContainsKey(supplier.SupplierId))
+                                if(!checkedSuppliers.ContainsKey(supplier.SupplierId))
                                 {
-                                    orderstations.Add(supplier.SupplierId, null);
+                                    checkedSuppliers.Add(supplier.SupplierId, null);
                                     if (supplier.CalendarId != null && !supplier.CalendarId.Equals(""))
                                     {
                                         OffTimeCalendar offTime = optimizer.GetCalendar(supplier.CalendarId);
@@ -1135,9 +1135,9 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
                                 for (int i = 0; i < list.RouteIds.Length; i++)
                                 {
                                     Route route = optimizer.GetRoute(list.RouteIds[i]);
-                                    Period media = new Period(route.ValidityStartTime, route.ValidityEndTime);
-                                    media = media.Intersection(new Period(0, optimizer.GetModel().DetailedScheduleDuration));
-                                    if (media != null)
+                                    Period routeOnHorizon = new Period(route.ValidityStartTime, route.ValidityEndTime);
+                                    routeOnHorizon = routeOnHorizon.Intersection(new Period(0, optimizer.GetModel().DetailedScheduleDuration));
+                                    if (routeOnHorizon != null)
                                     {
                                         noNeed = false;
                                         // Operation sequence of the sorted route: every
