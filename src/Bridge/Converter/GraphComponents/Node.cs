@@ -12,7 +12,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter.GraphComponents
 		/// <summary>
 		/// Children are keyed by node ID.
 		/// </summary>
-		private Hashtable childeren;
+		private Hashtable children;
 
 		private String id;
 
@@ -58,12 +58,12 @@ namespace MideVio.Neo.Optimization.Bridge.Converter.GraphComponents
 		{
 			get
 			{
-				if(childeren.Count==0)
+				if(children.Count==0)
 					return null;
 				else
 				{
-					Node[] nodes=new Node[childeren.Count];
-					childeren.Values.CopyTo(nodes,0);
+					Node[] nodes=new Node[children.Count];
+					children.Values.CopyTo(nodes,0);
 					return nodes;
 				}
 			}
@@ -88,7 +88,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter.GraphComponents
 		public Node(string id)
 		{
 			parents=new Hashtable();
-			childeren=new Hashtable(3,0.75f);
+			children=new Hashtable(3,0.75f);
 
 			this.id=id;
 			isProcessed=false;
@@ -100,18 +100,18 @@ namespace MideVio.Neo.Optimization.Bridge.Converter.GraphComponents
 		/// </summary>
 		public void AddChild(Node n)
 		{
-			childeren.Add(n.id,n);
+			children.Add(n.id,n);
 			n.AddParent(this);
 		}
 
 		public Node GetChild(string id)
 		{
-			return (Node)childeren[id];
+			return (Node)children[id];
 		}
 
 		public bool ContainsNode(string id)
 		{
-			return childeren.ContainsKey(id);
+			return children.ContainsKey(id);
 		}
 
 		public bool HasParent(string id)
@@ -124,13 +124,13 @@ namespace MideVio.Neo.Optimization.Bridge.Converter.GraphComponents
 		/// </summary>
 		public void RemoveChild(Node n)
 		{
-			childeren.Remove(n.id);
+			children.Remove(n.id);
 			n.RemoveParent(this);
 		}
 
 		public void RemoveChild(string c)
 		{
-			Node n=(Node)childeren[c];
+			Node n=(Node)children[c];
 			RemoveChild(n);
 		}
 
