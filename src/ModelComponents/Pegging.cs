@@ -192,11 +192,11 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 			Objective o = Bridge.Converter.Optimizer.ObjectiveFunction;
 			string companyCode = optimizer.GetModel().CompanyCode;
 			string makeToStock = optimizer.GetModel().OrderIdForMakeToStock;
-			Hashtable ht = new Hashtable();
-			Hashtable htCustomer = new Hashtable();
-			Hashtable htRoute = new Hashtable();
-			Hashtable htMemOrder = new Hashtable();
-			Hashtable tmpHt = new Hashtable();
+			Hashtable replenishersByMaterial = new Hashtable();
+			Hashtable consumersByMaterial = new Hashtable();
+			Hashtable replenishingOrdersByMaterial = new Hashtable();
+			Hashtable consumingOrdersByMaterial = new Hashtable();
+			Hashtable ordersByMaterial = new Hashtable();
 			DateTime demandStart = optimizer.GetModel().PlanStartDate;
 			DateTime demandEnd = optimizer.GetModel().PlanStartDate.AddSeconds(optimizer.GetModel().DetailedScheduleDuration);
 
@@ -204,22 +204,22 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				for (int i = 0; i < list.Count; i++) {
 					OrderInfo oi = (OrderInfo)list[i];
 
-					// Safety-stock entries are left out of tmpHt. Only orders dated after plan
-					// start and no later than the detailed schedule end are kept, grouped by
+					// Safety-stock entries are left out of ordersByMaterial. Only orders dated after
+					// plan start and no later than the detailed schedule end are kept, grouped by
 					// material.
 					if (oi.Source == Neo.Optimization.Common.OrderInformationSource.SafetyStock) {
 						continue;
 					}
 					if (oi.OrderDate.CompareTo(demandStart) > 0 && oi.OrderDate.CompareTo(demandEnd) <= 0) {
-						ArrayList amaterial = null;
+						ArrayList materialOrders = null;
 
-						if (tmpHt.ContainsKey(oi.Material)) {
-							amaterial = (ArrayList)tmpHt[oi.Material];
+						if (ordersByMaterial.ContainsKey(oi.Material)) {
+							materialOrders = (ArrayList)ordersByMaterial[oi.Material];
 						} else {
-							amaterial = new ArrayList();
-							tmpHt.Add(oi.Material, amaterial);
+							materialOrders = new ArrayList();
+							ordersByMaterial.Add(oi.Material, materialOrders);
 						}
-						amaterial.Add(oi);
+						materialOrders.Add(oi);
 					}
 				}
 			}
@@ -231,53 +231,54 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				VariableDependency[] orders = m.GetReplenishingVariables();
 				VariableDependency[] demands = m.GetConsumingVariables();
 
-				ILOG.Concert.INumVar[] prime1;
-				IOrderDecomposition[] odita = null;
-				Hashtable nmr = new Hashtable();
+				ILOG.Concert.INumVar[] orderShares;
+				IOrderDecomposition[] decompositions = null;
+				Hashtable orderIdsByCustomer = new Hashtable();
 
 				// Collects each distinct customer/order pair that has a split on any replenishing
-				// or consuming variable of m. nmr maps CustomerId to its order ids.
+				// or consuming variable of m. orderIdsByCustomer maps CustomerId to its order
+				// ids.
 				if (orders != null) {
 					for (int j = 0; j < orders.Length; j++) {
-						odita = GetOrderDecomposition(orders[j].Variable);
-						if (odita == null) {
+						decompositions = GetOrderDecomposition(orders[j].Variable);
+						if (decompositions == null) {
 							continue;
 						}
-						for (int k = 0; k < odita.Length; k++) {
+						for (int k = 0; k < decompositions.Length; k++) {
 							ArrayList l = null;
 
-							if (nmr.ContainsKey(odita[k].CustomerId)) {
-								l = (ArrayList)nmr[odita[k].CustomerId];
+							if (orderIdsByCustomer.ContainsKey(decompositions[k].CustomerId)) {
+								l = (ArrayList)orderIdsByCustomer[decompositions[k].CustomerId];
 							} else {
 								l = new ArrayList();
-								nmr.Add(odita[k].CustomerId, l);
+								orderIdsByCustomer.Add(decompositions[k].CustomerId, l);
 							}
-							if (l.Contains(odita[k].OrderId)) {
+							if (l.Contains(decompositions[k].OrderId)) {
 								continue;
 							}
-							l.Add(odita[k].OrderId);
+							l.Add(decompositions[k].OrderId);
 						}
 					}
 				}
 				if (demands != null) {
 					for (int q = 0; q < demands.Length; q++) {
-						odita = GetOrderDecomposition(demands[q].Variable);
-						if (odita == null) {
+						decompositions = GetOrderDecomposition(demands[q].Variable);
+						if (decompositions == null) {
 							continue;
 						}
-						for (int k = 0; k < odita.Length; k++) {
+						for (int k = 0; k < decompositions.Length; k++) {
 							ArrayList l = null;
 
-							if (nmr.ContainsKey(odita[k].CustomerId)) {
-								l = (ArrayList)nmr[odita[k].CustomerId];
+							if (orderIdsByCustomer.ContainsKey(decompositions[k].CustomerId)) {
+								l = (ArrayList)orderIdsByCustomer[decompositions[k].CustomerId];
 							} else {
 								l = new ArrayList();
-								nmr.Add(odita[k].CustomerId, l);
+								orderIdsByCustomer.Add(decompositions[k].CustomerId, l);
 							}
-							if (l.Contains(odita[k].OrderId)) {
+							if (l.Contains(decompositions[k].OrderId)) {
 								continue;
 							}
-							l.Add(odita[k].OrderId);
+							l.Add(decompositions[k].OrderId);
 						}
 					}
 				}
@@ -285,139 +286,139 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				if ((demands == null || demands.Length == 0) && (orders == null || orders.Length == 0)) {
 					throw new InvalidOperationException("Cannot peg material " + m.ID + " because there are no consuming or replenishing variables");
 				}
-				odita = null;
-				ArrayList amNr = new ArrayList();
-				foreach (string k in nmr.Keys) {
-					ArrayList l = (ArrayList)nmr[k];
+				decompositions = null;
+				ArrayList inventoryShareList = new ArrayList();
+				foreach (string k in orderIdsByCustomer.Keys) {
+					ArrayList l = (ArrayList)orderIdsByCustomer[k];
 
 					for (int j = 0; j < l.Count; j++) {
 						string orderId = (string)l[j];
 
 						// The window int.MinValue..int.MaxValue takes every period, so each order
 						// gets an inventory share in all of them.
-						amNr.Add(new OrderDecomposition(k, orderId, m.GetInventoryVariable().CreateNewVariableBetween(int.MinValue, int.MaxValue)));
+						inventoryShareList.Add(new OrderDecomposition(k, orderId, m.GetInventoryVariable().CreateNewVariableBetween(int.MinValue, int.MaxValue)));
 					}
 				}
 				// A material that no order touches gets no inventory split and adds nothing to the
 				// model.
-				if (amNr.Count == 0) {
+				if (inventoryShareList.Count == 0) {
 					continue;
 				}
-				OrderDecomposition[] odal = new OrderDecomposition[amNr.Count];
-				amNr.CopyTo(odal);
-				Hashtable amM = new Hashtable();
+				OrderDecomposition[] inventoryShares = new OrderDecomposition[inventoryShareList.Count];
+				inventoryShareList.CopyTo(inventoryShares);
+				Hashtable inventorySplit = new Hashtable();
 
 				// Hashtable.Add throws if this inventory variable was already split.
-				variableDecomposition.Add(m.GetInventoryVariable(), amM);
-				for (int j = 0; j < odal.Length; j++) {
-					amM.Add(odal[j].CustomerId + "#" + odal[j].OrderId, odal[j]);
+				variableDecomposition.Add(m.GetInventoryVariable(), inventorySplit);
+				for (int j = 0; j < inventoryShares.Length; j++) {
+					inventorySplit.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, inventoryShares[j]);
 				}
 				if (m is RawMaterial) {
 					RawMaterial rm = (RawMaterial)m;
 					Variables.TimeBasedVariable supply = rm.GetSupplyVariable();
 
-					nmr = new Hashtable();
-					odita = null;
+					orderIdsByCustomer = new Hashtable();
+					decompositions = null;
 					for (int j = 0; j < orders.Length; j++) {
-						odita = GetOrderDecomposition(orders[j].Variable);
-						if (odita == null) {
+						decompositions = GetOrderDecomposition(orders[j].Variable);
+						if (decompositions == null) {
 							continue;
 						}
-						for (int k = 0; k < odita.Length; k++) {
+						for (int k = 0; k < decompositions.Length; k++) {
 							ArrayList l = null;
 
-							if (nmr.ContainsKey(odita[k].CustomerId)) {
-								l = (ArrayList)nmr[odita[k].CustomerId];
+							if (orderIdsByCustomer.ContainsKey(decompositions[k].CustomerId)) {
+								l = (ArrayList)orderIdsByCustomer[decompositions[k].CustomerId];
 							} else {
 								l = new ArrayList();
-								nmr.Add(odita[k].CustomerId, l);
+								orderIdsByCustomer.Add(decompositions[k].CustomerId, l);
 							}
-							if (l.Contains(odita[k].OrderId)) {
+							if (l.Contains(decompositions[k].OrderId)) {
 								continue;
 							}
-							l.Add(odita[k].OrderId);
+							l.Add(decompositions[k].OrderId);
 						}
 					}
-					Hashtable SupM = new Hashtable();
+					Hashtable supplySplit = new Hashtable();
 
-					foreach (string k in nmr.Keys) {
-						ArrayList l = (ArrayList)nmr[k];
+					foreach (string k in orderIdsByCustomer.Keys) {
+						ArrayList l = (ArrayList)orderIdsByCustomer[k];
 
 						for (int j = 0; j < l.Count; j++) {
 							string orderId = (string)l[j];
 
-							SupM.Add(k + "#" + orderId, new OrderDecomposition(k, orderId, supply.CreateNewVariableBetween(-1, int.MaxValue)));
+							supplySplit.Add(k + "#" + orderId, new OrderDecomposition(k, orderId, supply.CreateNewVariableBetween(-1, int.MaxValue)));
 						}
 					}
-					variableDecomposition.Add(supply, SupM);
-					IOrderDecomposition[] Suppliers = GetOrderDecomposition(supply);
+					variableDecomposition.Add(supply, supplySplit);
+					IOrderDecomposition[] supplyShares = GetOrderDecomposition(supply);
 
 					supply.Reset();
 					while (supply.HasMoreElements) {
 						supply.NextVariable();
-						ILOG.Concert.INumVar[] prime3 = new ILOG.Concert.INumVar[Suppliers.Length];
+						ILOG.Concert.INumVar[] periodShares = new ILOG.Concert.INumVar[supplyShares.Length];
 
-						for (int j = 0; j < prime3.Length; j++) {
-							prime3[j] = (ILOG.Concert.INumVar)Suppliers[j].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0)[0].UnderlyingType;
+						for (int j = 0; j < periodShares.Length; j++) {
+							periodShares[j] = (ILOG.Concert.INumVar)supplyShares[j].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0)[0].UnderlyingType;
 						}
 						// The supply total is the value the variable already holds; here it is
 						// only split across orders. The orders' Bi variables starting in each
 						// supply period must add up to it. Every order needs a Bi variable
 						// starting in every supply period, or the [0] index throws.
-						cplex.AddEq((double)supply.CurrentVariable().GetValue(), cplex.Sum(prime3));
+						cplex.AddEq((double)supply.CurrentVariable().GetValue(), cplex.Sum(periodShares));
 					}
 
 					if (rm.SupplierPreference != Neo.Optimization.Common.SupplierPreferenceType.Quota && rm.StockPolicy != Neo.Optimization.Common.RawMaterialStockPolicy.OrderQuantity) {
 						for (int j = 0; j < orders.Length; j++) {
 							supply = orders[j].Variable;
-							odita = GetOrderDecomposition(supply);
-							if (odita == null) {
+							decompositions = GetOrderDecomposition(supply);
+							if (decompositions == null) {
 								continue;
 							}
 							supply.Reset();
 							while (supply.HasMoreElements) {
 								supply.NextVariable();
-								ArrayList bst = new ArrayList();
-								Variables.IVariable[] bstv;
+								ArrayList shareList = new ArrayList();
+								Variables.IVariable[] startingShares;
 
-								for (int k = 0; k < odita.Length; k++) {
-									if (odita[k] == null) {
+								for (int k = 0; k < decompositions.Length; k++) {
+									if (decompositions[k] == null) {
 										continue;
 									}
-									bstv = odita[k].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0);
-									if (bstv != null && bstv.Length > 0) {
-										bst.Add(bstv[0].UnderlyingType);
+									startingShares = decompositions[k].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0);
+									if (startingShares != null && startingShares.Length > 0) {
+										shareList.Add(startingShares[0].UnderlyingType);
 									}
 								}
-								ILOG.Concert.INumVar[] bst2 = new ILOG.Concert.INumVar[bst.Count];
-								bst.CopyTo(bst2);
-								cplex.AddEq((double)supply.CurrentVariable().GetValue(), cplex.Sum(bst2));
+								ILOG.Concert.INumVar[] shareArray = new ILOG.Concert.INumVar[shareList.Count];
+								shareList.CopyTo(shareArray);
+								cplex.AddEq((double)supply.CurrentVariable().GetValue(), cplex.Sum(shareArray));
 							}
 						}
 						supply = rm.GetSupplyVariable();
-						odita = GetOrderDecomposition(supply);
-						MaterialSupplier[] ps = rm.GetSuppliers();
+						decompositions = GetOrderDecomposition(supply);
+						MaterialSupplier[] suppliers = rm.GetSuppliers();
 
-						for (int j = 0; j < odita.Length; j++) {
-							supply = odita[j].Bi;
+						for (int j = 0; j < decompositions.Length; j++) {
+							supply = decompositions[j].Bi;
 							supply.Reset();
 							while (supply.HasMoreElements) {
 								supply.NextVariable();
 								ArrayList sum1 = new ArrayList();
 
-								for (int k = 0; k < ps.Length; k++) {
+								for (int k = 0; k < suppliers.Length; k++) {
 									// Each order's supply share in a period must be at least what
 									// that order takes from all suppliers, shifted back by each
 									// supplier's LeadTime. Example: a period of 3600–7200 with
 									// LeadTime 1800 sums the order's supplier variables starting
 									// between 1801 and 5401. The lookup expects every supplier
 									// variable to be split for the same customer order.
-									Variables.TimeBasedVariable bast = ((IOrderDecomposition)((Hashtable)variableDecomposition[ps[k].Variable])[odita[j].CustomerId + "#" + odita[j].OrderId]).Bi;
-									Variables.IVariable[] bsta = bast.GetVariablesStartingBetween(supply.CurrentTimePeriod().StartTime -
-																 ps[k].LeadTime + 1, supply.CurrentTimePeriod().EndTime - ps[k].LeadTime + 1);
-									if (bsta != null) {
-										for (int l = 0; l < bsta.Length; l++) {
-											sum1.Add(bsta[l].UnderlyingType);
+									Variables.TimeBasedVariable supplierShare = ((IOrderDecomposition)((Hashtable)variableDecomposition[suppliers[k].Variable])[decompositions[j].CustomerId + "#" + decompositions[j].OrderId]).Bi;
+									Variables.IVariable[] supplierSharesInWindow = supplierShare.GetVariablesStartingBetween(supply.CurrentTimePeriod().StartTime -
+																 suppliers[k].LeadTime + 1, supply.CurrentTimePeriod().EndTime - suppliers[k].LeadTime + 1);
+									if (supplierSharesInWindow != null) {
+										for (int l = 0; l < supplierSharesInWindow.Length; l++) {
+											sum1.Add(supplierSharesInWindow[l].UnderlyingType);
 										}
 									}
 								}
@@ -433,12 +434,12 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						// the same test, so the two conditions must stay in step.
 						for (int j = 0; j < orders.Length; j++) {
 							supply = orders[j].Variable;
-							odita = GetOrderDecomposition(supply);
-							if (odita != null) {
-								for (int q = 0; q < odita.Length; q++) {
-									odita[q].Bi.Reset();
-									while (odita[q].Bi.HasMoreElements) {
-										cplex.Delete((ILOG.Concert.ICopyable)odita[q].Bi.NextVariable().UnderlyingType);
+							decompositions = GetOrderDecomposition(supply);
+							if (decompositions != null) {
+								for (int q = 0; q < decompositions.Length; q++) {
+									decompositions[q].Bi.Reset();
+									while (decompositions[q].Bi.HasMoreElements) {
+										cplex.Delete((ILOG.Concert.ICopyable)decompositions[q].Bi.NextVariable().UnderlyingType);
 									}
 								}
 								variableDecomposition.Remove(supply);
@@ -451,9 +452,9 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					// variable there are left out of the sum.
 					for (int j = 0; j < orders.Length; j++) {
 						Variables.TimeBasedVariable supply = orders[j].Variable;
-						IOrderDecomposition[] Suppliers = GetOrderDecomposition(supply);
+						IOrderDecomposition[] supplyShares = GetOrderDecomposition(supply);
 
-						if (Suppliers == null) {
+						if (supplyShares == null) {
 							continue;
 						}
 						supply.Reset();
@@ -461,13 +462,13 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							supply.NextVariable();
 							ArrayList sum1 = new ArrayList();
 
-							for (int k = 0; k < Suppliers.Length; k++) {
-								if (Suppliers[k] == null) {
+							for (int k = 0; k < supplyShares.Length; k++) {
+								if (supplyShares[k] == null) {
 									continue;
 								}
-								Variables.IVariable[] sabst = Suppliers[k].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0);
-								if (sabst != null && sabst.Length > 0) {
-									sum1.Add(sabst[0].UnderlyingType);
+								Variables.IVariable[] startingShares = supplyShares[k].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0);
+								if (startingShares != null && startingShares.Length > 0) {
+									sum1.Add(startingShares[0].UnderlyingType);
 								}
 							}
 							ILOG.Concert.INumVar[] sum2 = new ILOG.Concert.INumVar[sum1.Count];
@@ -480,13 +481,13 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				IOrderDecomposition[] allowances = null;
 
 				if (allowance != null) {
-					Hashtable am = new Hashtable();
+					Hashtable allowanceSplit = new Hashtable();
 
-					for (int k = 0; k < odal.Length; k++) {
-						am.Add(odal[k].CustomerId + "#" + odal[k].OrderId, new OrderDecomposition(odal[k].CustomerId, odal[k].OrderId,
+					for (int k = 0; k < inventoryShares.Length; k++) {
+						allowanceSplit.Add(inventoryShares[k].CustomerId + "#" + inventoryShares[k].OrderId, new OrderDecomposition(inventoryShares[k].CustomerId, inventoryShares[k].OrderId,
 													allowance.CreateNewVariableBetween(-1, int.MaxValue)));
 					}
-					variableDecomposition.Add(allowance, am);
+					variableDecomposition.Add(allowance, allowanceSplit);
 					allowances = GetOrderDecomposition(allowance);
 					allowance.Reset();
 					while (allowance.HasMoreElements) {
@@ -499,65 +500,65 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						}
 					}
 				}
-				ArrayList bw = (ArrayList)tmpHt[m];
+				ArrayList materialOrders = (ArrayList)ordersByMaterial[m];
 
-				if (bw != null) {
+				if (materialOrders != null) {
 					// Gives every fixed or purchase order of m one share per customer order of m,
 					// before those shares are constrained below.
-					DecomposeOrders(bw, odal);
-					for (int k = 0; k < bw.Count; k++) {
-						OrderInfo oi = (OrderInfo)bw[k];
+					DecomposeOrders(materialOrders, inventoryShares);
+					for (int k = 0; k < materialOrders.Count; k++) {
+						OrderInfo oi = (OrderInfo)materialOrders[k];
 
 						if (oi.Source != Neo.Optimization.Common.OrderInformationSource.FixedOrder && oi.Source != Neo.Optimization.Common.OrderInformationSource.ExpectedPurchase) {
 							continue;
 						}
-						odita = null;
+						decompositions = null;
 						if (oi.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
-							odita = GetProductionOrderDecomposition(oi.Id);
+							decompositions = GetProductionOrderDecomposition(oi.Id);
 						} else {
-							odita = GetPurchaseOrderDecomposition(oi.Id);
+							decompositions = GetPurchaseOrderDecomposition(oi.Id);
 						}
-						ArrayList prv = new ArrayList();
+						ArrayList otherShares = new ArrayList();
 
-						for (int j = 0; j < odita.Length; j++) {
-							prv.Add(odita[j].Bi.FirstVariable().UnderlyingType);
+						for (int j = 0; j < decompositions.Length; j++) {
+							otherShares.Add(decompositions[j].Bi.FirstVariable().UnderlyingType);
 						}
-						prime1 = new ILOG.Concert.INumVar[prv.Count];
-						double[] nmd = null;
-						prv.CopyTo(prime1);
+						orderShares = new ILOG.Concert.INumVar[otherShares.Count];
+						double[] costs = null;
+						otherShares.CopyTo(orderShares);
 						// The order's quantity is split exactly across the customer orders of this
 						// material.
-						cplex.AddEq(oi.Quantity, cplex.Sum(prime1));
-						prv.Clear();
+						cplex.AddEq(oi.Quantity, cplex.Sum(orderShares));
+						otherShares.Clear();
 						// Shares given to any other order are charged InventoryCost each. For a
 						// make-to-stock order only shares of other customers are charged, and none
 						// at all when the customer is the company itself.
 						if (string.Equals(oi.OrderId, makeToStock)) {
 							if (!oi.CustomerId.Equals(companyCode)) {
-								for (int j = 0; j < odita.Length; j++) {
-									if (odita[j].CustomerId.Equals(oi.CustomerId)) {
+								for (int j = 0; j < decompositions.Length; j++) {
+									if (decompositions[j].CustomerId.Equals(oi.CustomerId)) {
 										continue;
 									}
-									prv.Add(odita[j].Bi.FirstVariable());
+									otherShares.Add(decompositions[j].Bi.FirstVariable());
 								}
 							}
 						} else {
-							for (int j = 0; j < odita.Length; j++) {
-								if (odita[j].CustomerId.Equals(oi.CustomerId) && odita[j].OrderId.Equals(oi.OrderId)) {
+							for (int j = 0; j < decompositions.Length; j++) {
+								if (decompositions[j].CustomerId.Equals(oi.CustomerId) && decompositions[j].OrderId.Equals(oi.OrderId)) {
 									continue;
 								}
-								prv.Add(odita[j].Bi.FirstVariable());
+								otherShares.Add(decompositions[j].Bi.FirstVariable());
 							}
 						}
-						if (prv.Count > 0) {
-							nmd = new double[prv.Count];
+						if (otherShares.Count > 0) {
+							costs = new double[otherShares.Count];
 
-							Variables.IVariable[] bapsc = new Variables.IVariable[prv.Count];
-							prv.CopyTo(bapsc);
-							for (int j = 0; j < nmd.Length; j++) {
-								nmd[j] = m.InventoryCost;
+							Variables.IVariable[] chargedShares = new Variables.IVariable[otherShares.Count];
+							otherShares.CopyTo(chargedShares);
+							for (int j = 0; j < costs.Length; j++) {
+								costs[j] = m.InventoryCost;
 							}
-							o.AddArrayTerms(bapsc, nmd);
+							o.AddArrayTerms(chargedShares, costs);
 						}
 					}
 				}
@@ -567,17 +568,17 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 
 					if (demandArr != null) {
 						for (int j = 0; j < demandArr.Length; j++) {
-							Variables.TimeBasedVariable npsc = demandArr[j].Customer.GetMaterialShipmentVar(m);
+							Variables.TimeBasedVariable shipment = demandArr[j].Customer.GetMaterialShipmentVar(m);
 
-							odita = GetOrderDecomposition(npsc);
-							npsc.Reset();
-							while (npsc.HasMoreElements) {
-								npsc.NextVariable();
-								DateTime st = planStartDate.AddSeconds(npsc.CurrentTimePeriod().StartTime);
-								DateTime et = planStartDate.AddSeconds(npsc.CurrentTimePeriod().EndTime);
-								ArrayList nmbsav = new ArrayList();
-								for (int k = 0; k < bw.Count; k++) {
-									OrderInfo oi = (OrderInfo)bw[k];
+							decompositions = GetOrderDecomposition(shipment);
+							shipment.Reset();
+							while (shipment.HasMoreElements) {
+								shipment.NextVariable();
+								DateTime st = planStartDate.AddSeconds(shipment.CurrentTimePeriod().StartTime);
+								DateTime et = planStartDate.AddSeconds(shipment.CurrentTimePeriod().EndTime);
+								ArrayList demandShares = new ArrayList();
+								for (int k = 0; k < materialOrders.Count; k++) {
+									OrderInfo oi = (OrderInfo)materialOrders[k];
 
 									// A demand belongs to a shipment period when st ≤ OrderDate <
 									// et and its customer is the shipping customer. Its share is
@@ -588,127 +589,127 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 										 !oi.CustomerId.Equals(demandArr[j].Customer.ID)) {
 										continue;
 									}
-									for (int l = 0; l < odita.Length; l++) {
-										if (!odita[l].OrderId.Equals(oi.OrderId) || !odita[l].CustomerId.Equals(oi.CustomerId)) {
+									for (int l = 0; l < decompositions.Length; l++) {
+										if (!decompositions[l].OrderId.Equals(oi.OrderId) || !decompositions[l].CustomerId.Equals(oi.CustomerId)) {
 											continue;
 										}
-										Variables.IVariable nsav = odita[l].Bi.GetVariablesStartingBetween(npsc.CurrentTimePeriod(), 0)[0];
-										cplex.AddLe(nsav.UnderlyingType, oi.Quantity);
-										nmbsav.Add(nsav.UnderlyingType);
+										Variables.IVariable demandShare = decompositions[l].Bi.GetVariablesStartingBetween(shipment.CurrentTimePeriod(), 0)[0];
+										cplex.AddLe(demandShare.UnderlyingType, oi.Quantity);
+										demandShares.Add(demandShare.UnderlyingType);
 									}
 								}
-								if (nmbsav.Count > 0) {
-									ILOG.Concert.INumVar[] nmbsav2 = new ILOG.Concert.INumVar[nmbsav.Count];
-									nmbsav.CopyTo(nmbsav2);
-									cplex.AddEq(npsc.CurrentVariable().GetValue(), cplex.Sum(nmbsav2));
+								if (demandShares.Count > 0) {
+									ILOG.Concert.INumVar[] demandShareArray = new ILOG.Concert.INumVar[demandShares.Count];
+									demandShares.CopyTo(demandShareArray);
+									cplex.AddEq(shipment.CurrentVariable().GetValue(), cplex.Sum(demandShareArray));
 								}
 							}
 						}
 					}
 				}
-				// ndhs holds, per order, the replenishing Bi variables at rate 1: the supply split
-				// for raw materials, otherwise every replenishing split.
-				Hashtable ndhs = new Hashtable();
+				// replenishersByOrder holds, per order, the replenishing Bi variables at rate 1: the
+				// supply split for raw materials, otherwise every replenishing split.
+				Hashtable replenishersByOrder = new Hashtable();
 
 				if (m is RawMaterial) {
-					odita = GetOrderDecomposition(((RawMaterial)m).GetSupplyVariable());
-					for (int j = 0; j < odita.Length; j++) {
-						ArrayList ned = new ArrayList();
+					decompositions = GetOrderDecomposition(((RawMaterial)m).GetSupplyVariable());
+					for (int j = 0; j < decompositions.Length; j++) {
+						ArrayList dependencies = new ArrayList();
 
-						ned.Add(new VariableDependency(1, odita[j].Bi));
-						ndhs.Add(odita[j].CustomerId + "#" + odita[j].OrderId, ned);
+						dependencies.Add(new VariableDependency(1, decompositions[j].Bi));
+						replenishersByOrder.Add(decompositions[j].CustomerId + "#" + decompositions[j].OrderId, dependencies);
 					}
 				} else {
 					for (int j = 0; j < orders.Length; j++) {
-						odita = GetOrderDecomposition(orders[j].Variable);
-						if (odita == null) {
+						decompositions = GetOrderDecomposition(orders[j].Variable);
+						if (decompositions == null) {
 							continue;
 						}
-						for (int k = 0; k < odita.Length; k++) {
-							if (odita[k] == null) {
+						for (int k = 0; k < decompositions.Length; k++) {
+							if (decompositions[k] == null) {
 								continue;
 							}
-							if (ndhs.ContainsKey(odita[k].CustomerId + "#" + odita[k].OrderId)) {
-								ArrayList avc = (ArrayList)ndhs[odita[k].CustomerId + "#" + odita[k].OrderId];
-								avc.Add(new VariableDependency(1, odita[k].Bi));
+							if (replenishersByOrder.ContainsKey(decompositions[k].CustomerId + "#" + decompositions[k].OrderId)) {
+								ArrayList dependencies = (ArrayList)replenishersByOrder[decompositions[k].CustomerId + "#" + decompositions[k].OrderId];
+								dependencies.Add(new VariableDependency(1, decompositions[k].Bi));
 							} else {
-								ArrayList avc = new ArrayList();
-								avc.Add(new VariableDependency(1, odita[k].Bi));
-								ndhs.Add(odita[k].CustomerId + "#" + odita[k].OrderId, avc);
+								ArrayList dependencies = new ArrayList();
+								dependencies.Add(new VariableDependency(1, decompositions[k].Bi));
+								replenishersByOrder.Add(decompositions[k].CustomerId + "#" + decompositions[k].OrderId, dependencies);
 							}
 						}
 					}
 				}
-				// lmh holds, per order, the consuming Bi variables with each dependency's Rate.
-				Hashtable lmh = new Hashtable();
+				// consumersByOrder holds, per order, the consuming Bi variables with each
+				// dependency's Rate.
+				Hashtable consumersByOrder = new Hashtable();
 
 				for (int j = 0; j < demands.Length; j++) {
-					odita = GetOrderDecomposition(demands[j].Variable);
-					if (odita == null) {
+					decompositions = GetOrderDecomposition(demands[j].Variable);
+					if (decompositions == null) {
 						continue;
 					}
-					for (int k = 0; k < odita.Length; k++) {
-						if (odita[k] == null) {
+					for (int k = 0; k < decompositions.Length; k++) {
+						if (decompositions[k] == null) {
 							continue;
 						}
-						if (lmh.ContainsKey(odita[k].CustomerId + "#" + odita[k].OrderId)) {
-							ArrayList nsa = (ArrayList)lmh[odita[k].CustomerId + "#" + odita[k].OrderId];
-							nsa.Add(new VariableDependency(demands[j].Rate, odita[k].Bi));
+						if (consumersByOrder.ContainsKey(decompositions[k].CustomerId + "#" + decompositions[k].OrderId)) {
+							ArrayList dependencies = (ArrayList)consumersByOrder[decompositions[k].CustomerId + "#" + decompositions[k].OrderId];
+							dependencies.Add(new VariableDependency(demands[j].Rate, decompositions[k].Bi));
 						} else {
-							ArrayList nsa = new ArrayList();
-							nsa.Add(new VariableDependency(demands[j].Rate, odita[k].Bi));
-							lmh.Add(odita[k].CustomerId + "#" + odita[k].OrderId, nsa);
+							ArrayList dependencies = new ArrayList();
+							dependencies.Add(new VariableDependency(demands[j].Rate, decompositions[k].Bi));
+							consumersByOrder.Add(decompositions[k].CustomerId + "#" + decompositions[k].OrderId, dependencies);
 						}
 					}
 				}
-				Hashtable rmh = null;
+				Hashtable allowanceByOrder = null;
 
 				if (allowance != null) {
 					allowances = GetOrderDecomposition(allowance);
-					rmh = new Hashtable();
+					allowanceByOrder = new Hashtable();
 					for (int j = 0; j < allowances.Length; j++) {
-						rmh.Add(allowances[j].CustomerId + "#" + allowances[j].OrderId, allowances[j].Bi);
+						allowanceByOrder.Add(allowances[j].CustomerId + "#" + allowances[j].OrderId, allowances[j].Bi);
 					}
 				}
-				Hashtable cmh = new Hashtable();
-				for (int j = 0; j < odal.Length; j++) {
-					if (odal[j] == null) {
+				Hashtable openingStockByOrder = new Hashtable();
+				for (int j = 0; j < inventoryShares.Length; j++) {
+					if (inventoryShares[j] == null) {
 						continue;
 					}
-					cmh.Add(odal[j].CustomerId + "#" + odal[j].OrderId, new Variables.ContinuousVariable());
+					openingStockByOrder.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, new Variables.ContinuousVariable());
 				}
-				if (cmh.Values.Count > 0) {
-					Variables.IVariable[] pdc = new Variables.IVariable[cmh.Values.Count];
-					cmh.Values.CopyTo(pdc, 0);
-					ILOG.Concert.INumVar[] pdc1 = new ILOG.Concert.INumVar[pdc.Length];
-					for (int j = 0; j < pdc1.Length; j++) {
-						pdc1[j] = pdc[j].UnderlyingType;
+				if (openingStockByOrder.Values.Count > 0) {
+					Variables.IVariable[] openingStock = new Variables.IVariable[openingStockByOrder.Values.Count];
+					openingStockByOrder.Values.CopyTo(openingStock, 0);
+					ILOG.Concert.INumVar[] openingStockVars = new ILOG.Concert.INumVar[openingStock.Length];
+					for (int j = 0; j < openingStockVars.Length; j++) {
+						openingStockVars[j] = openingStock[j].UnderlyingType;
 					}
 					// Opening stock is split across orders through one free variable per order.
 					// Below, each is tied to that order's first inventory share, plus its
 					// allowance share in that period when one exists.
-					cplex.AddEq(m.TotalStockBetween(0, 0), cplex.Sum(pdc1));
+					cplex.AddEq(m.TotalStockBetween(0, 0), cplex.Sum(openingStockVars));
 				}
-				ArrayList aarr1 = (ArrayList)tmpHt[m];
-				ArrayList aarr1Tmp = new ArrayList();
+				ArrayList replenishingOrderList = new ArrayList();
 
-				if (aarr1 != null) {
-					for (int j = 0; j < aarr1.Count; j++) {
-						OrderInfo oi = (OrderInfo)aarr1[j];
+				if (materialOrders != null) {
+					for (int j = 0; j < materialOrders.Count; j++) {
+						OrderInfo oi = (OrderInfo)materialOrders[j];
 
 						if (oi.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder || oi.Source == Neo.Optimization.Common.OrderInformationSource.ExpectedPurchase) {
-							aarr1Tmp.Add(oi);
+							replenishingOrderList.Add(oi);
 						}
 					}
 				}
 				// Consuming fixed orders count only when dated after plan start and no later than
 				// the detailed schedule end.
-				OrderInfo[] aarr2 = GetFixedOrdersConsumingMaterial(m);
-				ArrayList deviation = new ArrayList();
+				OrderInfo[] consumingOrders = GetFixedOrdersConsumingMaterial(m);
+				ArrayList consumingOrderList = new ArrayList();
 
-				if (aarr2 != null) {
-					for (int j = 0; j < aarr2.Length; j++) {
-						OrderInfo oi = aarr2[j];
+				if (consumingOrders != null) {
+					for (int j = 0; j < consumingOrders.Length; j++) {
+						OrderInfo oi = consumingOrders[j];
 
 						if (oi.Source != Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
 							continue;
@@ -719,86 +720,86 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						if (oi.OrderDate.CompareTo(demandEnd) > 0) {
 							continue;
 						}
-						deviation.Add(oi);
+						consumingOrderList.Add(oi);
 					}
 				}
-				ArrayList inv = new ArrayList();
-				ArrayList barr = new ArrayList();
-				OrderInfo[] OIM = null;
-				OrderInfo[] FixedArray2 = null;
-				Hashtable bmmp = null;
-				Hashtable invm = null;
-				Hashtable historicalAmount = null;
+				ArrayList inventoryTerms = new ArrayList();
+				ArrayList inventoryCosts = new ArrayList();
+				OrderInfo[] replenishingOrders = null;
+				OrderInfo[] consumingOrderArray = null;
+				Hashtable replenishersOfOrders = null;
+				Hashtable consumersOfOrders = null;
+				Hashtable allowancesOfOrders = null;
 
 				// For "~Dummy-" materials the per-order dependencies, allowance share and fixed
 				// orders are kept, so the second phase can rebuild transfers after the solver is
 				// replaced.
 				if (m.ID.IndexOf("~Dummy-") != -1) {
-					bmmp = new Hashtable();
-					ht.Add(m, bmmp);
-					invm = new Hashtable();
-					htCustomer.Add(m, invm);
-					historicalAmount = new Hashtable();
-					OIM = new OrderInfo[aarr1Tmp.Count];
-					aarr1Tmp.CopyTo(OIM);
-					htRoute.Add(m, OIM);
-					FixedArray2 = new OrderInfo[deviation.Count];
-					deviation.CopyTo(FixedArray2);
-					htMemOrder.Add(m, FixedArray2);
+					replenishersOfOrders = new Hashtable();
+					replenishersByMaterial.Add(m, replenishersOfOrders);
+					consumersOfOrders = new Hashtable();
+					consumersByMaterial.Add(m, consumersOfOrders);
+					allowancesOfOrders = new Hashtable();
+					replenishingOrders = new OrderInfo[replenishingOrderList.Count];
+					replenishingOrderList.CopyTo(replenishingOrders);
+					replenishingOrdersByMaterial.Add(m, replenishingOrders);
+					consumingOrderArray = new OrderInfo[consumingOrderList.Count];
+					consumingOrderList.CopyTo(consumingOrderArray);
+					consumingOrdersByMaterial.Add(m, consumingOrderArray);
 				}
-				for (int j = 0; j < odal.Length; j++) {
-					if (odal[j] == null) {
+				for (int j = 0; j < inventoryShares.Length; j++) {
+					if (inventoryShares[j] == null) {
 						continue;
 					}
-					ArrayList amnp = new ArrayList();
-					amnp.AddRange(aarr1Tmp);
-					ArrayList devD = new ArrayList();
-					devD.AddRange(deviation);
-					Variables.TimeBasedVariable nmn = odal[j].Bi;
-					Variables.TimeBasedVariable R = null;
-					if (rmh != null) {
-						R = (Variables.TimeBasedVariable)rmh[odal[j].CustomerId + "#" + odal[j].OrderId];
+					ArrayList pendingReplenishingOrders = new ArrayList();
+					pendingReplenishingOrders.AddRange(replenishingOrderList);
+					ArrayList pendingConsumingOrders = new ArrayList();
+					pendingConsumingOrders.AddRange(consumingOrderList);
+					Variables.TimeBasedVariable inventoryShare = inventoryShares[j].Bi;
+					Variables.TimeBasedVariable allowanceShares = null;
+					if (allowanceByOrder != null) {
+						allowanceShares = (Variables.TimeBasedVariable)allowanceByOrder[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
 					}
-					ArrayList bmd1 = (ArrayList)ndhs[odal[j].CustomerId + "#" + odal[j].OrderId];
-					VariableDependency[] bmd2 = null;
-					if (bmd1 != null) {
-						bmd2 = new VariableDependency[bmd1.Count];
-						bmd1.CopyTo(bmd2);
+					ArrayList dependencyList = (ArrayList)replenishersByOrder[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
+					VariableDependency[] replenishers = null;
+					if (dependencyList != null) {
+						replenishers = new VariableDependency[dependencyList.Count];
+						dependencyList.CopyTo(replenishers);
 					}
-					bmd1 = (ArrayList)lmh[odal[j].CustomerId + "#" + odal[j].OrderId];
-					VariableDependency[] bmd3 = null;
-					if (bmd1 != null) {
-						bmd3 = new VariableDependency[bmd1.Count];
-						bmd1.CopyTo(bmd3);
+					dependencyList = (ArrayList)consumersByOrder[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
+					VariableDependency[] consumers = null;
+					if (dependencyList != null) {
+						consumers = new VariableDependency[dependencyList.Count];
+						dependencyList.CopyTo(consumers);
 					}
-					nmn.FirstVariable();
-					if (R != null) {
-						Variables.IVariable[] Allows = R.GetVariablesStartingBetween(nmn.CurrentTimePeriod(), 0);
-						Variables.IVariable Alloc = (Variables.IVariable)cmh[odal[j].CustomerId + "#" + odal[j].OrderId];
+					inventoryShare.FirstVariable();
+					if (allowanceShares != null) {
+						Variables.IVariable[] allowanceStarting = allowanceShares.GetVariablesStartingBetween(inventoryShare.CurrentTimePeriod(), 0);
+						Variables.IVariable openingShare = (Variables.IVariable)openingStockByOrder[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
 
-						if (Allows != null && Allows.Length > 0) {
-							cplex.AddEq(cplex.Sum(Alloc.UnderlyingType, Allows[0].UnderlyingType),
-										   nmn.CurrentVariable().UnderlyingType);
+						if (allowanceStarting != null && allowanceStarting.Length > 0) {
+							cplex.AddEq(cplex.Sum(openingShare.UnderlyingType, allowanceStarting[0].UnderlyingType),
+										   inventoryShare.CurrentVariable().UnderlyingType);
 						} else {
-							cplex.AddEq(Alloc.UnderlyingType, nmn.CurrentVariable().UnderlyingType);
+							cplex.AddEq(openingShare.UnderlyingType, inventoryShare.CurrentVariable().UnderlyingType);
 						}
 					} else {
-						Variables.IVariable Alloc = (Variables.IVariable)cmh[odal[j].CustomerId + "#" + odal[j].OrderId];
+						Variables.IVariable openingShare = (Variables.IVariable)openingStockByOrder[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
 
-						cplex.AddEq(Alloc.UnderlyingType, nmn.CurrentVariable().UnderlyingType);
+						cplex.AddEq(openingShare.UnderlyingType, inventoryShare.CurrentVariable().UnderlyingType);
 					}
 					if (m.ID.IndexOf("~Dummy-") != -1) {
-						bmmp.Add(odal[j].CustomerId + "#" + odal[j].OrderId, bmd2);
-						invm.Add(odal[j].CustomerId + "#" + odal[j].OrderId, bmd3);
-						historicalAmount.Add(odal[j].CustomerId + "#" + odal[j].OrderId, R);
+						replenishersOfOrders.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, replenishers);
+						consumersOfOrders.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, consumers);
+						allowancesOfOrders.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, allowanceShares);
 					}
 
 					// The company's make-to-stock order carries no holding cost. Other shares cost
 					// InventoryCost per hour held; for example, cost 2 over a 7200 s period gives
 					// a weight of 4.
-					if (!odal[j].CustomerId.Equals(companyCode) || !odal[j].OrderId.Equals(makeToStock)) {
-						inv.Add(nmn.CurrentVariable());
-						barr.Add(m.InventoryCost * nmn.CurrentTimePeriod().Length / 3600d);
+					if (!inventoryShares[j].CustomerId.Equals(companyCode) || !inventoryShares[j].OrderId.Equals(makeToStock)) {
+						inventoryTerms.Add(inventoryShare.CurrentVariable());
+						inventoryCosts.Add(m.InventoryCost * inventoryShare.CurrentTimePeriod().Length / 3600d);
 					}
 					// Per-order inventory balance for each step from cv1 to cv2: cv2 = cv1 +
 					// inflows − outflows + the allowance share of the period, or + 0 when there is
@@ -807,63 +808,63 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					// in cvp. Outflows are consumption starting in cvp times its rate, plus fixed
 					// orders consuming in cvp. Every term is divided by ScaleFactor. For example,
 					// 100 units arriving at scrap 0.05 with ScaleFactor 10 add 9.5.
-					while (nmn.HasMoreElements) {
-						Variables.IVariable cv1 = nmn.CurrentVariable();
-						Variables.Period cvp = nmn.CurrentTimePeriod();
-						Variables.IVariable cv2 = nmn.NextVariable();
+					while (inventoryShare.HasMoreElements) {
+						Variables.IVariable cv1 = inventoryShare.CurrentVariable();
+						Variables.Period cvp = inventoryShare.CurrentTimePeriod();
+						Variables.IVariable cv2 = inventoryShare.NextVariable();
 
-						if (!odal[j].CustomerId.Equals(companyCode) || !odal[j].OrderId.Equals(makeToStock)) {
-							inv.Add(cv2);
-							barr.Add(m.InventoryCost * cvp.Length / 3600d);
+						if (!inventoryShares[j].CustomerId.Equals(companyCode) || !inventoryShares[j].OrderId.Equals(makeToStock)) {
+							inventoryTerms.Add(cv2);
+							inventoryCosts.Add(m.InventoryCost * cvp.Length / 3600d);
 						}
-						ArrayList prv1 = new ArrayList();
-						ArrayList prv2 = new ArrayList();
-						ArrayList cmm = new ArrayList();
-						ArrayList bif = new ArrayList();
-						ArrayList aarTmp = new ArrayList();
-						ArrayList ce = new ArrayList();
-						ArrayList nmre = new ArrayList();
-						ArrayList amh = new ArrayList();
-						if (bmd2 != null) {
-							for (int k = 0; k < bmd2.Length; k++) {
-								Variables.IVariable[] be = bmd2[k].Variable.GetVariablesEndingBetween(cvp.StartTime, cvp.EndTime);
+						ArrayList inflowVars = new ArrayList();
+						ArrayList inflowRates = new ArrayList();
+						ArrayList orderInflowVars = new ArrayList();
+						ArrayList orderInflowRates = new ArrayList();
+						ArrayList orderOutflowVars = new ArrayList();
+						ArrayList outflowVars = new ArrayList();
+						ArrayList outflowRates = new ArrayList();
+						ArrayList orderOutflowRates = new ArrayList();
+						if (replenishers != null) {
+							for (int k = 0; k < replenishers.Length; k++) {
+								Variables.IVariable[] ending = replenishers[k].Variable.GetVariablesEndingBetween(cvp.StartTime, cvp.EndTime);
 
-								if (be == null)
+								if (ending == null)
 									continue;
-								for (int l = 0; l < be.Length; l++) {
+								for (int l = 0; l < ending.Length; l++) {
 
-									prv1.Add(be[l].UnderlyingType);
+									inflowVars.Add(ending[l].UnderlyingType);
 									if (m is SemiOrFinishedMaterial) {
-										prv2.Add(-1d * (1d - ((SemiOrFinishedMaterial)m).ScrapRate) / m.ScaleFactor);
+										inflowRates.Add(-1d * (1d - ((SemiOrFinishedMaterial)m).ScrapRate) / m.ScaleFactor);
 									} else {
-										prv2.Add(-1d / m.ScaleFactor);
+										inflowRates.Add(-1d / m.ScaleFactor);
 									}
 								}
 							}
 						}
-						for (int l = 0; l < amnp.Count;) {
-							OrderInfo Fixed = (OrderInfo)amnp[l];
-							IOrderDecomposition[] Fixed1 = null;
+						for (int l = 0; l < pendingReplenishingOrders.Count;) {
+							OrderInfo order = (OrderInfo)pendingReplenishingOrders[l];
+							IOrderDecomposition[] orderDecompositions = null;
 							DateTime orderTime = new DateTime();
-							if (Fixed.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
-								ModelData.PlannedProductionOrder array3 = optimizer.GetPlannedOrder(Fixed.Id);
-								orderTime = planStartDate.AddSeconds(array3.OperationEndTime);
-							} else if (Fixed.Source == Neo.Optimization.Common.OrderInformationSource.ExpectedPurchase) {
-								orderTime = Fixed.OrderDate;
+							if (order.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
+								ModelData.PlannedProductionOrder plannedOrder = optimizer.GetPlannedOrder(order.Id);
+								orderTime = planStartDate.AddSeconds(plannedOrder.OperationEndTime);
+							} else if (order.Source == Neo.Optimization.Common.OrderInformationSource.ExpectedPurchase) {
+								orderTime = order.OrderDate;
 							}
-							DateTime cst = planStartDate.AddSeconds(cvp.StartTime + 1);
-							DateTime Cet = planStartDate.AddSeconds(cvp.EndTime);
-							if (orderTime.CompareTo(cst) >= 0 && orderTime.CompareTo(Cet) <= 0) {
-								Fixed1 = null;
-								if (Fixed.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
-									Fixed1 = GetProductionOrderDecomposition(Fixed.Id);
+							DateTime periodStart = planStartDate.AddSeconds(cvp.StartTime + 1);
+							DateTime periodEnd = planStartDate.AddSeconds(cvp.EndTime);
+							if (orderTime.CompareTo(periodStart) >= 0 && orderTime.CompareTo(periodEnd) <= 0) {
+								orderDecompositions = null;
+								if (order.Source == Neo.Optimization.Common.OrderInformationSource.FixedOrder) {
+									orderDecompositions = GetProductionOrderDecomposition(order.Id);
 								} else {
-									Fixed1 = GetPurchaseOrderDecomposition(Fixed.Id);
+									orderDecompositions = GetPurchaseOrderDecomposition(order.Id);
 								}
-								for (int k = 0; k < Fixed1.Length; k++) {
-									if (Fixed1[k].OrderId.Equals(odal[j].OrderId) && Fixed1[k].CustomerId.Equals(odal[j].CustomerId)) {
-										cmm.Add(Fixed1[k].Bi.FirstVariable().UnderlyingType);
-										bif.Add(-1 / (double)m.ScaleFactor);
+								for (int k = 0; k < orderDecompositions.Length; k++) {
+									if (orderDecompositions[k].OrderId.Equals(inventoryShares[j].OrderId) && orderDecompositions[k].CustomerId.Equals(inventoryShares[j].CustomerId)) {
+										orderInflowVars.Add(orderDecompositions[k].Bi.FirstVariable().UnderlyingType);
+										orderInflowRates.Add(-1 / (double)m.ScaleFactor);
 									}
 								}
 								// Each fixed or purchase order is counted in exactly one period,
@@ -871,52 +872,52 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 								// removal, since the next entry shifts into slot l. An order
 								// matches from one second after the period start up to the period
 								// end.
-								amnp.Remove(Fixed);
+								pendingReplenishingOrders.Remove(order);
 								continue;
 							}
 							l++;
 						}
-						if (bmd3 != null) {
-							for (int l = 0; l < bmd3.Length; l++) {
-								Variables.IVariable[] Fixed1 = bmd3[l].Variable.GetVariablesStartingBetween(cvp.StartTime, cvp.EndTime);
-								if (Fixed1 == null) {
+						if (consumers != null) {
+							for (int l = 0; l < consumers.Length; l++) {
+								Variables.IVariable[] starting = consumers[l].Variable.GetVariablesStartingBetween(cvp.StartTime, cvp.EndTime);
+								if (starting == null) {
 									continue;
 								}
-								for (int q = 0; q < Fixed1.Length; q++) {
-									ce.Add(Fixed1[q].UnderlyingType);
-									nmre.Add(bmd3[l].Rate / (double)m.ScaleFactor);
+								for (int q = 0; q < starting.Length; q++) {
+									outflowVars.Add(starting[q].UnderlyingType);
+									outflowRates.Add(consumers[l].Rate / (double)m.ScaleFactor);
 								}
 							}
 						}
 
-						for (int l = 0; l < devD.Count;) {
-							OrderInfo nmnr = (OrderInfo)devD[l];
-							ModelData.PlannedProductionOrder Fixed = optimizer.GetPlannedOrder(nmnr.Id);
-							DateTime cst = planStartDate.AddSeconds(cvp.StartTime);
-							DateTime Cet = planStartDate.AddSeconds(cvp.EndTime - 1);
-							DateTime ost = planStartDate.AddSeconds(Fixed.OperationStartTime);
-							if (ost.CompareTo(cst) < 0 || nmnr.OrderDate.CompareTo(Cet) > 0) {
+						for (int l = 0; l < pendingConsumingOrders.Count;) {
+							OrderInfo consumingOrder = (OrderInfo)pendingConsumingOrders[l];
+							ModelData.PlannedProductionOrder plannedOrder = optimizer.GetPlannedOrder(consumingOrder.Id);
+							DateTime periodStart = planStartDate.AddSeconds(cvp.StartTime);
+							DateTime periodEnd = planStartDate.AddSeconds(cvp.EndTime - 1);
+							DateTime operationStart = planStartDate.AddSeconds(plannedOrder.OperationStartTime);
+							if (operationStart.CompareTo(periodStart) < 0 || consumingOrder.OrderDate.CompareTo(periodEnd) > 0) {
 								l++;
 							} else {
-								IOrderDecomposition[] Fixed1 = GetProductionOrderDecomposition(nmnr.Id);
-								double tR = 1;
+								IOrderDecomposition[] orderDecompositions = GetProductionOrderDecomposition(consumingOrder.Id);
+								double inputQuantity = 1;
 								if (m.ID.IndexOf("~Dummy-") == -1) {
-									// tR is the input quantity of m in the operation version valid
-									// at the period start. It stays 1 for "~Dummy-" materials or
+									// inputQuantity is the quantity of m in the operation version
+									// valid at the period start. It stays 1 for "~Dummy-" materials or
 									// when no version matches. Versions with a negative
 									// ValidityEndTime are ignored.
-									ModelData.Operation[] Ops = optimizer.GetOperation(Fixed.OperationId);
-									for (int k = 0; k < Ops.Length; k++) {
-										if (Ops[k].ValidityEndTime < 0) {
+									ModelData.Operation[] versions = optimizer.GetOperation(plannedOrder.OperationId);
+									for (int k = 0; k < versions.Length; k++) {
+										if (versions[k].ValidityEndTime < 0) {
 											continue;
 										}
-										DateTime Vst = planStartDate.AddSeconds(Ops[k].ValidityStartTime);
-										DateTime Vt = planStartDate.AddSeconds(Ops[k].ValidityEndTime);
+										DateTime validFrom = planStartDate.AddSeconds(versions[k].ValidityStartTime);
+										DateTime validTo = planStartDate.AddSeconds(versions[k].ValidityEndTime);
 
-										if (cst.CompareTo(Vst) >= 0 && cst.CompareTo(Vt) < 0) {
-											for (int v = 0; v < Ops[k].OperationInputMaterials.Length; v++) {
-												if (Ops[k].OperationInputMaterials[v].MaterialId.Equals(m.ID)) {
-													tR = Ops[k].OperationInputMaterials[v].Quantity;
+										if (periodStart.CompareTo(validFrom) >= 0 && periodStart.CompareTo(validTo) < 0) {
+											for (int v = 0; v < versions[k].OperationInputMaterials.Length; v++) {
+												if (versions[k].OperationInputMaterials[v].MaterialId.Equals(m.ID)) {
+													inputQuantity = versions[k].OperationInputMaterials[v].Quantity;
 													break;
 												}
 											}
@@ -924,81 +925,81 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 										}
 									}
 								}
-								for (int k = 0; k < Fixed1.Length; k++) {
-									if (Fixed1[k].OrderId.Equals(odal[j].OrderId) && Fixed1[k].CustomerId.Equals(odal[j].CustomerId)) {
-										aarTmp.Add(Fixed1[k].Bi.FirstVariable().UnderlyingType);
-										amh.Add(tR / (double)m.ScaleFactor);
+								for (int k = 0; k < orderDecompositions.Length; k++) {
+									if (orderDecompositions[k].OrderId.Equals(inventoryShares[j].OrderId) && orderDecompositions[k].CustomerId.Equals(inventoryShares[j].CustomerId)) {
+										orderOutflowVars.Add(orderDecompositions[k].Bi.FirstVariable().UnderlyingType);
+										orderOutflowRates.Add(inputQuantity / (double)m.ScaleFactor);
 									}
 								}
 								// Consuming fixed orders are likewise removed once counted. One
 								// matches when its operation starts at or after the period start
 								// and its order date is no later than one second before the period
 								// end.
-								devD.Remove(nmnr);
+								pendingConsumingOrders.Remove(consumingOrder);
 							}
 						}
-						ILOG.Concert.INumVar[] e1 = new ILOG.Concert.INumVar[prv1.Count + cmm.Count];
-						prv1.CopyTo(e1);
-						double[] dm = new double[prv2.Count + bif.Count];
-						prv2.CopyTo(dm);
-						cmm.CopyTo(e1, prv1.Count);
-						bif.CopyTo(dm, prv2.Count);
-						ILOG.Concert.INumVar[] e2 = new ILOG.Concert.INumVar[ce.Count + aarTmp.Count];
-						ce.CopyTo(e2);
-						double[] dm2 = new double[nmre.Count + amh.Count];
-						nmre.CopyTo(dm2);
-						aarTmp.CopyTo(e2, ce.Count);
-						amh.CopyTo(dm2, nmre.Count);
-						Variables.IVariable[] @bool = null;
-						if (R != null) {
-							@bool = R.GetVariablesStartingBetween(nmn.CurrentTimePeriod(), 0);
+						ILOG.Concert.INumVar[] inflows = new ILOG.Concert.INumVar[inflowVars.Count + orderInflowVars.Count];
+						inflowVars.CopyTo(inflows);
+						double[] inflowCoefs = new double[inflowRates.Count + orderInflowRates.Count];
+						inflowRates.CopyTo(inflowCoefs);
+						orderInflowVars.CopyTo(inflows, inflowVars.Count);
+						orderInflowRates.CopyTo(inflowCoefs, inflowRates.Count);
+						ILOG.Concert.INumVar[] outflows = new ILOG.Concert.INumVar[outflowVars.Count + orderOutflowVars.Count];
+						outflowVars.CopyTo(outflows);
+						double[] outflowCoefs = new double[outflowRates.Count + orderOutflowRates.Count];
+						outflowRates.CopyTo(outflowCoefs);
+						orderOutflowVars.CopyTo(outflows, outflowVars.Count);
+						orderOutflowRates.CopyTo(outflowCoefs, outflowRates.Count);
+						Variables.IVariable[] allowanceStarting = null;
+						if (allowanceShares != null) {
+							allowanceStarting = allowanceShares.GetVariablesStartingBetween(inventoryShare.CurrentTimePeriod(), 0);
 						}
-						if (@bool != null && @bool.Length != 0) {
-							cplex.AddEq(@bool[0].UnderlyingType, cplex.Sum(cv2.UnderlyingType, cplex.Prod(-1, cv1.UnderlyingType),
-										  cplex.ScalProd(e1, dm), cplex.ScalProd(e2, dm2)));
+						if (allowanceStarting != null && allowanceStarting.Length != 0) {
+							cplex.AddEq(allowanceStarting[0].UnderlyingType, cplex.Sum(cv2.UnderlyingType, cplex.Prod(-1, cv1.UnderlyingType),
+										  cplex.ScalProd(inflows, inflowCoefs), cplex.ScalProd(outflows, outflowCoefs)));
 						} else {
-							cplex.AddEq(0, cplex.Sum(cv2.UnderlyingType, cplex.Prod(-1, cv1.UnderlyingType), cplex.ScalProd(e1, dm), cplex.ScalProd(e2, dm2)));
+							cplex.AddEq(0, cplex.Sum(cv2.UnderlyingType, cplex.Prod(-1, cv1.UnderlyingType), cplex.ScalProd(inflows, inflowCoefs), cplex.ScalProd(outflows, outflowCoefs)));
 						}
 						// Consumption placed in a period may not exceed the share carried into it,
 						// less the allowance share when there is one. So stock arriving within the
 						// same period cannot feed it.
-						if (e2.Length > 0) {
-							@bool = null;
-							if (R != null) {
-								@bool = R.GetVariablesStartingBetween(nmn.CurrentTimePeriod(), 0);
+						if (outflows.Length > 0) {
+							allowanceStarting = null;
+							if (allowanceShares != null) {
+								allowanceStarting = allowanceShares.GetVariablesStartingBetween(inventoryShare.CurrentTimePeriod(), 0);
 							}
-							if (@bool == null || @bool.Length == 0) {
-								cplex.AddLe(cplex.ScalProd(e2, dm2), cv1.UnderlyingType);
+							if (allowanceStarting == null || allowanceStarting.Length == 0) {
+								cplex.AddLe(cplex.ScalProd(outflows, outflowCoefs), cv1.UnderlyingType);
 							} else {
-								cplex.AddLe(cplex.ScalProd(e2, dm2), cplex.Sum(cv1.UnderlyingType,
-												   cplex.Prod(-1, @bool[0].UnderlyingType)));
+								cplex.AddLe(cplex.ScalProd(outflows, outflowCoefs), cplex.Sum(cv1.UnderlyingType,
+												   cplex.Prod(-1, allowanceStarting[0].UnderlyingType)));
 							}
 						}
 					}
 				}
-				Variables.IVariable[] mpdc = new Variables.IVariable[inv.Count];
-				inv.CopyTo(mpdc);
-				double[] nmnrs = new double[barr.Count];
-				barr.CopyTo(nmnrs);
-				o.AddArrayTerms(mpdc, nmnrs);
+				Variables.IVariable[] inventoryTermArray = new Variables.IVariable[inventoryTerms.Count];
+				inventoryTerms.CopyTo(inventoryTermArray);
+				double[] inventoryCostArray = new double[inventoryCosts.Count];
+				inventoryCosts.CopyTo(inventoryCostArray);
+				o.AddArrayTerms(inventoryTermArray, inventoryCostArray);
 			}
 			// First phase: one solve over every material. Values are copied out before the loop
 			// below ends this solver.
 			o.Construct();
 			cplex.Solve();
 			SaveOrderDecompositionVariables();
-			Hashtable atm = new Hashtable();
-			Hashtable id = new Hashtable();
-			ArrayList nm = ConstructMaterialOperationTables(atm, id);
+			Hashtable consumingOperations = new Hashtable();
+			Hashtable producingOperations = new Hashtable();
+			ArrayList dummyMaterials = ConstructMaterialOperationTables(consumingOperations, producingOperations);
 			// Second phase. Each pass takes one connected group of "~Dummy-" materials and solves
 			// a fresh model for the transfers of that group. The head is always in the group, so
-			// nm shrinks on every pass and the loop ends.
-			while (nm.Count > 0) {
-				SemiOrFinishedMaterial n = (SemiOrFinishedMaterial)nm[0];
-				SemiOrFinishedMaterial[] nar = ExploreGraph(n, atm, id);
-				for (int i = 0; i < nar.Length; i++) {
-					if (nm.Contains(nar[i])) {
-						nm.Remove(nar[i]);
+			// dummyMaterials shrinks on every pass and the loop ends.
+			while (dummyMaterials.Count > 0) {
+				SemiOrFinishedMaterial head = (SemiOrFinishedMaterial)dummyMaterials[0];
+				SemiOrFinishedMaterial[] group = ExploreGraph(head, consumingOperations, producingOperations);
+				for (int i = 0; i < group.Length; i++) {
+					if (dummyMaterials.Contains(group[i])) {
+						dummyMaterials.Remove(group[i]);
 					}
 				}
 				// The previous solver is ended here, so any value not already copied out is lost.
@@ -1007,93 +1008,93 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				cplex = Bridge.OptimizerFactory.Cplex;
 				Bridge.Converter.Optimizer.ObjectiveFunction = new Objective();
 				o = Bridge.Converter.Optimizer.ObjectiveFunction;
-				ArrayList arrv = new ArrayList();
-				for (int i = 0; i < nar.Length; i++) {
-					IOrderDecomposition[] jky = GetOrderDecomposition(nar[i].GetInventoryVariable());
-					Hashtable hash = (Hashtable)ht[nar[i]];
-					Hashtable v2 = (Hashtable)htCustomer[nar[i]];
-					Hashtable np = new Hashtable();
-					for (int j = 0; j < jky.Length; j++) {
-						np.Add(jky[j].CustomerId + "#" + jky[j].OrderId, new OrderDecomposition(jky[j].CustomerId, jky[j].OrderId,
-											 nar[i].GetAllowanceVariable().CreateNewVariableBetween(-1, int.MaxValue)));
+				ArrayList solvedVariables = new ArrayList();
+				for (int i = 0; i < group.Length; i++) {
+					IOrderDecomposition[] inventoryShares = GetOrderDecomposition(group[i].GetInventoryVariable());
+					Hashtable replenisherTable = (Hashtable)replenishersByMaterial[group[i]];
+					Hashtable consumerTable = (Hashtable)consumersByMaterial[group[i]];
+					Hashtable allowanceSplit = new Hashtable();
+					for (int j = 0; j < inventoryShares.Length; j++) {
+						allowanceSplit.Add(inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId, new OrderDecomposition(inventoryShares[j].CustomerId, inventoryShares[j].OrderId,
+											 group[i].GetAllowanceVariable().CreateNewVariableBetween(-1, int.MaxValue)));
 					}
 					// The entry is removed before adding, since Hashtable.Add throws on an
 					// existing key. This replaces the first-phase allowance split.
-					variableDecomposition.Remove(nar[i].GetAllowanceVariable());
-					variableDecomposition.Add(nar[i].GetAllowanceVariable(), np);
-					IOrderDecomposition[] nm1 = GetOrderDecomposition(nar[i].GetAllowanceVariable());
-					nar[i].GetAllowanceVariable().Reset();
-					while (nar[i].GetAllowanceVariable().HasMoreElements) {
-						nar[i].GetAllowanceVariable().NextVariable();
-						for (int j = 0; j < nm1.Length; j++) {
-							Variables.IVariable ht0 = nm1[j].Bi.GetVariablesStartingBetween(nar[i].GetAllowanceVariable().CurrentTimePeriod(), 0)[0];
+					variableDecomposition.Remove(group[i].GetAllowanceVariable());
+					variableDecomposition.Add(group[i].GetAllowanceVariable(), allowanceSplit);
+					IOrderDecomposition[] allowanceShares = GetOrderDecomposition(group[i].GetAllowanceVariable());
+					group[i].GetAllowanceVariable().Reset();
+					while (group[i].GetAllowanceVariable().HasMoreElements) {
+						group[i].GetAllowanceVariable().NextVariable();
+						for (int j = 0; j < allowanceShares.Length; j++) {
+							Variables.IVariable allowanceShare = allowanceShares[j].Bi.GetVariablesStartingBetween(group[i].GetAllowanceVariable().CurrentTimePeriod(), 0)[0];
 
 							// The second-phase allowance weight is higher than in the first phase.
 							// With MaximumInventoryCost 10 it is (200 × 45 + 10000) × 2.5 = 47500
 							// per unit.
-							o.AddTerm(ht0, (200d * (Material.MaximumInventoryCost + 35d) + 10000d) * 2.5);
-							arrv.Add(ht0);
+							o.AddTerm(allowanceShare, (200d * (Material.MaximumInventoryCost + 35d) + 10000d) * 2.5);
+							solvedVariables.Add(allowanceShare);
 						}
 					}
-					nm1 = null;
-					OrderInfo[] fm1 = (OrderInfo[])htRoute[nar[i]];
-					OrderInfo[] fm2 = (OrderInfo[])htMemOrder[nar[i]];
-					for (int j = 0; j < jky.Length; j++) {
-						VariableDependency[] bmds = (VariableDependency[])hash[jky[j].CustomerId + "#" + jky[j].OrderId];
-						VariableDependency[] invs = (VariableDependency[])v2[jky[j].CustomerId + "#" + jky[j].OrderId];
-						Variables.TimeBasedVariable nv = ((IOrderDecomposition)np[jky[j].CustomerId + "#" + jky[j].OrderId]).Bi;
+					allowanceShares = null;
+					OrderInfo[] replenishingOrders = (OrderInfo[])replenishingOrdersByMaterial[group[i]];
+					OrderInfo[] consumingOrders = (OrderInfo[])consumingOrdersByMaterial[group[i]];
+					for (int j = 0; j < inventoryShares.Length; j++) {
+						VariableDependency[] replenishers = (VariableDependency[])replenisherTable[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
+						VariableDependency[] consumers = (VariableDependency[])consumerTable[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId];
+						Variables.TimeBasedVariable orderAllowance = ((IOrderDecomposition)allowanceSplit[inventoryShares[j].CustomerId + "#" + inventoryShares[j].OrderId]).Bi;
 
-						jky[j].Bi.FirstVariable();
+						inventoryShares[j].Bi.FirstVariable();
 						// Transfers start from the first inventory share whose period starts at or
 						// after time 0.
-						while (jky[j].Bi.CurrentTimePeriod().StartTime < 0) {
-							jky[j].Bi.NextVariable();
+						while (inventoryShares[j].Bi.CurrentTimePeriod().StartTime < 0) {
+							inventoryShares[j].Bi.NextVariable();
 						}
-						// nic is inventory cost per second, and zero for the company make-to-stock
+						// holdingCost is inventory cost per second, and zero for the company make-to-stock
 						// order. For example, InventoryCost 7.2 gives 0.002, so a 3600 s wait
 						// costs 7.2 per unit.
-						double inc = jky[j].CustomerId.Equals(companyCode) && jky[j].OrderId.Equals(makeToStock) ? 0 : nar[i].InventoryCost / 3600d;
-						Hashtable bs = CreateTransferVariables(jky[j].CustomerId, jky[j].OrderId, jky[j].Bi.CurrentVariable(), jky[j].Bi.CurrentTimePeriod(), inc, bmds, invs, nv, o, fm1, fm2);
-						foreach (Variables.IVariable vk in bs.Keys) {
-							ArrayList qt = (ArrayList)bs[vk];
-							arrv.AddRange(qt);
-							ILOG.Concert.INumVar[] ar = new ILOG.Concert.INumVar[qt.Count];
-							for (int k = 0; k < ar.Length; k++) {
-								ar[k] = ((Variables.IVariable)qt[k]).UnderlyingType;
+						double holdingCost = inventoryShares[j].CustomerId.Equals(companyCode) && inventoryShares[j].OrderId.Equals(makeToStock) ? 0 : group[i].InventoryCost / 3600d;
+						Hashtable transfers = CreateTransferVariables(inventoryShares[j].CustomerId, inventoryShares[j].OrderId, inventoryShares[j].Bi.CurrentVariable(), inventoryShares[j].Bi.CurrentTimePeriod(), holdingCost, replenishers, consumers, orderAllowance, o, replenishingOrders, consumingOrders);
+						foreach (Variables.IVariable replenisher in transfers.Keys) {
+							ArrayList transfersOut = (ArrayList)transfers[replenisher];
+							solvedVariables.AddRange(transfersOut);
+							ILOG.Concert.INumVar[] transferVars = new ILOG.Concert.INumVar[transfersOut.Count];
+							for (int k = 0; k < transferVars.Length; k++) {
+								transferVars[k] = ((Variables.IVariable)transfersOut[k]).UnderlyingType;
 							}
 							// The total leaving a replenisher across all its transfers cannot
 							// exceed its amount. That amount is a constant when its value is
 							// already assigned. Otherwise it is its own variable, which is
 							// collected so its value gets copied after the solve.
-							if (vk.IsValueAssigned) {
-								cplex.AddGe(vk.GetValue(), cplex.Sum(ar));
+							if (replenisher.IsValueAssigned) {
+								cplex.AddGe(replenisher.GetValue(), cplex.Sum(transferVars));
 							} else {
-								cplex.AddGe(vk.UnderlyingType, cplex.Sum(ar));
-								arrv.Add(vk);
+								cplex.AddGe(replenisher.UnderlyingType, cplex.Sum(transferVars));
+								solvedVariables.Add(replenisher);
 							}
 						}
-						if (invs != null) {
-							for (int k = 0; k < invs.Length; k++) {
-								Variables.TimeBasedVariable q = invs[k].Variable;
+						if (consumers != null) {
+							for (int k = 0; k < consumers.Length; k++) {
+								Variables.TimeBasedVariable consumer = consumers[k].Variable;
 
-								q.Reset();
-								while (q.HasMoreElements) {
-									q.NextVariable();
+								consumer.Reset();
+								while (consumer.HasMoreElements) {
+									consumer.NextVariable();
 									// Every consumer that received transfers must be filled
 									// exactly by them.
-									if (!transferVariables.ContainsKey(q.CurrentVariable())) {
+									if (!transferVariables.ContainsKey(consumer.CurrentVariable())) {
 										continue;
 									}
-									bs = (Hashtable)transferVariables[q.CurrentVariable()];
-									ArrayList bz = new ArrayList();
-									foreach (Variables.IVariable vr in bs.Values) {
-										bz.Add(vr);
+									transfers = (Hashtable)transferVariables[consumer.CurrentVariable()];
+									ArrayList transfersIn = new ArrayList();
+									foreach (Variables.IVariable vr in transfers.Values) {
+										transfersIn.Add(vr);
 									}
-									ILOG.Concert.INumVar[] bs2 = new ILOG.Concert.INumVar[bz.Count];
-									for (int l = 0; l < bs2.Length; l++) {
-										bs2[l] = ((Variables.IVariable)bz[l]).UnderlyingType;
+									ILOG.Concert.INumVar[] transferInVars = new ILOG.Concert.INumVar[transfersIn.Count];
+									for (int l = 0; l < transferInVars.Length; l++) {
+										transferInVars[l] = ((Variables.IVariable)transfersIn[l]).UnderlyingType;
 									}
-									cplex.AddEq(q.CurrentVariable().GetValue(), cplex.Sum(bs2));
+									cplex.AddEq(consumer.CurrentVariable().GetValue(), cplex.Sum(transferInVars));
 								}
 							}
 						}
@@ -1110,7 +1111,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					cplex.Solve();
 				}
 				// Values are copied out now because the next pass ends this solver.
-				foreach (Variables.IVariable v in arrv) {
+				foreach (Variables.IVariable v in solvedVariables) {
 					v.CopyAssignedValue();
 				}
 			}
@@ -1135,15 +1136,15 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 			cplex.SetParam(ILOG.CPLEX.Cplex.DoubleParam.WorkMem, optimizer.GetModel().CplexParameters.MaxMemoryLimit);
 			cplex.SetParam(ILOG.CPLEX.Cplex.IntParam.Threads, optimizer.GetModel().CplexParameters.NumberOfCPUs);
 			cplex.SetParam(ILOG.CPLEX.Cplex.StringParam.WorkDir, optimizer.GetModel().CplexParameters.TempFilePath);
-			compression = 0;
+			int emphasis = 0;
 			if (optimizer.GetModel().CplexParameters.MipEmphasis == Neo.SharedLibrary.Configuration.SolverEmphasis.Balanced) {
-				compression = 0;
+				emphasis = 0;
 			} else if (optimizer.GetModel().CplexParameters.MipEmphasis == Neo.SharedLibrary.Configuration.SolverEmphasis.Feasibility) {
-				compression = 1;
+				emphasis = 1;
 			} else {
-				compression = 2;
+				emphasis = 2;
 			}
-			cplex.SetParam(ILOG.CPLEX.Cplex.IntParam.MIPEmphasis, compression);
+			cplex.SetParam(ILOG.CPLEX.Cplex.IntParam.MIPEmphasis, emphasis);
 			cplex.SetParam(ILOG.CPLEX.Cplex.DoubleParam.EpInt, optimizer.GetModel().CplexParameters.IntegralityTolerance);
 			cplex.SetParam(ILOG.CPLEX.Cplex.IntParam.MIPDisplay, 0);
 		}
@@ -1159,47 +1160,47 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 
 			foreach (Material m in materials.Values) {
 				tbv = m.GetInventoryVariable();
-				IOrderDecomposition[] dct = GetOrderDecomposition(tbv);
+				IOrderDecomposition[] inventoryShares = GetOrderDecomposition(tbv);
 
-				for (int j = 0; j < dct.Length; j++) {
-					dct[j].Bi.CopyAssignedValues();
+				for (int j = 0; j < inventoryShares.Length; j++) {
+					inventoryShares[j].Bi.CopyAssignedValues();
 				}
 				if (m.ID.IndexOf("~Dummy-") == -1) {
 					tbv = m.GetAllowanceVariable();
 					if (tbv != null) {
-						IOrderDecomposition[] odt = GetOrderDecomposition(tbv);
+						IOrderDecomposition[] decompositions = GetOrderDecomposition(tbv);
 
-						for (int j = 0; j < odt.Length; j++) {
-							odt[j].Bi.CopyAssignedValues();
+						for (int j = 0; j < decompositions.Length; j++) {
+							decompositions[j].Bi.CopyAssignedValues();
 						}
 					}
 				}
 				if (m is Neo.Optimization.ModelComponents.RawMaterial) {
 					Neo.Optimization.ModelComponents.RawMaterial rMaterial = (Neo.Optimization.ModelComponents.RawMaterial)m;
 					tbv = rMaterial.GetSupplyVariable();
-					IOrderDecomposition[] odt = GetOrderDecomposition(tbv);
+					IOrderDecomposition[] decompositions = GetOrderDecomposition(tbv);
 
-					for (int j = 0; j < odt.Length; j++) {
-						odt[j].Bi.CopyAssignedValues();
+					for (int j = 0; j < decompositions.Length; j++) {
+						decompositions[j].Bi.CopyAssignedValues();
 					}
 					if (rMaterial.SupplierPreference != Neo.Optimization.Common.SupplierPreferenceType.Quota && rMaterial.StockPolicy != Neo.Optimization.Common.RawMaterialStockPolicy.OrderQuantity) {
-						VariableDependency[] yorder = rMaterial.GetReplenishingVariables();
+						VariableDependency[] replenishing = rMaterial.GetReplenishingVariables();
 
-						for (int j = 0; j < yorder.Length; j++) {
-							odt = GetOrderDecomposition(yorder[j].Variable);
-							for (int k = 0; k < odt.Length; k++) {
-								odt[k].Bi.CopyAssignedValues();
+						for (int j = 0; j < replenishing.Length; j++) {
+							decompositions = GetOrderDecomposition(replenishing[j].Variable);
+							for (int k = 0; k < decompositions.Length; k++) {
+								decompositions[k].Bi.CopyAssignedValues();
 							}
 						}
 					}
 				} else {
-					VariableDependency[] yorder = m.GetReplenishingVariables();
+					VariableDependency[] replenishing = m.GetReplenishingVariables();
 
-					for (int j = 0; j < yorder.Length; j++) {
-						IOrderDecomposition[] odt = GetOrderDecomposition(yorder[j].Variable);
+					for (int j = 0; j < replenishing.Length; j++) {
+						IOrderDecomposition[] decompositions = GetOrderDecomposition(replenishing[j].Variable);
 
-						for (int k = 0; k < odt.Length; k++) {
-							odt[k].Bi.CopyAssignedValues();
+						for (int k = 0; k < decompositions.Length; k++) {
+							decompositions[k].Bi.CopyAssignedValues();
 						}
 					}
 				}
@@ -1210,10 +1211,10 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						for (int j = 0; j < demandArr.Length; j++) {
 							tbv = demandArr[j].Customer.GetMaterialShipmentVar(m);
 
-							IOrderDecomposition[] odt = GetOrderDecomposition(tbv);
+							IOrderDecomposition[] decompositions = GetOrderDecomposition(tbv);
 
-							for (int k = 0; k < odt.Length; k++) {
-								odt[k].Bi.CopyAssignedValues();
+							for (int k = 0; k < decompositions.Length; k++) {
+								decompositions[k].Bi.CopyAssignedValues();
 							}
 						}
 					}
@@ -1237,56 +1238,57 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 
 		/// <summary>
 		/// Gathers each operation once across all modes of the modelable workbenches. For "~Dummy-"
-		/// materials, inv maps each one to the operations producing it and um to those consuming
-		/// it. Returns the distinct "~Dummy-" output materials, which seed the second phase.
+		/// materials, replenishing maps each one to the operations producing it and consuming to
+		/// those consuming it. Returns the distinct "~Dummy-" output materials, which seed the
+		/// second phase.
 		/// </summary>
-		private ArrayList ConstructMaterialOperationTables(Hashtable um, Hashtable inv) {
-			ArrayList a = new ArrayList();
-			ArrayList bs = new ArrayList();
+		private ArrayList ConstructMaterialOperationTables(Hashtable consuming, Hashtable replenishing) {
+			ArrayList dummyOutputs = new ArrayList();
+			ArrayList operationList = new ArrayList();
 
 			foreach (Workbench w in optimizer.GetModelableWorkbenches()) {
 				foreach (IMode m in w.GetModes()) {
-					Operation[] asam = m.SetupGroup.GetOperations();
-					for (int i = 0; i < asam.Length; i++) {
-						if (!bs.Contains(asam[i])) {
-							bs.Add(asam[i]);
+					Operation[] modeOperations = m.SetupGroup.GetOperations();
+					for (int i = 0; i < modeOperations.Length; i++) {
+						if (!operationList.Contains(modeOperations[i])) {
+							operationList.Add(modeOperations[i]);
 						}
 					}
 				}
 			}
-			Operation[] arb = new Operation[bs.Count];
-			bs.CopyTo(arb);
-			for (int i = 0; i < arb.Length; i++) {
-				if (arb[i].OutputMaterial.ID.IndexOf("~Dummy-") != -1) {
-					if (!a.Contains(arb[i].OutputMaterial)) {
-						a.Add(arb[i].OutputMaterial);
+			Operation[] operations = new Operation[operationList.Count];
+			operationList.CopyTo(operations);
+			for (int i = 0; i < operations.Length; i++) {
+				if (operations[i].OutputMaterial.ID.IndexOf("~Dummy-") != -1) {
+					if (!dummyOutputs.Contains(operations[i].OutputMaterial)) {
+						dummyOutputs.Add(operations[i].OutputMaterial);
 					}
-					ArrayList k = null;
+					ArrayList materialOperations = null;
 
-					if (inv.ContainsKey(arb[i].OutputMaterial)) {
-						k = (ArrayList)inv[arb[i].OutputMaterial];
+					if (replenishing.ContainsKey(operations[i].OutputMaterial)) {
+						materialOperations = (ArrayList)replenishing[operations[i].OutputMaterial];
 					} else {
-						k = new ArrayList();
-						inv.Add(arb[i].OutputMaterial, k);
+						materialOperations = new ArrayList();
+						replenishing.Add(operations[i].OutputMaterial, materialOperations);
 					}
-					k.Add(arb[i]);
+					materialOperations.Add(operations[i]);
 				}
-				MaterialInput[] m = arb[i].GetInputMaterials();
+				MaterialInput[] inputs = operations[i].GetInputMaterials();
 
-				for (int j = 0; j < m.Length; j++) {
-					if (m[j].Material.ID.IndexOf("~Dummy-") != -1) {
-						ArrayList k = null;
-						if (um.ContainsKey(m[j].Material)) {
-							k = (ArrayList)um[m[j].Material];
+				for (int j = 0; j < inputs.Length; j++) {
+					if (inputs[j].Material.ID.IndexOf("~Dummy-") != -1) {
+						ArrayList materialOperations = null;
+						if (consuming.ContainsKey(inputs[j].Material)) {
+							materialOperations = (ArrayList)consuming[inputs[j].Material];
 						} else {
-							k = new ArrayList();
-							um.Add(m[j].Material, k);
+							materialOperations = new ArrayList();
+							consuming.Add(inputs[j].Material, materialOperations);
 						}
-						k.Add(arb[i]);
+						materialOperations.Add(operations[i]);
 					}
 				}
 			}
-			return a;
+			return dummyOutputs;
 		}
 
 		/// <summary>
@@ -1294,12 +1296,12 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 		/// direction. Non-dummy materials end the walk.
 		/// </summary>
 		private SemiOrFinishedMaterial[] ExploreGraph(SemiOrFinishedMaterial head, Hashtable consuming, Hashtable replenishing) {
-			ArrayList a = new ArrayList();
+			ArrayList group = new ArrayList();
 
-			a.Add(head);
-			ExploreNode(head, a, consuming, replenishing);
-			SemiOrFinishedMaterial[] arr = new SemiOrFinishedMaterial[a.Count];
-			a.CopyTo(arr);
+			group.Add(head);
+			ExploreNode(head, group, consuming, replenishing);
+			SemiOrFinishedMaterial[] arr = new SemiOrFinishedMaterial[group.Count];
+			group.CopyTo(arr);
 			return arr;
 		}
 
@@ -1307,28 +1309,28 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 		/// explored doubles as the visited set, so cycles in the operation graph still end the
 		/// recursion.
 		/// </summary>
-		private void ExploreNode(SemiOrFinishedMaterial m, ArrayList explored, Hashtable um, Hashtable inv) {
-			ArrayList arb = (ArrayList)um[m];
-			ArrayList replenish = (ArrayList)inv[m];
+		private void ExploreNode(SemiOrFinishedMaterial m, ArrayList explored, Hashtable consuming, Hashtable replenishing) {
+			ArrayList consumers = (ArrayList)consuming[m];
+			ArrayList replenishers = (ArrayList)replenishing[m];
 
-			if (arb != null && m.ID.IndexOf("~Dummy-") != -1) {
-				for (int i = 0; i < arb.Count; i++) {
-					Operation Op = (Operation)arb[i];
+			if (consumers != null && m.ID.IndexOf("~Dummy-") != -1) {
+				for (int i = 0; i < consumers.Count; i++) {
+					Operation operation = (Operation)consumers[i];
 
-					if (explored.Contains(Op.OutputMaterial)) {
+					if (explored.Contains(operation.OutputMaterial)) {
 						continue;
 					}
-					if (Op.OutputMaterial.ID.IndexOf("~Dummy-") == -1) {
+					if (operation.OutputMaterial.ID.IndexOf("~Dummy-") == -1) {
 						continue;
 					}
-					explored.Add(Op.OutputMaterial);
-					ExploreNode((SemiOrFinishedMaterial)Op.OutputMaterial, explored, um, inv);
+					explored.Add(operation.OutputMaterial);
+					ExploreNode((SemiOrFinishedMaterial)operation.OutputMaterial, explored, consuming, replenishing);
 				}
 			}
-			if (replenish != null && m.ID.IndexOf("~Dummy-") != -1) {
-				for (int i = 0; i < replenish.Count; i++) {
-					Operation Op = (Operation)replenish[i];
-					MaterialInput[] inputMaterial = Op.GetInputMaterials();
+			if (replenishers != null && m.ID.IndexOf("~Dummy-") != -1) {
+				for (int i = 0; i < replenishers.Count; i++) {
+					Operation operation = (Operation)replenishers[i];
+					MaterialInput[] inputMaterial = operation.GetInputMaterials();
 
 					for (int j = 0; j < inputMaterial.Length; j++) {
 						if (explored.Contains(inputMaterial[j].Material)) {
@@ -1338,7 +1340,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							continue;
 						}
 						explored.Add(inputMaterial[j].Material);
-						ExploreNode((SemiOrFinishedMaterial)inputMaterial[j].Material, explored, um, inv);
+						ExploreNode((SemiOrFinishedMaterial)inputMaterial[j].Material, explored, consuming, replenishing);
 					}
 				}
 			}
@@ -1353,7 +1355,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 			IDictionaryEnumerator it = orderInfo.GetEnumerator();
 			it.Reset();
 
-			ArrayList v = new ArrayList();
+			ArrayList consuming = new ArrayList();
 
 			while (it.MoveNext()) {
 				ArrayList alist = (ArrayList)it.Value;
@@ -1373,13 +1375,13 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							// were "~Dummy-" materials.
 							for (int k = 0; ops[j].OperationInputMaterials != null && k < ops[j].OperationInputMaterials.Length; k++) {
 								if (m.ID.Equals(ops[j].OperationInputMaterials[k].MaterialId)) {
-									Variables.Period p2 = new Variables.Period(ops[j].OperationInputMaterials[k].ValidityStartTime, ops[j].OperationInputMaterials[k].ValidityEndTime);
+									Variables.Period validity = new Variables.Period(ops[j].OperationInputMaterials[k].ValidityStartTime, ops[j].OperationInputMaterials[k].ValidityEndTime);
 
 									// A null result means the input's validity lies wholly outside
 									// the detailed schedule.
-									p2 = p2.Intersection(new Variables.Period(0, optimizer.GetModel().DetailedScheduleDuration));
-									if (p2 != null) {
-										v.Add(oi);
+									validity = validity.Intersection(new Variables.Period(0, optimizer.GetModel().DetailedScheduleDuration));
+									if (validity != null) {
+										consuming.Add(oi);
 										break;
 									}
 								}
@@ -1389,12 +1391,12 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					}
 				}
 			}
-			if (0 == v.Count) {
+			if (0 == consuming.Count) {
 				return null;
 			}
-			OrderInfo[] oii = new OrderInfo[v.Count];
-			v.CopyTo(oii);
-			return oii;
+			OrderInfo[] ret = new OrderInfo[consuming.Count];
+			consuming.CopyTo(ret);
+			return ret;
 		}
 
 		/// <summary>
@@ -1409,12 +1411,12 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 		private Hashtable CreateTransferVariables(string customerId, string orderId, Variables.IVariable i0, Variables.Period i0Period, double nic,
 												  VariableDependency[] rVar, VariableDependency[] cVar, Variables.TimeBasedVariable allowance, Objective o,
 												  OrderInfo[] replenishingOrders, OrderInfo[] consumingOrders) {
-			Hashtable ht = new Hashtable(), ht2;
-			ArrayList ar = null;
+			Hashtable transfersByReplenisher = new Hashtable(), consumerTransfers;
+			ArrayList openingTransfers = null;
 
 			if (i0.GetValue() > 0) {
-				ar = new ArrayList();
-				ht.Add(i0, ar);
+				openingTransfers = new ArrayList();
+				transfersByReplenisher.Add(i0, openingTransfers);
 			}
 			if (cVar != null) {
 				for (int i = 0; i < cVar.Length; i++) {
@@ -1430,10 +1432,10 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							transferVariablePeriods.Add(tbv.CurrentVariable(), tbv.CurrentTimePeriod());
 						}
 						if (transferVariables.ContainsKey(tbv.CurrentVariable())) {
-							ht2 = (Hashtable)transferVariables[tbv.CurrentVariable()];
+							consumerTransfers = (Hashtable)transferVariables[tbv.CurrentVariable()];
 						} else {
-							ht2 = new Hashtable();
-							transferVariables.Add(tbv.CurrentVariable(), ht2);
+							consumerTransfers = new Hashtable();
+							transferVariables.Add(tbv.CurrentVariable(), consumerTransfers);
 						}
 						if (i0.GetValue() > 0) {
 							Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
@@ -1441,8 +1443,8 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							// i0 counts as available from time 0, so its wait is the consumer's
 							// start time.
 							o.AddTerm(cv, nic * tbv.CurrentTimePeriod().StartTime);
-							ht2.Add(i0, cv);
-							ar.Add(cv);
+							consumerTransfers.Add(i0, cv);
+							openingTransfers.Add(cv);
 							if (!transferVariablePeriods.ContainsKey(i0)) {
 								transferVariablePeriods.Add(i0, i0Period);
 							}
@@ -1467,16 +1469,16 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 									Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
 									o.AddTerm(cv, nic * (tbv.CurrentTimePeriod().StartTime - rTbv.CurrentTimePeriod().EndTime));
-									ht2.Add(rTbv.CurrentVariable(), cv);
-									ArrayList ar2 = null;
+									consumerTransfers.Add(rTbv.CurrentVariable(), cv);
+									ArrayList replenisherTransfers = null;
 
-									if (ht.ContainsKey(rTbv.CurrentVariable())) {
-										ar2 = (ArrayList)ht[rTbv.CurrentVariable()];
+									if (transfersByReplenisher.ContainsKey(rTbv.CurrentVariable())) {
+										replenisherTransfers = (ArrayList)transfersByReplenisher[rTbv.CurrentVariable()];
 									} else {
-										ar2 = new ArrayList();
-										ht.Add(rTbv.CurrentVariable(), ar2);
+										replenisherTransfers = new ArrayList();
+										transfersByReplenisher.Add(rTbv.CurrentVariable(), replenisherTransfers);
 									}
-									ar2.Add(cv);
+									replenisherTransfers.Add(cv);
 
 									if (!transferVariablePeriods.ContainsKey(rTbv.CurrentVariable())) {
 										transferVariablePeriods.Add(rTbv.CurrentVariable(), rTbv.CurrentTimePeriod());
@@ -1495,15 +1497,15 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 									allowance.NextVariable();
 									Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
-									ht2.Add(allowance.CurrentVariable(), cv);
-									ArrayList ar2 = null;
-									if (ht.ContainsKey(allowance.CurrentVariable())) {
-										ar2 = (ArrayList)ht[allowance.CurrentVariable()];
+									consumerTransfers.Add(allowance.CurrentVariable(), cv);
+									ArrayList replenisherTransfers = null;
+									if (transfersByReplenisher.ContainsKey(allowance.CurrentVariable())) {
+										replenisherTransfers = (ArrayList)transfersByReplenisher[allowance.CurrentVariable()];
 									} else {
-										ar2 = new ArrayList();
-										ht.Add(allowance.CurrentVariable(), ar2);
+										replenisherTransfers = new ArrayList();
+										transfersByReplenisher.Add(allowance.CurrentVariable(), replenisherTransfers);
 									}
-									ar2.Add(cv);
+									replenisherTransfers.Add(cv);
 									if (!transferVariablePeriods.ContainsKey(allowance.CurrentVariable())) {
 										transferVariablePeriods.Add(allowance.CurrentVariable(), allowance.CurrentTimePeriod());
 									}
@@ -1526,15 +1528,15 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 											Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
 											o.AddTerm(cv, nic * (tbv.CurrentTimePeriod().StartTime - order.OperationEndTime));
-											ht2.Add(ods[l].Bi.FirstVariable(), cv);
-											ArrayList ar2 = null;
-											if (ht.ContainsKey(ods[l].Bi.FirstVariable())) {
-												ar2 = (ArrayList)ht[ods[l].Bi.FirstVariable()];
+											consumerTransfers.Add(ods[l].Bi.FirstVariable(), cv);
+											ArrayList replenisherTransfers = null;
+											if (transfersByReplenisher.ContainsKey(ods[l].Bi.FirstVariable())) {
+												replenisherTransfers = (ArrayList)transfersByReplenisher[ods[l].Bi.FirstVariable()];
 											} else {
-												ar2 = new ArrayList();
-												ht.Add(ods[l].Bi.FirstVariable(), ar2);
+												replenisherTransfers = new ArrayList();
+												transfersByReplenisher.Add(ods[l].Bi.FirstVariable(), replenisherTransfers);
 											}
-											ar2.Add(cv);
+											replenisherTransfers.Add(cv);
 											if (!transferVariablePeriods.ContainsKey(ods[l].Bi.FirstVariable())) {
 												// The fixed order's period is clamped to start no
 												// earlier than 0.
@@ -1559,8 +1561,8 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 							if (ods[l].Bi.FirstVariable().GetValue() <= 0) {
 								continue;
 							}
-							Hashtable ht3 = new Hashtable();
-							transferVariables.Add(ods[l].Bi.FirstVariable(), ht3);
+							Hashtable orderTransfers = new Hashtable();
+							transferVariables.Add(ods[l].Bi.FirstVariable(), orderTransfers);
 							if (!transferVariablePeriods.ContainsKey(ods[l].Bi.FirstVariable())) {
 								transferVariablePeriods.Add(ods[l].Bi.FirstVariable(), new Variables.Period(order.OperationStartTime >= 0 ? order.OperationStartTime : 0, order.OperationEndTime));
 							}
@@ -1568,8 +1570,8 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 								Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
 								o.AddTerm(cv, nic * order.OperationStartTime);
-								ht3.Add(i0, cv);
-								ar.Add(cv);
+								orderTransfers.Add(i0, cv);
+								openingTransfers.Add(cv);
 							}
 							if (rVar != null) {
 								int j = 0;
@@ -1590,15 +1592,15 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 										Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
 										o.AddTerm(cv, nic * (order.OperationStartTime - rTbv.CurrentTimePeriod().EndTime));
-										ht3.Add(rTbv.CurrentVariable(), cv);
-										ArrayList ar2 = null;
-										if (ht.ContainsKey(rTbv.CurrentVariable())) {
-											ar2 = (ArrayList)ht[rTbv.CurrentVariable()];
+										orderTransfers.Add(rTbv.CurrentVariable(), cv);
+										ArrayList replenisherTransfers = null;
+										if (transfersByReplenisher.ContainsKey(rTbv.CurrentVariable())) {
+											replenisherTransfers = (ArrayList)transfersByReplenisher[rTbv.CurrentVariable()];
 										} else {
-											ar2 = new ArrayList();
-											ht.Add(rTbv.CurrentVariable(), ar2);
+											replenisherTransfers = new ArrayList();
+											transfersByReplenisher.Add(rTbv.CurrentVariable(), replenisherTransfers);
 										}
-										ar2.Add(cv);
+										replenisherTransfers.Add(cv);
 									}
 									j++;
 								}
@@ -1612,16 +1614,16 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 										allowance.NextVariable();
 										Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
-										ht3.Add(allowance.CurrentVariable(), cv);
-										ArrayList ar2 = null;
+										orderTransfers.Add(allowance.CurrentVariable(), cv);
+										ArrayList replenisherTransfers = null;
 
-										if (ht.ContainsKey(allowance.CurrentVariable())) {
-											ar2 = (ArrayList)ht[allowance.CurrentVariable()];
+										if (transfersByReplenisher.ContainsKey(allowance.CurrentVariable())) {
+											replenisherTransfers = (ArrayList)transfersByReplenisher[allowance.CurrentVariable()];
 										} else {
-											ar2 = new ArrayList();
-											ht.Add(allowance.CurrentVariable(), ar2);
+											replenisherTransfers = new ArrayList();
+											transfersByReplenisher.Add(allowance.CurrentVariable(), replenisherTransfers);
 										}
-										ar2.Add(cv);
+										replenisherTransfers.Add(cv);
 										break;
 									}
 								}
@@ -1641,16 +1643,16 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 												Variables.ContinuousVariable cv = new Variables.ContinuousVariable();
 
 												o.AddTerm(cv, nic * (order.OperationStartTime - order2.OperationEndTime));
-												ht3.Add(ods2[k].Bi.FirstVariable(), cv);
-												ArrayList ar2 = null;
+												orderTransfers.Add(ods2[k].Bi.FirstVariable(), cv);
+												ArrayList replenisherTransfers = null;
 
-												if (ht.ContainsKey(ods2[k].Bi.FirstVariable())) {
-													ar2 = (ArrayList)ht[ods2[k].Bi.FirstVariable()];
+												if (transfersByReplenisher.ContainsKey(ods2[k].Bi.FirstVariable())) {
+													replenisherTransfers = (ArrayList)transfersByReplenisher[ods2[k].Bi.FirstVariable()];
 												} else {
-													ar2 = new ArrayList();
-													ht.Add(ods2[k].Bi.FirstVariable(), ar2);
+													replenisherTransfers = new ArrayList();
+													transfersByReplenisher.Add(ods2[k].Bi.FirstVariable(), replenisherTransfers);
 												}
-												ar2.Add(cv);
+												replenisherTransfers.Add(cv);
 											}
 											break;
 										}
@@ -1662,7 +1664,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					}
 				}
 			}
-			return ht;
+			return transfersByReplenisher;
 		}
 
 		/// <summary>
@@ -1706,8 +1708,8 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 		/// from materials are skipped.
 		/// </summary>
 		private void DecomposeVariables(Bridge.Converter.GraphComponents.IProductionNode node, OrderInfo o, DateTime date, Hashtable processed) {
-			Hashtable hat = new Hashtable();
-			hat.Add(node.ProductId, materials[node.ProductId]);
+			Hashtable splitMaterials = new Hashtable();
+			splitMaterials.Add(node.ProductId, materials[node.ProductId]);
 
 			if (node.RouteGraph != null && node.RouteGraph.Length > 0) {
 				Stack s = new Stack();
@@ -1718,28 +1720,28 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 					}
 				}
 				while (s.Count > 0) {
-					Bridge.Converter.GraphComponents.Node nod = (Bridge.Converter.GraphComponents.Node)s.Pop();
-					Bridge.Converter.GraphComponents.Node[] merMat = nod.Children;
+					Bridge.Converter.GraphComponents.Node routeNode = (Bridge.Converter.GraphComponents.Node)s.Pop();
+					Bridge.Converter.GraphComponents.Node[] outputs = routeNode.Children;
 
-					if (!hat.ContainsKey(merMat[0].Out)) {
-						hat.Add(merMat[0].Out, materials[merMat[0].Out]);
+					if (!splitMaterials.ContainsKey(outputs[0].Out)) {
+						splitMaterials.Add(outputs[0].Out, materials[outputs[0].Out]);
 					}
-					for (int i = 0; i < merMat.Length; i++) {
-						Bridge.Converter.GraphComponents.Node[] routeState = merMat[i].Children;
+					for (int i = 0; i < outputs.Length; i++) {
+						Bridge.Converter.GraphComponents.Node[] routeState = outputs[i].Children;
 
 						if (routeState != null && routeState.Length > 0) {
-							s.Push(merMat[i]);
+							s.Push(outputs[i]);
 						}
 					}
 				}
 			}
-			Material[] dirTB = new Material[hat.Count];
-			hat.Values.CopyTo(dirTB, 0);
-			for (int i = 0; i < dirTB.Length; i++) {
-				if (dirTB[i] != null) {
-					if (!processed.ContainsKey(dirTB[i].ID + "#" + o.CustomerId + "#" + o.OrderId)) {
-						processed.Add(dirTB[i].ID + "#" + o.CustomerId + "#" + o.OrderId, null);
-						ProcessMaterial(dirTB[i], date, o.CustomerId, o.OrderId);
+			Material[] materialArray = new Material[splitMaterials.Count];
+			splitMaterials.Values.CopyTo(materialArray, 0);
+			for (int i = 0; i < materialArray.Length; i++) {
+				if (materialArray[i] != null) {
+					if (!processed.ContainsKey(materialArray[i].ID + "#" + o.CustomerId + "#" + o.OrderId)) {
+						processed.Add(materialArray[i].ID + "#" + o.CustomerId + "#" + o.OrderId, null);
+						ProcessMaterial(materialArray[i], date, o.CustomerId, o.OrderId);
 					}
 				}
 			}
@@ -1781,23 +1783,23 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 			consume = null;
 			replenish = null;
 			for (int i = 0; i < var.Length; i++) {
-				Hashtable h = (Hashtable)variableDecomposition[var[i]];
+				Hashtable split = (Hashtable)variableDecomposition[var[i]];
 
-				if (h != null && h.ContainsKey(customerId + "#" + orderId)) {
+				if (split != null && split.ContainsKey(customerId + "#" + orderId)) {
 					continue;
 				}
 				TimeSpan ts = date - this.planStartDate;
-				// Whole seconds from plan start, with fractions dropped; 1 day 2 h 3 min 4 s gives
+				// Whole seconds from plan start, with fractions dropped; 1 day 2 split 3 min 4 s gives
 				// 93784.
-				int durations = ts.Days * 24 * 3600 + ts.Hours * 3600 + ts.Minutes * 60 + ts.Seconds;
-				Variables.TimeBasedVariable tbv = var[i].CreateNewVariableBetween(-1, durations);
+				int seconds = ts.Days * 24 * 3600 + ts.Hours * 3600 + ts.Minutes * 60 + ts.Seconds;
+				Variables.TimeBasedVariable tbv = var[i].CreateNewVariableBetween(-1, seconds);
 				if (tbv != null) {
-					if (h == null) {
-						h = new Hashtable();
-						variableDecomposition.Add(var[i], h);
+					if (split == null) {
+						split = new Hashtable();
+						variableDecomposition.Add(var[i], split);
 					}
 					OrderDecomposition od = new OrderDecomposition(customerId, orderId, tbv);
-					h.Add(customerId + "#" + od.OrderId, od);
+					split.Add(customerId + "#" + od.OrderId, od);
 				}
 			}
 		}
@@ -1809,14 +1811,14 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 		/// Products found in graph are split along their route, and the rest only for themselves.
 		/// </summary>
 		private void CreateOrderDecompositions() {
-			Hashtable ht = new Hashtable();
+			Hashtable processed = new Hashtable();
 			IDictionaryEnumerator d = materials.GetEnumerator();
 
 			d.Reset();
 			while (d.MoveNext()) {
 				Material m = (Material)d.Value;
 
-				ht.Add(m.ID + "#0#" + optimizer.GetModel().OrderIdForMakeToStock, null);
+				processed.Add(m.ID + "#0#" + optimizer.GetModel().OrderIdForMakeToStock, null);
 				ProcessMaterial(m, this.optimizer.GetModel().PlanStartDate.AddSeconds(optimizer.GetModel().DetailedScheduleDuration + 1),
 								"0",
 								optimizer.GetModel().OrderIdForMakeToStock);
@@ -1826,24 +1828,24 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 				e.Reset();
 				while (e.MoveNext()) {
 					ArrayList al = (ArrayList)orderInfo[e.Key];
-					OrderInfo[] array = new OrderInfo[al.Count];
-					al.CopyTo(array);
-					// array[0] exists because AddOrder never stores an empty list.
-					DateTime maxx = array[0].OrderDate;
-					for (int i = 0; i < array.Length; i++) {
-						if (array[i].OrderDate.CompareTo(maxx) > 0) {
-							maxx = array[i].OrderDate;
+					OrderInfo[] orders = new OrderInfo[al.Count];
+					al.CopyTo(orders);
+					// orders[0] exists because AddOrder never stores an empty list.
+					DateTime latestDate = orders[0].OrderDate;
+					for (int i = 0; i < orders.Length; i++) {
+						if (orders[i].OrderDate.CompareTo(latestDate) > 0) {
+							latestDate = orders[i].OrderDate;
 						}
 					}
-					for (int i = 0; i < array.Length; i++) {
-						Bridge.Converter.GraphComponents.IProductionNode n = graph.FindNode(array[i].Material.ID);
+					for (int i = 0; i < orders.Length; i++) {
+						Bridge.Converter.GraphComponents.IProductionNode n = graph.FindNode(orders[i].Material.ID);
 
 						if (n != null) {
-							DecomposeVariables(n, array[i], maxx, ht);
+							DecomposeVariables(n, orders[i], latestDate, processed);
 						} else {
-							if (!ht.ContainsKey(array[i].Material.ID + "#" + array[i].CustomerId + "#" + array[i].OrderId)) {
-								ht.Add(array[i].Material.ID + "#" + array[i].CustomerId + "#" + array[i].OrderId, null);
-								ProcessMaterial(array[i].Material, maxx, array[i].CustomerId, array[i].OrderId);
+							if (!processed.ContainsKey(orders[i].Material.ID + "#" + orders[i].CustomerId + "#" + orders[i].OrderId)) {
+								processed.Add(orders[i].Material.ID + "#" + orders[i].CustomerId + "#" + orders[i].OrderId, null);
+								ProcessMaterial(orders[i].Material, latestDate, orders[i].CustomerId, orders[i].OrderId);
 							}
 						}
 					}
