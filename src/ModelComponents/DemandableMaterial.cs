@@ -111,7 +111,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 						// shipment + unmet = demand, with unmet bounded to [0, demand].
 						ContinuousVariable var=new ContinuousVariable(0.0,demandQty);
-						planningModel.AddEq(demandQty,planningModel.Sum((INumExpr)shij.CurrentVariable().UnderlyingType,(INumExpr)var.UnderlyingType));
+						planningModel.AddEq(demandQty,planningModel.Sum(shij.CurrentVariable().UnderlyingType,var.UnderlyingType));
 
 						unfulfilled.Add(var);														
 						// Shortage penalty is priority + 200*(MaximumInventoryCost+35) + 5000.
@@ -225,9 +225,9 @@ namespace MideVio.Neo.Optimization.ModelComponents
 			// total is negative.
 			if(safetyStockAmount>=TotalStockBetween(0,0))
 				if(TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)>=0.0)
-					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)-ScrapRate,planningModel.Sum((INumExpr)planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray))));
+					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)-ScrapRate,planningModel.Sum(planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray))));
 				else
-					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)+TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)-ScrapRate,planningModel.Sum((INumExpr)planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray))));
+					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)+TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)-ScrapRate,planningModel.Sum(planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray))));
 			else
 			{
 				// Initial stock is above safety stock here, so a binary with big-M 100000 can
@@ -235,12 +235,12 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				BinaryVariable shortageBinary=new BinaryVariable();
 
 				if(TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)>=0.0)
-					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)-ScrapRate,planningModel.Sum((INumExpr)planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(100000,(INumExpr)shortageBinary.UnderlyingType)));
+					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)-ScrapRate,planningModel.Sum(planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(100000,shortageBinary.UnderlyingType)));
 				else
-					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)+TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)-ScrapRate,planningModel.Sum((INumExpr)planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(100000,(INumExpr)shortageBinary.UnderlyingType)));
+					planningModel.AddLe(-safetyStockAmount+TotalStockBetween(0,0)+TotalStockBetween(1,Bridge.Converter.Optimizer.PlanEndPoint)-ScrapRate,planningModel.Sum(planningModel.ScalProd(allConsumptionVarsArray,allConsumptionRatesArray),planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(100000,shortageBinary.UnderlyingType)));
 				// Reads (1-ScrapRate)*replenishment + 100000*b <= 100000. Relaxing the cap (b=1)
 				// therefore forces all replenishment to zero.
-				planningModel.AddLe(-100000,planningModel.Sum(planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(-100000,(INumExpr)shortageBinary.UnderlyingType)));				
+				planningModel.AddLe(-100000,planningModel.Sum(planningModel.Prod(-1+ScrapRate,planningModel.Sum(allReplenishmentVarsArray)),planningModel.Prod(-100000,shortageBinary.UnderlyingType)));				
 
 			}
 
@@ -260,7 +260,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 			// First stock = initial stock / ScaleFactor + allowance. The allowance is extra supply
 			// that carries the heavy penalty set below.
-			planningModel.AddEq(planningModel.Sum((TotalStockBetween(0,0)/ScaleFactor),(INumExpr)prevSafetyVariable.UnderlyingType),(INumExpr)prevVariable.UnderlyingType);
+			planningModel.AddEq(planningModel.Sum((TotalStockBetween(0,0)/ScaleFactor),prevSafetyVariable.UnderlyingType),prevVariable.UnderlyingType);
 
 			unfulfilled.Add(InventoryVariable.CurrentVariable());
 			// Holding cost scales with period length divided by 3600.
@@ -330,7 +330,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				//add equality constraint:
 				// I(t)=I(t-1)+sum(replenishments)*(1-scraprate)-sum(consumptions)
 
-				planningModel.AddEq(planningModel.Sum(((TotalStockBetween(currentPeriod.StartTime+1,currentPeriod.EndTime))/ScaleFactor),(INumExpr)prevSafetyVariable.UnderlyingType),planningModel.Sum((INumExpr)prevVariable.UnderlyingType,planningModel.Prod(-1.0,(INumExpr)prevVariableT_1.UnderlyingType),(INumExpr)planningModel.ScalProd(list1,list2),(INumExpr)planningModel.ScalProd(list3,list4)));
+				planningModel.AddEq(planningModel.Sum(((TotalStockBetween(currentPeriod.StartTime+1,currentPeriod.EndTime))/ScaleFactor),prevSafetyVariable.UnderlyingType),planningModel.Sum(prevVariable.UnderlyingType,planningModel.Prod(-1.0,prevVariableT_1.UnderlyingType),planningModel.ScalProd(list1,list2),planningModel.ScalProd(list3,list4)));
 
 				// Deficiency and excess are penalised slacks, so stock may leave the range
 				// [safety, max] at a cost per period length.
@@ -346,7 +346,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 					//safety stock constraint:
 					// ss<I(t)<maxStockLevel
-					planningModel.AddRange(SafetyStock/ScaleFactor,planningModel.Sum((INumExpr)stockDeficiency.UnderlyingType,(INumExpr)prevVariable.UnderlyingType,planningModel.Prod(-1.0,(INumExpr)stockExcess.UnderlyingType)),MaxStockLevel/ScaleFactor);
+					planningModel.AddRange(SafetyStock/ScaleFactor,planningModel.Sum(stockDeficiency.UnderlyingType,prevVariable.UnderlyingType,planningModel.Prod(-1.0,stockExcess.UnderlyingType)),MaxStockLevel/ScaleFactor);
 				}
 				else if(SafetyStock > 0 && ! (MaxStockLevel > 0))
 				{
@@ -356,7 +356,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				
 					//safety stock constraint:
 					// ss<I(t)
-					planningModel.AddLe(SafetyStock/ScaleFactor,planningModel.Sum((INumExpr)stockDeficiency.UnderlyingType,(INumExpr)prevVariable.UnderlyingType));
+					planningModel.AddLe(SafetyStock/ScaleFactor,planningModel.Sum(stockDeficiency.UnderlyingType,prevVariable.UnderlyingType));
 				}
 				else if(! (SafetyStock > 0) && MaxStockLevel > 0)
 				{
@@ -365,7 +365,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					penalty.Add((35+Material.MaximumInventoryCost)*InventoryVariable.CurrentTimePeriod().Length/3600.0);
 				
 					//I(t)<maxStockLevel
-					planningModel.AddLe(planningModel.Sum((INumExpr)prevVariable.UnderlyingType,planningModel.Prod(-1.0,(INumExpr)stockExcess.UnderlyingType)),MaxStockLevel/ScaleFactor);
+					planningModel.AddLe(planningModel.Sum(prevVariable.UnderlyingType,planningModel.Prod(-1.0,stockExcess.UnderlyingType)),MaxStockLevel/ScaleFactor);
 				}
 				//else no constraints
 
@@ -374,9 +374,9 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					// Consumption starting this period is limited by the previous stock less its
 					// allowance. A negative movement this period also counts against that stock.
 					if (TotalStockBetween(currentPeriod.StartTime+1,currentPeriod.EndTime) < 0)
-						planningModel.AddLe(planningModel.Sum((INumExpr)planningModel.ScalProd(list1,list2),-TotalStockBetween(currentPeriod.StartTime+1,currentPeriod.EndTime)/ScaleFactor),planningModel.Sum((INumExpr)prevVariableT_1.UnderlyingType,planningModel.Prod(-1.0,(INumExpr)prevSafetyVariableT_1.UnderlyingType)));
+						planningModel.AddLe(planningModel.Sum(planningModel.ScalProd(list1,list2),-TotalStockBetween(currentPeriod.StartTime+1,currentPeriod.EndTime)/ScaleFactor),planningModel.Sum(prevVariableT_1.UnderlyingType,planningModel.Prod(-1.0,prevSafetyVariableT_1.UnderlyingType)));
 					else
-						planningModel.AddLe(planningModel.Sum((INumExpr)planningModel.ScalProd(list1,list2),(INumExpr)prevSafetyVariableT_1.UnderlyingType),(INumExpr)prevVariableT_1.UnderlyingType);
+						planningModel.AddLe(planningModel.Sum(planningModel.ScalProd(list1,list2),prevSafetyVariableT_1.UnderlyingType),prevVariableT_1.UnderlyingType);
 				}
 			}
 			

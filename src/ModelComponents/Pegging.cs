@@ -359,7 +359,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 						ILOG.Concert.INumVar[] periodShares = new ILOG.Concert.INumVar[supplyShares.Length];
 
 						for (int j = 0; j < periodShares.Length; j++) {
-							periodShares[j] = (ILOG.Concert.INumVar)supplyShares[j].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0)[0].UnderlyingType;
+							periodShares[j] = supplyShares[j].Bi.GetVariablesStartingBetween(supply.CurrentTimePeriod(), 0)[0].UnderlyingType;
 						}
 						// The supply total is the value the variable already holds; here it is
 						// only split across orders. The orders' Bi variables starting in each
@@ -439,7 +439,7 @@ namespace MideVio.Neo.Optimization.ModelComponents {
 								for (int q = 0; q < decompositions.Length; q++) {
 									decompositions[q].Bi.Reset();
 									while (decompositions[q].Bi.HasMoreElements) {
-										cplex.Delete((ILOG.Concert.ICopyable)decompositions[q].Bi.NextVariable().UnderlyingType);
+										cplex.Delete(decompositions[q].Bi.NextVariable().UnderlyingType);
 									}
 								}
 								variableDecomposition.Remove(supply);

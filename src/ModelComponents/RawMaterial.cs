@@ -267,23 +267,23 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				ArrayList obj2=new ArrayList();
 
 				//Customer Definition
-				Demand[] cust = this.GetDemands();
-				if (cust!=null)
+				Demand[] demands = this.GetDemands();
+				if (demands!=null)
 				{
 					TimePeriods stp=supplyVariable.GetCombinedTimePeriods();
-					for (int j=0; j<cust.Length; j++)
+					for (int j=0; j<demands.Length; j++)
 					{
-						TimeBasedVariable ms=cust[j].Customer.GetMaterialShipmentVar(this);
-						ms.Reset();
-						while (ms.HasMoreElements)
+						TimeBasedVariable shipment=demands[j].Customer.GetMaterialShipmentVar(this);
+						shipment.Reset();
+						while (shipment.HasMoreElements)
 						{
-							ms.NextVariable();
+							shipment.NextVariable();
 							// Shipments are fixed to the demand posted in the period, and to zero
 							// before the first supply period has ended.
-							if (stp.First().EndTime <= ms.CurrentTimePeriod().StartTime)
-								cplex.AddEq(cust[j].DemandParameter.GetSumValueBetween(ms.CurrentTimePeriod().StartTime,ms.CurrentTimePeriod().EndTime-1), ms.CurrentVariable().UnderlyingType);
+							if (stp.First().EndTime <= shipment.CurrentTimePeriod().StartTime)
+								cplex.AddEq(demands[j].DemandParameter.GetSumValueBetween(shipment.CurrentTimePeriod().StartTime,shipment.CurrentTimePeriod().EndTime-1), shipment.CurrentVariable().UnderlyingType);
 							else
-								cplex.AddEq(0.0, ms.CurrentVariable().UnderlyingType);
+								cplex.AddEq(0.0, shipment.CurrentVariable().UnderlyingType);
 						}
 					}
 				}
@@ -302,15 +302,15 @@ namespace MideVio.Neo.Optimization.ModelComponents
 						while (sups[i].Variable.HasMoreElements)
 						{
 							sups[i].Variable.NextVariable();
-							IVariable packFlag=null;
+							IVariable packs=null;
 							if(this.SupplierPreference!=SupplierPreferenceType.Quota)
 							{
 								if(sups[i].MaxOrder>0)
-									packFlag=new IntVariable(0,(int)Math.Floor(sups[i].MaxOrder/sups[i].PackQty));
+									packs=new IntVariable(0,(int)Math.Floor(sups[i].MaxOrder/sups[i].PackQty));
 								else
-									packFlag=new IntVariable();
+									packs=new IntVariable();
 								
-								cplex.AddEq(cplex.Prod(sups[i].PackQty,packFlag.UnderlyingType),sups[i].Variable.CurrentVariable().UnderlyingType);
+								cplex.AddEq(cplex.Prod(sups[i].PackQty,packs.UnderlyingType),sups[i].Variable.CurrentVariable().UnderlyingType);
 							}
 						}
 					}
@@ -324,8 +324,8 @@ namespace MideVio.Neo.Optimization.ModelComponents
 					while (supplyVariable.HasMoreElements)
 					{
 						supplyVariable.NextVariable();
-						IntVariable	flag=new IntVariable();
-						cplex.AddEq(cplex.Prod(lsStock,flag.UnderlyingType),supplyVariable.CurrentVariable().UnderlyingType);
+						IntVariable	lots=new IntVariable();
+						cplex.AddEq(cplex.Prod(lsStock,lots.UnderlyingType),supplyVariable.CurrentVariable().UnderlyingType);
 					}
 				}
 
@@ -456,24 +456,24 @@ namespace MideVio.Neo.Optimization.ModelComponents
 				// more period, the last balance has no supply term.
 				while (InventoryVariable.HasMoreElements)
 				{
-					ArrayList ia = new ArrayList();
-					ArrayList dt=new ArrayList();
+					ArrayList consumingList = new ArrayList();
+					ArrayList rates=new ArrayList();
 					IVariable uo=ot;
 					Period pt=InventoryVariable.CurrentTimePeriod();
 					ot=InventoryVariable.NextVariable();
 					for (int a = 0; a < de.Length; a++)
 					{
-						IVariable[] dT= de[a].Variable.GetVariablesStartingBetween(pt.StartTime, pt.EndTime);
-						for (int b = 0; b < dT.Length; b++)
+						IVariable[] consuming= de[a].Variable.GetVariablesStartingBetween(pt.StartTime, pt.EndTime);
+						for (int b = 0; b < consuming.Length; b++)
 						{
-							ia.Add(dT[b].UnderlyingType);
-							dt.Add((double)de[a].Rate / this.ScaleFactor);
+							consumingList.Add(consuming[b].UnderlyingType);
+							rates.Add((double)de[a].Rate / this.ScaleFactor);
 						}
 					}
-					INumVar[] iaV = new INumVar[ia.Count];
-					ia.CopyTo(iaV);
-					double[] DT = new double[dt.Count];
-					dt.CopyTo(DT);
+					INumVar[] consumingVars = new INumVar[consumingList.Count];
+					consumingList.CopyTo(consumingVars);
+					double[] rateArray = new double[rates.Count];
+					rates.CopyTo(rateArray);
 					ot_l= null;
 					if(this.AllowanceVariable!=null)
 						ot_l = this.AllowanceVariable.GetVariablesStartingBetween(InventoryVariable.CurrentTimePeriod(), 0);
@@ -484,24 +484,24 @@ namespace MideVio.Neo.Optimization.ModelComponents
 						{
 							if(supplyVariable.HasMoreElements)
 								cplex.AddEq(this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor,
-									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(iaV,DT)));						
+									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(consumingVars,rateArray)));						
 							else								
 								cplex.AddEq(this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor,
-									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),  cplex.ScalProd(iaV,DT)));						
+									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),  cplex.ScalProd(consumingVars,rateArray)));						
 						}
 						else
 						{
 							if(supplyVariable.HasMoreElements)
 								cplex.AddEq(cplex.Sum(this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor,ot_l[0].UnderlyingType),
-									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(iaV,DT)));
+									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(consumingVars,rateArray)));
 							else
 								cplex.AddEq(cplex.Sum(this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor,ot_l[0].UnderlyingType),
-									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),  cplex.ScalProd(iaV,DT)));
+									cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),  cplex.ScalProd(consumingVars,rateArray)));
 						}
 					else
 					{
 						cplex.AddEq(0, cplex.Sum(ot.UnderlyingType, cplex.Prod(-1, uo.UnderlyingType),
-							cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(iaV,DT)));
+							cplex.Prod(-1/ScaleFactor,supplyVariable.NextVariable().UnderlyingType), cplex.ScalProd(consumingVars,rateArray)));
 					}
 
 					// The range is SafetyStock <= inventory + ia1 - ib <= policyValue, all divided
@@ -535,8 +535,8 @@ namespace MideVio.Neo.Optimization.ModelComponents
 						cplex.AddLe(cplex.Sum(ot.UnderlyingType, cplex.Prod(-1,ib.UnderlyingType)),this.policyValue / this.ScaleFactor);
 					}
 
-					//Eksi miktar stoklamak not premitted 
-					if (DT.Length > 0 )
+					// Negative stock is not permitted
+					if (rateArray.Length > 0 )
 					{
 						ot_l=null;
 						if(this.AllowanceVariable!=null)
@@ -544,14 +544,14 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 						if(this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) >= 0)
 							if(ot_l==null || ot_l.Length==0)											
-								cplex.AddLe(cplex.ScalProd(iaV,DT), uo.UnderlyingType);
+								cplex.AddLe(cplex.ScalProd(consumingVars,rateArray), uo.UnderlyingType);
 							else
-								cplex.AddLe(cplex.Sum(cplex.ScalProd(iaV,DT),ot_l[0].UnderlyingType), uo.UnderlyingType);
+								cplex.AddLe(cplex.Sum(cplex.ScalProd(consumingVars,rateArray),ot_l[0].UnderlyingType), uo.UnderlyingType);
 						else
 							if(ot_l==null || ot_l.Length==0)															
-								cplex.AddLe(cplex.Sum(cplex.ScalProd(iaV,DT), -this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor), uo.UnderlyingType);
+								cplex.AddLe(cplex.Sum(cplex.ScalProd(consumingVars,rateArray), -this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor), uo.UnderlyingType);
 							else
-								cplex.AddLe(cplex.Sum(cplex.ScalProd(iaV,DT), -this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor),
+								cplex.AddLe(cplex.Sum(cplex.ScalProd(consumingVars,rateArray), -this.TotalStockBetween(pt.StartTime + 1 , pt.EndTime) / this.ScaleFactor),
 									cplex.Sum(uo.UnderlyingType,cplex.Prod(-1,ot_l[0].UnderlyingType)));
 						
 					}
