@@ -86,7 +86,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		/// <summary>
 		/// Variable must be assigned before this is called.
 		/// </summary>
-		public double GetTotalQuantity()//toplam
+		public double GetTotalQuantity()//total
 		{
 			return this.variable.GetValue();
 		}
@@ -95,7 +95,7 @@ namespace MideVio.Neo.Optimization.Bridge.Converter
 		/// order and then list order. For parents {1:[A], 2:[B,C]}, asking for C gives
 		/// transfer(A)+transfer(B). If the given node is not a parent, every parent is summed.
 		/// </summary>
-		public double GetPreviousCumulative(WorkOrderNode parent)//bu node' dan once allocation edilmis quantity
+		public double GetPreviousCumulative(WorkOrderNode parent)//quantity allocated before this node
 		{
 			double quantity = 0;
 			bool found = false;
