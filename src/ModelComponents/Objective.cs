@@ -70,7 +70,7 @@ namespace MideVio.Neo.Optimization.ModelComponents
 
 			Cplex planningModel=OptimizerFactory.Cplex;
 
-			IObjective oFunction=planningModel.AddObjective(ObjectiveSense.Minimize,planningModel.ScalProd(vars,coefficients));
+			planningModel.AddObjective(ObjectiveSense.Minimize,planningModel.ScalProd(vars,coefficients));
 			// Later calls fail from here on.
 			termCollection=null;
 		}
