@@ -66,18 +66,18 @@ namespace MideVio.Neo.Optimization.Variables
 					sorted[prs[i].StartTime] = prs[i];
 			for (i=0; i<sorted.Count; i++)
 			{
-				Period prs2 = (Period)sorted.GetByIndex(i);
+				Period other = (Period)sorted.GetByIndex(i);
 
 				// When one period covers this one completely, only a copy of this is returned, and
 				// any pieces gathered so far are dropped.
-				if (this.StartTime >= prs2.StartTime && this.EndTime <= prs2.EndTime)
+				if (this.StartTime >= other.StartTime && this.EndTime <= other.EndTime)
 				{
 					return new Period[] { new Period(this.StartTime, this.EndTime) };
 				}
-				else if ((prs2.StartTime >= this.StartTime && prs2.StartTime < this.EndTime) || (prs2.EndTime > this.StartTime && prs2.EndTime <= this.EndTime))
+				else if ((other.StartTime >= this.StartTime && other.StartTime < this.EndTime) || (other.EndTime > this.StartTime && other.EndTime <= this.EndTime))
 				{
 
-					intersectList.Add(new Period(Math.Max(this.StartTime, prs2.StartTime), Math.Min(this.EndTime, prs2.EndTime)));
+					intersectList.Add(new Period(Math.Max(this.StartTime, other.StartTime), Math.Min(this.EndTime, other.EndTime)));
 				}
 			}
 
@@ -196,7 +196,7 @@ namespace MideVio.Neo.Optimization.Variables
 		/// <returns></returns>
 		private ArrayList CombinePeriods(ArrayList list, Period period)
 		{
-			bool b = false;
+			bool merged = false;
 			for (int i=0; i<list.Count; i++)
 			{
 				Period p = (Period)list[i];
@@ -209,10 +209,10 @@ namespace MideVio.Neo.Optimization.Variables
 					this.CombinePeriods(list, p1);
 					// The merged period is added by the recursive call, so the original must not
 					// be added again.
-					b = true;
+					merged = true;
 				}
 			}
-			if(b == false)
+			if(merged == false)
 				list.Add(period);
 			return list;
 		}

@@ -10,7 +10,7 @@ namespace MideVio.Neo.Optimization.Variables
 	public class SemiContVariable:IVariable
 	{
 		private ISemiContVar baseType;
-		private double assignedVaue;
+		private double assignedValue;
 		private bool isValueAssigned=false;
 
 		public SemiContVariable(VariableType t, double lb, double ub)
@@ -44,7 +44,7 @@ namespace MideVio.Neo.Optimization.Variables
 		public double GetValue()
 		{
 			if (!IsValueAssigned) throw new System.InvalidOperationException("Value of the variable is not assigned. Call the CopyAssignedValue() method first");
-			return assignedVaue;
+			return assignedValue;
 		}
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace MideVio.Neo.Optimization.Variables
 		/// </summary>
 		public void CopyAssignedValue()
 		{
-			assignedVaue=OptimizerFactory.Cplex.GetValue(baseType);
+			assignedValue=OptimizerFactory.Cplex.GetValue(baseType);
 			isValueAssigned=true;
 		}
 	}

@@ -452,7 +452,7 @@ namespace MideVio.Neo.Optimization.Variables
 					// Interval running out of the gap starts at endTime and repeats the step
 					// widths from the first point past endTime, keeping the original last point.
 					// Example: [60,120,180,240] with gap (30,150) gives [150,210,240].
-					for (int j = 1; j < newArr.Length - 1; j++) newArr[j] = (int)(newArr[j - 1] + arr[index + j - 1] - arr[index + j - 2]);
+					for (int j = 1; j < newArr.Length - 1; j++) newArr[j] = newArr[j - 1] + arr[index + j - 1] - arr[index + j - 2];
 					newArr[newArr.Length - 1] = arr[index + newArr.Length - 2];
 					// When the last point does not exceed the one before it, every moved point at
 					// or past the last point is dropped.
@@ -484,7 +484,7 @@ namespace MideVio.Neo.Optimization.Variables
 						if (arr[index] > endTime) break;
 					newArr = new int[1 + arr.Length - index];
 					newArr[0] = endTime;
-					for (int j = 1; j < newArr.Length - 1; j++) newArr[j] = (int)(newArr[j - 1] + arr[index + j - 1] - arr[index + j - 2]);
+					for (int j = 1; j < newArr.Length - 1; j++) newArr[j] = newArr[j - 1] + arr[index + j - 1] - arr[index + j - 2];
 					newArr[newArr.Length - 1] = arr[index + newArr.Length - 2];
 					if (newArr[newArr.Length - 1] > newArr[newArr.Length - 2]) tp.AddTimePoints(newArr);
 					else
